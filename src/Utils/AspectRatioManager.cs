@@ -4,6 +4,8 @@ using System.Globalization;
 
 namespace GalneTix.Utils
 {
+    public enum ARSource { Default, Viewport, PType, Custom }
+
     public class AspectRatioInfo
     {
         public double Value { get; set; }

@@ -1,0 +1,195 @@
+// Stand-in for Grasshopper's canvas and object attributes (Grasshopper SDK): layout, channel rendering, mouse events.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Grasshopper.GUI.Canvas;
+using Grasshopper.Kernel;
+
+namespace Grasshopper.GUI.Canvas
+{
+    public enum GH_CanvasChannel { Groups = 10, Wires = 20, Objects = 30, Overlay = 40, First = 10, Last = 40 }
+
+    public class GH_CanvasMouseEvent
+    {
+        public GH_CanvasMouseEvent(PointF canvasLocation, MouseButtons button, int clicks)
+        {
+            CanvasLocation = canvasLocation; Button = button; Clicks = clicks;
+        }
+        public PointF CanvasLocation { get; }
+        public float CanvasX => CanvasLocation.X;
+        public float CanvasY => CanvasLocation.Y;
+        public Point ControlLocation => Point.Round(CanvasLocation);
+        public MouseButtons Button { get; }
+        public int Clicks { get; }
+    }
+
+    /// <summary>A WinForms control that lays out and draws the document's objects channel by channel.</summary>
+    public class GH_Canvas : Control
+    {
+        public GH_Canvas()
+        {
+            DoubleBuffered = true;
+            BackColor = Color.FromArgb(212, 208, 200);
+        }
+
+        public GH_Document Document { get; set; }
+        public Graphics Graphics { get; private set; }
+        public bool IsDocument => Document != null;
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            RenderTo(e.Graphics);
+        }
+
+        public void RenderTo(Graphics g)
+        {
+            if (Document == null) return;
+            Graphics = g;
+            foreach (var obj in Document.Objects) obj.Attributes.ExpireLayout();
+            foreach (var obj in Document.Objects) obj.Attributes.PerformLayout();
+            foreach (GH_CanvasChannel channel in new[] { GH_CanvasChannel.Groups, GH_CanvasChannel.Wires, GH_CanvasChannel.Objects, GH_CanvasChannel.Overlay })
+                foreach (var obj in Document.Objects) obj.Attributes.RenderToCanvas(this, channel);
+            Graphics = null;
+        }
+
+        /// <summary>Draws the canvas with its objects into a bitmap of the control's size.</summary>
+        public Bitmap RenderToBitmap()
+        {
+            var bmp = new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(BackColor);
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                RenderTo(g);
+            }
+            return bmp;
+        }
+
+        private IGH_Attributes Hit(PointF p) => Document?.Objects.Select(o => o.Attributes).LastOrDefault(a => a.Bounds.Contains(p));
+
+        /// <summary>Passes a mouse press at a canvas point to the object under it.</summary>
+        public GH_ObjectResponse SendMouseDown(PointF p, MouseButtons button = MouseButtons.Left)
+        {
+            var a = Hit(p);
+            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseDown(this, new GH_CanvasMouseEvent(p, button, 1));
+        }
+        public GH_ObjectResponse SendMouseUp(PointF p, MouseButtons button = MouseButtons.Left)
+        {
+            var a = Hit(p);
+            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseUp(this, new GH_CanvasMouseEvent(p, button, 1));
+        }
+        public GH_ObjectResponse SendMouseDoubleClick(PointF p, MouseButtons button = MouseButtons.Left)
+        {
+            var a = Hit(p);
+            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseDoubleClick(this, new GH_CanvasMouseEvent(p, button, 2));
+        }
+    }
+}
+
+namespace Grasshopper.Kernel
+{
+    public interface IGH_Attributes
+    {
+        RectangleF Bounds { get; set; }
+        PointF Pivot { get; set; }
+        bool Selected { get; set; }
+        IGH_DocumentObject DocObject { get; }
+        IGH_Attributes Parent { get; set; }
+        IGH_Attributes GetTopLevel { get; }
+        void ExpireLayout();
+        void PerformLayout();
+        void RenderToCanvas(GH_Canvas canvas, GH_CanvasChannel channel);
+        GH_ObjectResponse RespondToMouseDown(GH_Canvas sender, GH_CanvasMouseEvent e);
+        GH_ObjectResponse RespondToMouseUp(GH_Canvas sender, GH_CanvasMouseEvent e);
+        GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e);
+    }
+}
+
+namespace Grasshopper.Kernel.Attributes
+{
+    public abstract class GH_Attributes<T> : IGH_Attributes where T : IGH_DocumentObject
+    {
+        private bool m_layoutExpired = true;
+        protected GH_Attributes(T owner) { Owner = owner; }
+
+        public T Owner { get; }
+        public IGH_DocumentObject DocObject => Owner;
+        public IGH_Attributes Parent { get; set; }
+        public IGH_Attributes GetTopLevel => Parent == null ? this : Parent.GetTopLevel;
+        public virtual RectangleF Bounds { get; set; }
+        public virtual PointF Pivot { get; set; }
+        public bool Selected { get; set; }
+
+        public void ExpireLayout() { m_layoutExpired = true; }
+        public void PerformLayout()
+        {
+            if (!m_layoutExpired) return;
+            Layout();
+            m_layoutExpired = false;
+        }
+        protected virtual void Layout()
+        {
+            Bounds = new RectangleF(Pivot, new SizeF(100, 24));
+        }
+
+        public void RenderToCanvas(GH_Canvas canvas, GH_CanvasChannel channel)
+        {
+            if (canvas.Graphics != null) Render(canvas, canvas.Graphics, channel);
+        }
+        protected virtual void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
+        {
+            if (channel != GH_CanvasChannel.Objects) return;
+            var r = Rectangle.Round(Bounds);
+            using (var fill = new SolidBrush(Color.FromArgb(200, 200, 200))) graphics.FillRectangle(fill, r);
+            graphics.DrawRectangle(Pens.Black, r);
+            using (var font = new Font(FontFamily.GenericSansSerif, 7f))
+                graphics.DrawString(Owner.NickName ?? string.Empty, font, Brushes.Black, r, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+        }
+
+        public virtual GH_ObjectResponse RespondToMouseDown(GH_Canvas sender, GH_CanvasMouseEvent e) => GH_ObjectResponse.Ignore;
+        public virtual GH_ObjectResponse RespondToMouseUp(GH_Canvas sender, GH_CanvasMouseEvent e) => GH_ObjectResponse.Ignore;
+        public virtual GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e) => GH_ObjectResponse.Ignore;
+    }
+
+    public class GH_ObjectAttributes : GH_Attributes<IGH_DocumentObject>
+    {
+        public GH_ObjectAttributes(IGH_DocumentObject owner) : base(owner) { }
+    }
+
+    /// <summary>A component's box: inputs on the left, outputs on the right, its name in the middle.</summary>
+    public class GH_ComponentAttributes : GH_Attributes<IGH_Component>
+    {
+        public GH_ComponentAttributes(IGH_Component owner) : base(owner) { }
+
+        protected override void Layout()
+        {
+            int rows = Math.Max(1, Math.Max(Owner.Params.Input.Count, Owner.Params.Output.Count));
+            Bounds = new RectangleF(Pivot, new SizeF(120, Math.Max(40, rows * 20)));
+        }
+
+        protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
+        {
+            if (channel != GH_CanvasChannel.Objects) return;
+            RenderComponentCapsule(canvas, graphics, true, true, true, true, true, true);
+        }
+
+        protected void RenderComponentCapsule(GH_Canvas canvas, Graphics graphics, bool drawComponentBaseBox, bool drawComponentNameBox, bool drawJaggedEdges, bool drawParameterGrips, bool drawParameterNames, bool drawZuiElements)
+        {
+            var r = Rectangle.Round(Bounds);
+            var level = Owner.RuntimeMessageLevel;
+            Color fill = level == GH_RuntimeMessageLevel.Error ? Color.FromArgb(200, 80, 60) : level == GH_RuntimeMessageLevel.Warning ? Color.FromArgb(230, 150, 50) : Color.FromArgb(190, 190, 190);
+            using (var b = new SolidBrush(fill)) graphics.FillRectangle(b, r);
+            graphics.DrawRectangle(Pens.Black, r);
+            using (var font = new Font(FontFamily.GenericSansSerif, 7f))
+            {
+                var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                graphics.DrawString(Owner.NickName ?? string.Empty, font, Brushes.Black, r, format);
+                if (!string.IsNullOrEmpty(Owner.Message))
+                    graphics.DrawString(Owner.Message, font, Brushes.Black, new RectangleF(r.X, r.Bottom, r.Width, 14), format);
+            }
+        }
+    }
+}

@@ -1,0 +1,96 @@
+// Stand-in for Grasshopper.Kernel.Data and Grasshopper.DataTree (Grasshopper SDK): paths and data trees.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Grasshopper.Kernel.Types;
+
+namespace Grasshopper.Kernel.Data
+{
+    public class GH_Path : IComparable<GH_Path>
+    {
+        public int[] Indices { get; }
+        public GH_Path() { Indices = new[] { 0 }; }
+        public GH_Path(params int[] indices) { Indices = indices.ToArray(); }
+        public GH_Path(GH_Path other) { Indices = other.Indices.ToArray(); }
+        public int Length => Indices.Length;
+        public int this[int index] => Indices[index];
+        public GH_Path AppendElement(int index) => new GH_Path(Indices.Concat(new[] { index }).ToArray());
+        public override string ToString() => "{" + string.Join(";", Indices) + "}";
+        public override bool Equals(object obj) => obj is GH_Path p && p.Indices.SequenceEqual(Indices);
+        public override int GetHashCode() => Indices.Aggregate(17, (h, i) => h * 31 + i);
+        public int CompareTo(GH_Path other)
+        {
+            for (int i = 0; i < Math.Min(Length, other.Length); i++)
+                if (Indices[i] != other.Indices[i]) return Indices[i].CompareTo(other.Indices[i]);
+            return Length.CompareTo(other.Length);
+        }
+    }
+
+    public interface IGH_Structure
+    {
+        IList<GH_Path> Paths { get; }
+        int PathCount { get; }
+        int DataCount { get; }
+        IList get_Branch(GH_Path path);
+        IEnumerable<IGH_Goo> AllGoo { get; }
+    }
+
+    public class GH_Structure<T> : IGH_Structure where T : IGH_Goo
+    {
+        private readonly SortedDictionary<GH_Path, List<T>> _branches = new SortedDictionary<GH_Path, List<T>>();
+
+        public GH_Structure() { }
+
+        public IList<GH_Path> Paths => _branches.Keys.ToList();
+        public IList<List<T>> Branches => _branches.Values.ToList();
+        public int PathCount => _branches.Count;
+        public int DataCount => _branches.Values.Sum(b => b.Count);
+        public bool IsEmpty => DataCount == 0;
+        public List<T> this[GH_Path path] => _branches.TryGetValue(path, out var b) ? b : null;
+        public IList get_Branch(GH_Path path) => this[path];
+        public List<T> get_Branch(int index) => Branches[index];
+        public bool PathExists(GH_Path path) => _branches.ContainsKey(path);
+        public IEnumerable<T> AllData(bool skipNulls) => _branches.Values.SelectMany(b => b).Where(x => !skipNulls || x != null);
+        public IEnumerable<IGH_Goo> AllGoo => _branches.Values.SelectMany(b => b).Cast<IGH_Goo>();
+        public List<T> FlattenData() => AllData(false).ToList();
+
+        public List<T> EnsurePath(GH_Path path)
+        {
+            if (!_branches.TryGetValue(path, out var b)) { b = new List<T>(); _branches[path] = b; }
+            return b;
+        }
+        public List<T> EnsurePath(params int[] path) => EnsurePath(new GH_Path(path));
+        public void Append(T data) => EnsurePath(new GH_Path(0)).Add(data);
+        public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
+        public void AppendRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
+        public void Clear() => _branches.Clear();
+        public override string ToString() => $"Tree (PathCount={PathCount} DataCount={DataCount})";
+    }
+}
+
+namespace Grasshopper
+{
+    using Grasshopper.Kernel.Data;
+
+    public class DataTree<T> : Grasshopper.Kernel.IGH_DataTree
+    {
+        System.Collections.IList Grasshopper.Kernel.IGH_DataTree.Branch(GH_Path path) => Branch(path);
+        private readonly SortedDictionary<GH_Path, List<T>> _branches = new SortedDictionary<GH_Path, List<T>>();
+        public IList<GH_Path> Paths => _branches.Keys.ToList();
+        public int BranchCount => _branches.Count;
+        public int DataCount => _branches.Values.Sum(b => b.Count);
+        public List<List<T>> Branches => _branches.Values.ToList();
+        public List<T> Branch(GH_Path path) => _branches.TryGetValue(path, out var b) ? b : null;
+        public List<T> Branch(params int[] path) => Branch(new GH_Path(path));
+        public List<T> EnsurePath(GH_Path path)
+        {
+            if (!_branches.TryGetValue(path, out var b)) { b = new List<T>(); _branches[path] = b; }
+            return b;
+        }
+        public void Add(T data, GH_Path path) => EnsurePath(path).Add(data);
+        public void AddRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
+        public bool PathExists(GH_Path path) => _branches.ContainsKey(path);
+        public IEnumerable<T> AllData() => _branches.Values.SelectMany(b => b);
+    }
+}
