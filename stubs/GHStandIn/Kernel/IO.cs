@@ -19,7 +19,6 @@ namespace GH_IO.Serialization
         void SetString(string itemName, string itemValue);
         void SetGuid(string itemName, Guid itemValue);
         void SetDrawingColor(string itemName, Color itemValue);
-        GH_IWriter CreateChunk(string name);
     }
 
     public interface GH_IReader
@@ -35,14 +34,12 @@ namespace GH_IO.Serialization
         bool TryGetInt32(string itemName, ref int value);
         bool TryGetDouble(string itemName, ref double value);
         bool TryGetString(string itemName, ref string value);
-        GH_IReader FindChunk(string name);
     }
 
     /// <summary>One named chunk of the archive; writer and reader at once.</summary>
     public class GH_Chunk : GH_IWriter, GH_IReader
     {
         private readonly Dictionary<string, object> _items = new Dictionary<string, object>();
-        private readonly Dictionary<string, GH_Chunk> _chunks = new Dictionary<string, GH_Chunk>();
 
         public GH_Chunk(string name) { Name = name; }
         public string Name { get; }
@@ -54,7 +51,6 @@ namespace GH_IO.Serialization
         public void SetString(string itemName, string itemValue) => _items[itemName] = itemValue;
         public void SetGuid(string itemName, Guid itemValue) => _items[itemName] = itemValue;
         public void SetDrawingColor(string itemName, Color itemValue) => _items[itemName] = itemValue;
-        public GH_IWriter CreateChunk(string name) => _chunks[name] = new GH_Chunk(name);
 
         public bool ItemExists(string itemName) => _items.ContainsKey(itemName);
         private T Get<T>(string itemName)
@@ -78,6 +74,57 @@ namespace GH_IO.Serialization
         public bool TryGetInt32(string itemName, ref int value) => TryGet(itemName, ref value);
         public bool TryGetDouble(string itemName, ref double value) => TryGet(itemName, ref value);
         public bool TryGetString(string itemName, ref string value) => TryGet(itemName, ref value);
-        public GH_IReader FindChunk(string name) => _chunks.TryGetValue(name, out var c) ? c : null;
+
+        /// <summary>The chunk as text, one "type name value" line an item.</summary>
+        public string Serialize()
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (var kv in _items)
+            {
+                string type = kv.Value is bool ? "bool" : kv.Value is int ? "int" : kv.Value is double ? "double" : kv.Value is Guid ? "guid" : kv.Value is Color ? "color" : "string";
+                string value = kv.Value is double d ? d.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
+                    : kv.Value is Color c ? c.ToArgb().ToString() : Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture);
+                sb.Append(type).Append('\t').Append(Escape(kv.Key)).Append('\t').Append(Escape(value)).Append('\n');
+            }
+            return sb.ToString();
+        }
+
+        public static GH_Chunk Deserialize(string text)
+        {
+            var chunk = new GH_Chunk("Object");
+            foreach (var line in text.Split('\n'))
+            {
+                var parts = line.Split('\t');
+                if (parts.Length != 3) continue;
+                string name = Unescape(parts[1]), value = Unescape(parts[2]);
+                var inv = System.Globalization.CultureInfo.InvariantCulture;
+                switch (parts[0])
+                {
+                    case "bool": chunk.SetBoolean(name, bool.Parse(value)); break;
+                    case "int": chunk.SetInt32(name, int.Parse(value, inv)); break;
+                    case "double": chunk.SetDouble(name, double.Parse(value, inv)); break;
+                    case "guid": chunk.SetGuid(name, Guid.Parse(value)); break;
+                    case "color": chunk.SetDrawingColor(name, Color.FromArgb(int.Parse(value, inv))); break;
+                    default: chunk.SetString(name, value); break;
+                }
+            }
+            return chunk;
+        }
+
+        private static string Escape(string s) => (s ?? string.Empty).Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r");
+        private static string Unescape(string s)
+        {
+            var sb = new System.Text.StringBuilder();
+            for (int i = 0; i < s.Length; i++)
+            {
+                if (s[i] == '\\' && i + 1 < s.Length)
+                {
+                    char n = s[++i];
+                    sb.Append(n == 't' ? '\t' : n == 'n' ? '\n' : n == 'r' ? '\r' : n);
+                }
+                else sb.Append(s[i]);
+            }
+            return sb.ToString();
+        }
     }
 }

@@ -109,7 +109,7 @@ namespace Grasshopper.Kernel
         public virtual void RemovedFromDocument(GH_Document document) { }
         public virtual void ExpireSolution(bool recompute)
         {
-            m_document?.ExpireObject(this, recompute);
+            OnPingDocument()?.ExpireObject(this, recompute);
         }
         public virtual void ExpirePreview(bool redraw) { }
 

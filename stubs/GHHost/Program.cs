@@ -1,0 +1,216 @@
+// Host example: the command line of the stand-in Grasshopper host (syntax in the README).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Grasshopper;
+using Grasshopper.Kernel;
+
+namespace GHHost
+{
+    public static class Program
+    {
+        private const string Usage =
+@"GHHost [--plugin FILE.gha] list
+GHHost [--plugin FILE.gha] run NAME [steps...]
+  steps run in order; the component solves (and prints) before the first step that needs results and at the end:
+  --in INPUT=VALUE        set an input's own data (repeat for a list; VALUE may be {0;1}=value for a tree branch,
+                          a point x,y,z, or line:p;p  polyline:p;p;...  box:min;max  mesh:v;v;...|a,b,c;...)
+  --valuelist INPUT[=a,b] wire a new value list (items given, or filled by the component) into INPUT
+  --select INPUT=ITEM     select the item (by name or index) in the value list wired to INPUT
+  --slider INPUT=V[,MIN,MAX]  wire a new number slider into INPUT
+  --place NAME            place another component (selected), e.g. for components that act on a selection
+  --solve                 solve now and print
+  --menu TEXT             click the right-click menu item with that text, then solve and print
+  --menus                 print the right-click menu
+  --click X,Y|center      mouse down and up at that point of the component's attributes
+  --dblclick X,Y|center   double-click there
+  --wait SECONDS          keep the UI thread alive so scheduled solutions and background work settle, then print
+  --render FILE.png       render the canvas with its objects to a PNG
+  --save FILE             save the component's settings (Write)
+  --load FILE             load settings (Read) into the component (use before the first solve)";
+
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            var list = args.ToList();
+            string plugin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalneTix.gha");
+            int pi = list.IndexOf("--plugin");
+            if (pi >= 0) { plugin = list[pi + 1]; list.RemoveRange(pi, 2); }
+            if (list.Count == 0) { Console.WriteLine(Usage); return 2; }
+
+            var host = new Host();
+            host.Load(plugin);
+            foreach (var line in host.LoadReport) Console.WriteLine(line);
+
+            try
+            {
+                switch (list[0])
+                {
+                    case "list": PrintList(host); return 0;
+                    case "run" when list.Count > 1: return Run(host, list[1], list.Skip(2).ToList());
+                    default: Console.WriteLine(Usage); return 2;
+                }
+            }
+            catch (ArgumentException ex)
+            {
+                Console.WriteLine("Error: " + ex.Message);
+                return 1;
+            }
+        }
+
+        private static void PrintList(Host host)
+        {
+            if (host.Info != null) Console.WriteLine($"{host.Info.Name} {host.Info.Version} ({host.Info.Id}): {host.Info.Description}");
+            var server = Instances.ComponentServer;
+            foreach (var tab in server.ObjectProxies.GroupBy(p => p.Desc.Category).OrderBy(g => g.Key))
+            {
+                Console.WriteLine($"Tab {tab.Key} [{server.GetCategoryShortName(tab.Key)}] symbol '{server.GetCategorySymbolName(tab.Key)}' icon {(server.GetCategoryIcon(tab.Key) != null ? "yes" : "no")}");
+                foreach (var sub in tab.GroupBy(p => p.Desc.SubCategory).OrderBy(g => g.Key))
+                {
+                    Console.WriteLine("  " + sub.Key);
+                    foreach (var p in sub.OrderBy(p => p.Desc.Name))
+                        Console.WriteLine($"    {p.Desc.Name} ({p.Desc.NickName}){(p.Exposure == GH_Exposure.hidden ? " [hidden]" : "")}");
+                }
+            }
+        }
+
+        private static int Run(Host host, string name, List<string> steps)
+        {
+            var comp = host.Place(name);
+            bool solved = false;
+            void SolveAndPrint()
+            {
+                host.Solve();
+                solved = true;
+                foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != comp)) Console.Write(Host.Format(obj));
+                Console.Write(Host.Format(comp));
+            }
+            void EnsureSolved() { if (!solved) SolveAndPrint(); }
+
+            var pendingIn = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            void FlushInputs()
+            {
+                foreach (var kv in pendingIn) Host.SetInput(comp, kv.Key, kv.Value.ToArray());
+                pendingIn.Clear();
+            }
+
+            for (int i = 0; i < steps.Count; i++)
+            {
+                string step = steps[i];
+                string arg = i + 1 < steps.Count ? steps[i + 1] : null;
+                string key = null, value = null;
+                if (arg != null && arg.Contains("=")) { key = arg.Substring(0, arg.IndexOf('=')); value = arg.Substring(arg.IndexOf('=') + 1); }
+                switch (step)
+                {
+                    case "--in":
+                        if (key == null) throw new ArgumentException("--in needs INPUT=VALUE");
+                        if (solved && !pendingIn.ContainsKey(key)) solved = false;
+                        if (!pendingIn.TryGetValue(key, out var values)) pendingIn[key] = values = new List<string>();
+                        values.Add(value);
+                        i++;
+                        break;
+                    case "--valuelist":
+                        FlushInputs();
+                        host.WireValueList(comp, key ?? arg, value == null ? new string[0] : value.Split(','));
+                        i++;
+                        break;
+                    case "--select":
+                        {
+                            FlushInputs();
+                            var vl = Host.Input(comp, key).Sources.OfType<Grasshopper.Kernel.Special.GH_ValueList>().FirstOrDefault()
+                                     ?? throw new ArgumentException($"No value list wired to {key}");
+                            int index = int.TryParse(value, out int n) ? n : vl.ListItems.FindIndex(it => string.Equals(it.Name, value, StringComparison.OrdinalIgnoreCase));
+                            if (index < 0) throw new ArgumentException($"The value list has no item '{value}'");
+                            vl.SelectItem(index);
+                            vl.ExpireSolution(false);
+                            solved = false;
+                            i++;
+                            break;
+                        }
+                    case "--slider":
+                        {
+                            FlushInputs();
+                            var n = value.Split(',').Select(s => decimal.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                            host.WireSlider(comp, key, n[0], n.Length > 1 ? n[1] : Math.Min(0, n[0]), n.Length > 2 ? n[2] : Math.Max(100, n[0]));
+                            i++;
+                            break;
+                        }
+                    case "--place":
+                        {
+                            var other = host.Place(arg);
+                            other.Attributes.Selected = true;
+                            i++;
+                            break;
+                        }
+                    case "--load":
+                        Host.Load(comp, File.ReadAllText(arg));
+                        i++;
+                        break;
+                    case "--solve":
+                        FlushInputs();
+                        SolveAndPrint();
+                        break;
+                    case "--menu":
+                        FlushInputs();
+                        EnsureSolved();
+                        Console.WriteLine($"-- menu \"{arg}\"");
+                        if (!Host.RunMenu(comp, arg)) throw new ArgumentException($"No menu item '{arg}'");
+                        SolveAndPrint();
+                        i++;
+                        break;
+                    case "--menus":
+                        FlushInputs();
+                        EnsureSolved();
+                        foreach (var t in Host.MenuTexts(comp)) Console.WriteLine("  menu: " + t);
+                        break;
+                    case "--click":
+                    case "--dblclick":
+                        {
+                            FlushInputs();
+                            EnsureSolved();
+                            host.Canvas.RenderToBitmap().Dispose();
+                            var p = host.ClickPoint(comp, arg);
+                            Console.WriteLine($"-- {step.Substring(2)} at {p.X},{p.Y}");
+                            if (step == "--click") { host.Canvas.SendMouseDown(p); host.Canvas.SendMouseUp(p); }
+                            else host.Canvas.SendMouseDoubleClick(p);
+                            host.Pump(0.2);
+                            SolveAndPrint();
+                            i++;
+                            break;
+                        }
+                    case "--wait":
+                        FlushInputs();
+                        EnsureSolved();
+                        host.Pump(double.Parse(arg, CultureInfo.InvariantCulture));
+                        Console.WriteLine($"-- after waiting {arg} s");
+                        foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != comp)) Console.Write(Host.Format(obj));
+                        if (host.Document.Objects.Contains(comp)) Console.Write(Host.Format(comp));
+                        i++;
+                        break;
+                    case "--render":
+                        FlushInputs();
+                        EnsureSolved();
+                        host.RenderCanvas(arg);
+                        Console.WriteLine($"-- canvas rendered to {arg}");
+                        i++;
+                        break;
+                    case "--save":
+                        FlushInputs();
+                        EnsureSolved();
+                        File.WriteAllText(arg, Host.Save(comp));
+                        Console.WriteLine($"-- settings saved to {arg}");
+                        i++;
+                        break;
+                    default:
+                        throw new ArgumentException($"Unknown step '{step}'");
+                }
+            }
+            FlushInputs();
+            if (!solved) SolveAndPrint();
+            if (!host.Document.Objects.Contains(comp)) Console.WriteLine($"-- {comp.Name} is no longer in the document");
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Linq;
+using Grasshopper.Kernel;
+using GHHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GalneTix.Tests
+{
+    /// <summary>One load of GalneTix.gha for the whole run, and a new document for each test.</summary>
+    public static class TestHost
+    {
+        private static Host s_loaded;
+
+        public static Host Loaded
+        {
+            get
+            {
+                if (s_loaded == null)
+                {
+                    s_loaded = new Host();
+                    s_loaded.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalneTix.gha"));
+                }
+                return s_loaded;
+            }
+        }
+
+        public static Host New()
+        {
+            var _ = Loaded;
+            return new Host();
+        }
+
+        public static string[] Out(GH_Component comp, int output) =>
+            comp.Params.Output[output].VolatileData.AllGoo.Select(Host.Describe).ToArray();
+
+        public static string TempDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "galnetix-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
