@@ -22,7 +22,7 @@ namespace Grasshopper.Kernel.Types
         BoundingBox Boundingbox { get; }
     }
 
-    public abstract class GH_Goo<T> : IGH_Goo
+    public abstract partial class GH_Goo<T> : IGH_Goo
     {
         protected T m_value;
         protected GH_Goo() { }
@@ -49,49 +49,49 @@ namespace Grasshopper.Kernel.Types
         }
     }
 
-    public class GH_String : GH_Goo<string>
+    public partial class GH_String : GH_Goo<string>
     {
         public GH_String() { m_value = string.Empty; }
         public GH_String(string value) : base(value) { }
         public override string TypeName => "Text";
     }
 
-    public class GH_Number : GH_Goo<double>
+    public partial class GH_Number : GH_Goo<double>
     {
         public GH_Number() { }
         public GH_Number(double value) : base(value) { }
         public override string TypeName => "Number";
     }
 
-    public class GH_Integer : GH_Goo<int>
+    public partial class GH_Integer : GH_Goo<int>
     {
         public GH_Integer() { }
         public GH_Integer(int value) : base(value) { }
         public override string TypeName => "Integer";
     }
 
-    public class GH_Boolean : GH_Goo<bool>
+    public partial class GH_Boolean : GH_Goo<bool>
     {
         public GH_Boolean() { }
         public GH_Boolean(bool value) : base(value) { }
         public override string TypeName => "Boolean";
     }
 
-    public class GH_Colour : GH_Goo<Color>
+    public partial class GH_Colour : GH_Goo<Color>
     {
         public GH_Colour() { }
         public GH_Colour(Color value) : base(value) { }
         public override string TypeName => "Colour";
     }
 
-    public class GH_Interval : GH_Goo<Interval>
+    public partial class GH_Interval : GH_Goo<Interval>
     {
         public GH_Interval() { }
         public GH_Interval(Interval value) : base(value) { }
         public override string TypeName => "Domain";
     }
 
-    public class GH_Point : GH_Goo<Point3d>, IGH_GeometricGoo
+    public partial class GH_Point : GH_Goo<Point3d>, IGH_GeometricGoo
     {
         public GH_Point() { }
         public GH_Point(Point3d value) : base(value) { }
@@ -99,21 +99,21 @@ namespace Grasshopper.Kernel.Types
         public BoundingBox Boundingbox => new BoundingBox(m_value, m_value);
     }
 
-    public class GH_Vector : GH_Goo<Vector3d>
+    public partial class GH_Vector : GH_Goo<Vector3d>
     {
         public GH_Vector() { }
         public GH_Vector(Vector3d value) : base(value) { }
         public override string TypeName => "Vector";
     }
 
-    public class GH_Guid : GH_Goo<Guid>
+    public partial class GH_Guid : GH_Goo<Guid>
     {
         public GH_Guid() { }
         public GH_Guid(Guid value) : base(value) { }
     }
 
     /// <summary>Holds any value that has no goo type of its own.</summary>
-    public class GH_ObjectWrapper : GH_Goo<object>
+    public partial class GH_ObjectWrapper : GH_Goo<object>
     {
         public GH_ObjectWrapper() { }
         public GH_ObjectWrapper(object value) : base(value) { }
@@ -126,35 +126,35 @@ namespace Grasshopper.Kernel.Types
     }
 
     /// <summary>Geometry goo: wraps a GeometryBase-derived value.</summary>
-    public class GH_GeometricGoo<T> : GH_Goo<T>, IGH_GeometricGoo where T : GeometryBase
+    public partial class GH_GeometricGoo<T> : GH_Goo<T>, IGH_GeometricGoo where T : GeometryBase
     {
         public GH_GeometricGoo() { }
         public GH_GeometricGoo(T value) : base(value) { }
         public virtual BoundingBox Boundingbox => m_value == null ? BoundingBox.Empty : m_value.GetBoundingBox(true);
     }
 
-    public class GH_Curve : GH_GeometricGoo<Curve>
+    public partial class GH_Curve : GH_GeometricGoo<Curve>
     {
         public GH_Curve() { }
         public GH_Curve(Curve value) : base(value) { }
         public override string TypeName => "Curve";
     }
 
-    public class GH_Brep : GH_GeometricGoo<Brep>
+    public partial class GH_Brep : GH_GeometricGoo<Brep>
     {
         public GH_Brep() { }
         public GH_Brep(Brep value) : base(value) { }
         public override string TypeName => "Brep";
     }
 
-    public class GH_Mesh : GH_GeometricGoo<Mesh>
+    public partial class GH_Mesh : GH_GeometricGoo<Mesh>
     {
         public GH_Mesh() { }
         public GH_Mesh(Mesh value) : base(value) { }
         public override string TypeName => "Mesh";
     }
 
-    public class GH_Surface : GH_GeometricGoo<Brep>
+    public partial class GH_Surface : GH_GeometricGoo<Brep>
     {
         public GH_Surface() { }
         public GH_Surface(Brep value) : base(value) { }
@@ -170,7 +170,7 @@ namespace Grasshopper.Kernel.Types
     /// <summary>
     /// Geometry of any kind (points, curves, breps, meshes...), as Param_Geometry carries it.
     /// </summary>
-    public class GH_GeometryGoo : GH_Goo<object>, IGH_GeometricGoo
+    public partial class GH_GeometryGoo : GH_Goo<object>, IGH_GeometricGoo
     {
         public GH_GeometryGoo() { }
         public GH_GeometryGoo(object value) : base(value) { }
@@ -195,7 +195,7 @@ namespace Grasshopper.Kernel
     using Grasshopper.Kernel.Types;
 
     /// <summary>Grasshopper's conversions between goo types and plain values.</summary>
-    public static class GH_Convert
+    public static partial class GH_Convert
     {
         public static string Format(object value)
         {

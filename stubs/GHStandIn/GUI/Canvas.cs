@@ -11,7 +11,7 @@ namespace Grasshopper.GUI.Canvas
 {
     public enum GH_CanvasChannel { Groups = 10, Wires = 20, Objects = 30, Overlay = 40, First = 10, Last = 40 }
 
-    public class GH_CanvasMouseEvent
+    public partial class GH_CanvasMouseEvent
     {
         public GH_CanvasMouseEvent(PointF canvasLocation, MouseButtons button, int clicks)
         {
@@ -26,7 +26,7 @@ namespace Grasshopper.GUI.Canvas
     }
 
     /// <summary>A WinForms control that lays out and draws the document's objects channel by channel.</summary>
-    public class GH_Canvas : Control
+    public partial class GH_Canvas : Control
     {
         public GH_Canvas()
         {
@@ -110,7 +110,7 @@ namespace Grasshopper.Kernel
 
 namespace Grasshopper.Kernel.Attributes
 {
-    public abstract class GH_Attributes<T> : IGH_Attributes where T : IGH_DocumentObject
+    public abstract partial class GH_Attributes<T> : IGH_Attributes where T : IGH_DocumentObject
     {
         private bool m_layoutExpired = true;
         protected GH_Attributes(T owner) { Owner = owner; }
@@ -154,13 +154,13 @@ namespace Grasshopper.Kernel.Attributes
         public virtual GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e) => GH_ObjectResponse.Ignore;
     }
 
-    public class GH_ObjectAttributes : GH_Attributes<IGH_DocumentObject>
+    public partial class GH_ObjectAttributes : GH_Attributes<IGH_DocumentObject>
     {
         public GH_ObjectAttributes(IGH_DocumentObject owner) : base(owner) { }
     }
 
     /// <summary>A component's box: inputs on the left, outputs on the right, its name in the middle.</summary>
-    public class GH_ComponentAttributes : GH_Attributes<IGH_Component>
+    public partial class GH_ComponentAttributes : GH_Attributes<IGH_Component>
     {
         public GH_ComponentAttributes(IGH_Component owner) : base(owner) { }
 

@@ -18,7 +18,7 @@ namespace Grasshopper.Kernel
         string Message { get; set; }
     }
 
-    public class GH_ParamServerEventArgs : EventArgs
+    public partial class GH_ParamServerEventArgs : EventArgs
     {
         public GH_ParamServerEventArgs(GH_ParameterSide side, int index, IGH_Param parameter)
         {
@@ -29,7 +29,7 @@ namespace Grasshopper.Kernel
         public IGH_Param Parameter { get; }
     }
 
-    public class GH_ComponentParamServer
+    public partial class GH_ComponentParamServer
     {
         private readonly GH_Component m_owner;
         internal GH_ComponentParamServer(GH_Component owner) { m_owner = owner; }
@@ -73,7 +73,7 @@ namespace Grasshopper.Kernel
         }
     }
 
-    public abstract class GH_Component : GH_ActiveObject, IGH_Component
+    public abstract partial class GH_Component : GH_ActiveObject, IGH_Component
     {
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory)
@@ -171,7 +171,7 @@ namespace Grasshopper.Kernel
         public override bool Read(GH_IO.Serialization.GH_IReader reader) => base.Read(reader);
 
         #region Parameter managers
-        public abstract class GH_ParamManager
+        public abstract partial class GH_ParamManager
         {
             protected readonly GH_Component m_owner;
             protected GH_ParamManager(GH_Component owner) { m_owner = owner; }
@@ -240,7 +240,7 @@ namespace Grasshopper.Kernel
                 => Add(new Param_Geometry(), name, nickname, description, access, null);
         }
 
-        public class GH_InputParamManager : GH_ParamManager
+        public partial class GH_InputParamManager : GH_ParamManager
         {
             internal GH_InputParamManager(GH_Component owner) : base(owner) { }
             protected override List<IGH_Param> List => m_owner.Params.Input;
@@ -248,7 +248,7 @@ namespace Grasshopper.Kernel
             public void HideParameter(int index) { }
         }
 
-        public class GH_OutputParamManager : GH_ParamManager
+        public partial class GH_OutputParamManager : GH_ParamManager
         {
             internal GH_OutputParamManager(GH_Component owner) : base(owner) { }
             protected override List<IGH_Param> List => m_owner.Params.Output;

@@ -7,7 +7,7 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel.Data
 {
-    public class GH_Path : IComparable<GH_Path>
+    public partial class GH_Path : IComparable<GH_Path>
     {
         public int[] Indices { get; }
         public GH_Path() { Indices = new[] { 0 }; }
@@ -36,7 +36,7 @@ namespace Grasshopper.Kernel.Data
         IEnumerable<IGH_Goo> AllGoo { get; }
     }
 
-    public class GH_Structure<T> : IGH_Structure where T : IGH_Goo
+    public partial class GH_Structure<T> : IGH_Structure where T : IGH_Goo
     {
         private readonly SortedDictionary<GH_Path, List<T>> _branches = new SortedDictionary<GH_Path, List<T>>();
 
@@ -73,7 +73,7 @@ namespace Grasshopper
 {
     using Grasshopper.Kernel.Data;
 
-    public class DataTree<T> : Grasshopper.Kernel.IGH_DataTree
+    public partial class DataTree<T> : Grasshopper.Kernel.IGH_DataTree
     {
         System.Collections.IList Grasshopper.Kernel.IGH_DataTree.Branch(GH_Path path) => Branch(path);
         private readonly SortedDictionary<GH_Path, List<T>> _branches = new SortedDictionary<GH_Path, List<T>>();

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Grasshopper.Kernel
 {
-    public abstract class GH_AssemblyInfo
+    public abstract partial class GH_AssemblyInfo
     {
         public virtual string Name => string.Empty;
         public virtual Bitmap Icon => null;
@@ -18,7 +18,7 @@ namespace Grasshopper.Kernel
         public virtual string AssemblyVersion => Version;
     }
 
-    public abstract class GH_AssemblyPriority
+    public abstract partial class GH_AssemblyPriority
     {
         public abstract GH_LoadingInstruction PriorityLoad();
     }
@@ -31,7 +31,7 @@ namespace Grasshopper.Kernel
     /// Holds the objects on the canvas and solves them: each solution computes every expired object,
     /// upstream first.
     /// </summary>
-    public class GH_Document
+    public partial class GH_Document
     {
         private readonly List<IGH_DocumentObject> m_objects = new List<IGH_DocumentObject>();
         private readonly List<KeyValuePair<DateTime, GH_ScheduleDelegate>> m_schedule = new List<KeyValuePair<DateTime, GH_ScheduleDelegate>>();
@@ -165,14 +165,14 @@ namespace Grasshopper.Kernel
         }
     }
 
-    public class GH_DocObjectEventArgs : EventArgs
+    public partial class GH_DocObjectEventArgs : EventArgs
     {
         public GH_DocObjectEventArgs(GH_Document doc, IGH_DocumentObject obj) { Document = doc; Objects = new List<IGH_DocumentObject> { obj }; }
         public GH_Document Document { get; }
         public IList<IGH_DocumentObject> Objects { get; }
     }
 
-    public class GH_ComponentServer
+    public partial class GH_ComponentServer
     {
         private readonly Dictionary<string, string> m_shortNames = new Dictionary<string, string>();
         private readonly Dictionary<string, char> m_symbols = new Dictionary<string, char>();
@@ -202,7 +202,7 @@ namespace Grasshopper.Kernel
         IGH_DocumentObject CreateInstance();
     }
 
-    public class GH_ObjectProxy : IGH_ObjectProxy
+    public partial class GH_ObjectProxy : IGH_ObjectProxy
     {
         public GH_ObjectProxy(IGH_DocumentObject sample)
         {
@@ -224,7 +224,7 @@ namespace Grasshopper
     using Grasshopper.GUI.Canvas;
     using Grasshopper.Kernel;
 
-    public static class Instances
+    public static partial class Instances
     {
         public static GH_ComponentServer ComponentServer { get; } = new GH_ComponentServer();
         public static GH_Canvas ActiveCanvas { get; set; }
@@ -233,7 +233,7 @@ namespace Grasshopper
         public static void RedrawCanvas() => ActiveCanvas?.Invalidate();
     }
 
-    public class GH_DocumentServer : List<GH_Document>
+    public partial class GH_DocumentServer : List<GH_Document>
     {
     }
 }

@@ -37,7 +37,7 @@ namespace GH_IO.Serialization
     }
 
     /// <summary>One named chunk of the archive; writer and reader at once.</summary>
-    public class GH_Chunk : GH_IWriter, GH_IReader
+    public partial class GH_Chunk : GH_IWriter, GH_IReader
     {
         private readonly Dictionary<string, object> _items = new Dictionary<string, object>();
 

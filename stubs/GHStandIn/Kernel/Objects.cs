@@ -57,7 +57,7 @@ namespace Grasshopper.Kernel
         void ClearData();
     }
 
-    public class GH_InstanceDescription
+    public partial class GH_InstanceDescription
     {
         public GH_InstanceDescription(string name, string nickname, string description, string category, string subCategory)
         {
@@ -70,7 +70,7 @@ namespace Grasshopper.Kernel
         public string SubCategory { get; set; }
     }
 
-    public abstract class GH_DocumentObject : IGH_DocumentObject
+    public abstract partial class GH_DocumentObject : IGH_DocumentObject
     {
         private IGH_Attributes m_attributes;
         internal GH_Document m_document;
@@ -183,14 +183,14 @@ namespace Grasshopper.Kernel
         public override string ToString() => $"{Name} ({NickName})";
     }
 
-    public class GH_ObjectChangedEventArgs : EventArgs
+    public partial class GH_ObjectChangedEventArgs : EventArgs
     {
         public GH_ObjectChangedEventArgs(IGH_DocumentObject sender, string what) { Sender = sender; What = what; }
         public IGH_DocumentObject Sender { get; }
         public string What { get; }
     }
 
-    public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
+    public abstract partial class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
     {
         private readonly List<KeyValuePair<GH_RuntimeMessageLevel, string>> m_messages = new List<KeyValuePair<GH_RuntimeMessageLevel, string>>();
 

@@ -36,7 +36,7 @@ namespace Grasshopper.Kernel
         void AddVolatileDataList(GH_Path path, System.Collections.IEnumerable list);
     }
 
-    public abstract class GH_Param<T> : GH_ActiveObject, IGH_Param, IGH_ParamRecipients where T : class, IGH_Goo
+    public abstract partial class GH_Param<T> : GH_ActiveObject, IGH_Param, IGH_ParamRecipients where T : class, IGH_Goo
     {
         protected GH_Structure<IGH_Goo> m_data = new GH_Structure<IGH_Goo>();
         private readonly List<IGH_Param> m_sources = new List<IGH_Param>();
@@ -185,7 +185,7 @@ namespace Grasshopper.Kernel
         List<IGH_Param> RecipientList { get; }
     }
 
-    public abstract class GH_PersistentParam<T> : GH_Param<T> where T : class, IGH_Goo
+    public abstract partial class GH_PersistentParam<T> : GH_Param<T> where T : class, IGH_Goo
     {
         protected GH_PersistentParam(string name, string nickname, string description, string category, string subcategory)
             : base(name, nickname, description, category, subcategory, GH_ParamAccess.item) { }
@@ -219,91 +219,91 @@ namespace Grasshopper.Kernel.Parameters
 {
     using Grasshopper.Kernel.Types;
 
-    public class Param_GenericObject : GH_PersistentParam<IGH_Goo>
+    public partial class Param_GenericObject : GH_PersistentParam<IGH_Goo>
     {
         public Param_GenericObject() : base("Generic Data", "Data", "Contains a collection of generic data", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("8ec86459-bf01-4409-baee-174d0d2b13d0");
     }
 
-    public class Param_String : GH_PersistentParam<GH_String>
+    public partial class Param_String : GH_PersistentParam<GH_String>
     {
         public Param_String() : base("Text", "Txt", "Contains a collection of text fragments", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("3ede854e-c753-40eb-84cb-b48008f14fd4");
     }
 
-    public class Param_FilePath : GH_PersistentParam<GH_String>
+    public partial class Param_FilePath : GH_PersistentParam<GH_String>
     {
         public Param_FilePath() : base("File Path", "File", "Contains a collection of file paths", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("06953bda-1d37-4d58-9b38-4b3c74e54c8f");
     }
 
-    public class Param_Number : GH_PersistentParam<GH_Number>
+    public partial class Param_Number : GH_PersistentParam<GH_Number>
     {
         public Param_Number() : base("Number", "Num", "Contains a collection of floating point numbers", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("3e8ca6be-fda8-4aaf-b5c0-3c54c8bb7312");
     }
 
-    public class Param_Integer : GH_PersistentParam<GH_Integer>
+    public partial class Param_Integer : GH_PersistentParam<GH_Integer>
     {
         public Param_Integer() : base("Integer", "Int", "Contains a collection of integer numbers", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("2e3ab970-8545-46bb-836c-1c11e5610bce");
     }
 
-    public class Param_Boolean : GH_PersistentParam<GH_Boolean>
+    public partial class Param_Boolean : GH_PersistentParam<GH_Boolean>
     {
         public Param_Boolean() : base("Boolean", "Bool", "Contains a collection of boolean values", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("cb95db89-6165-43b6-9c41-5702bc5bf137");
     }
 
-    public class Param_Colour : GH_PersistentParam<GH_Colour>
+    public partial class Param_Colour : GH_PersistentParam<GH_Colour>
     {
         public Param_Colour() : base("Colour", "Col", "Contains a collection of RGB colours", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("203a91c3-287a-43b6-a9c5-ebb96240a650");
     }
 
-    public class Param_Interval : GH_PersistentParam<GH_Interval>
+    public partial class Param_Interval : GH_PersistentParam<GH_Interval>
     {
         public Param_Interval() : base("Domain", "Dom", "Contains a collection of numeric domains", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("15b7afe5-d0d0-43e1-b894-34fcfe3be384");
     }
 
-    public class Param_Point : GH_PersistentParam<GH_Point>
+    public partial class Param_Point : GH_PersistentParam<GH_Point>
     {
         public Param_Point() : base("Point", "Pt", "Contains a collection of three-dimensional points", "Params", "Geometry") { }
         public override Guid ComponentGuid => new Guid("fbac3e32-f100-4292-8692-77240a42fd1a");
     }
 
-    public class Param_Vector : GH_PersistentParam<GH_Vector>
+    public partial class Param_Vector : GH_PersistentParam<GH_Vector>
     {
         public Param_Vector() : base("Vector", "Vec", "Contains a collection of three-dimensional vectors", "Params", "Geometry") { }
         public override Guid ComponentGuid => new Guid("16ef3e75-e315-4899-b531-d3166b42dac9");
     }
 
-    public class Param_Curve : GH_PersistentParam<GH_Curve>
+    public partial class Param_Curve : GH_PersistentParam<GH_Curve>
     {
         public Param_Curve() : base("Curve", "Crv", "Contains a collection of generic curves", "Params", "Geometry") { }
         public override Guid ComponentGuid => new Guid("d5967b9f-e8ee-436b-a8ad-29fdcecf32d5");
     }
 
-    public class Param_Brep : GH_PersistentParam<GH_Brep>
+    public partial class Param_Brep : GH_PersistentParam<GH_Brep>
     {
         public Param_Brep() : base("Brep", "Brep", "Contains a collection of Breps", "Params", "Geometry") { }
         public override Guid ComponentGuid => new Guid("919e146f-30ae-4aae-be34-4d72f555e7da");
     }
 
-    public class Param_Mesh : GH_PersistentParam<GH_Mesh>
+    public partial class Param_Mesh : GH_PersistentParam<GH_Mesh>
     {
         public Param_Mesh() : base("Mesh", "Mesh", "Contains a collection of polygon meshes", "Params", "Geometry") { }
         public override Guid ComponentGuid => new Guid("1e936df3-0eea-4246-8549-514cb8862b7a");
     }
 
-    public class Param_Surface : GH_PersistentParam<GH_Surface>
+    public partial class Param_Surface : GH_PersistentParam<GH_Surface>
     {
         public Param_Surface() : base("Surface", "Srf", "Contains a collection of generic surfaces", "Params", "Geometry") { }
         public override Guid ComponentGuid => new Guid("deaf8653-5528-4286-807c-3de8b8dad781");
     }
 
-    public class Param_Geometry : GH_PersistentParam<IGH_GeometricGoo>
+    public partial class Param_Geometry : GH_PersistentParam<IGH_GeometricGoo>
     {
         public Param_Geometry() : base("Geometry", "Geo", "Contains a collection of generic geometry", "Params", "Geometry") { }
         public override Guid ComponentGuid => new Guid("ac2bc2cb-70fb-4dd5-9c78-7e1ea97fe278");

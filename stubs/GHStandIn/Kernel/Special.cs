@@ -10,7 +10,7 @@ namespace Grasshopper.Kernel.Special
 {
     public enum GH_ValueListMode { CheckList, DropDown, Sequence, Cycle }
 
-    public class GH_ValueListItem
+    public partial class GH_ValueListItem
     {
         public GH_ValueListItem(string name, string expression) { Name = name; Expression = expression; }
         public string Name { get; set; }
@@ -34,7 +34,7 @@ namespace Grasshopper.Kernel.Special
     }
 
     /// <summary>A list of named expressions; outputs the selected items' values.</summary>
-    public class GH_ValueList : GH_Param<IGH_Goo>
+    public partial class GH_ValueList : GH_Param<IGH_Goo>
     {
         public GH_ValueList() : base(new GH_InstanceDescription("Value List", "List", "Provides a list of preset values to choose from", "Params", "Input"), GH_ParamAccess.list)
         {
@@ -98,7 +98,7 @@ namespace Grasshopper.Kernel.Special
         }
     }
 
-    public class GH_SliderBase
+    public partial class GH_SliderBase
     {
         public decimal Minimum { get; set; } = 0;
         public decimal Maximum { get; set; } = 1;
@@ -110,7 +110,7 @@ namespace Grasshopper.Kernel.Special
     public enum GH_SliderAccuracy { Float, Integer, Even, Odd }
 
     /// <summary>A number slider; outputs its value.</summary>
-    public class GH_NumberSlider : GH_Param<GH_Number>
+    public partial class GH_NumberSlider : GH_Param<GH_Number>
     {
         public GH_NumberSlider() : base(new GH_InstanceDescription("Number Slider", "Slider", "Numeric slider for single values", "Params", "Input"), GH_ParamAccess.item) { }
         public override Guid ComponentGuid => new Guid("57da07bd-ecab-415d-9d86-af36d7073abc");

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public struct Point3d
+    public partial struct Point3d
     {
         public double X, Y, Z;
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -41,14 +41,14 @@ namespace Rhino.Geometry
         }
     }
 
-    public struct Point3f
+    public partial struct Point3f
     {
         public float X, Y, Z;
         public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
 
-    public struct Vector3d
+    public partial struct Vector3d
     {
         public double X, Y, Z;
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -87,13 +87,13 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
 
-    public struct Vector3f
+    public partial struct Vector3f
     {
         public float X, Y, Z;
         public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
     }
 
-    public struct Interval
+    public partial struct Interval
     {
         public double T0, T1;
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
@@ -109,7 +109,7 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0} To {1}", T0, T1);
     }
 
-    public struct BoundingBox
+    public partial struct BoundingBox
     {
         public Point3d Min, Max;
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
@@ -144,7 +144,7 @@ namespace Rhino.Geometry
         public override string ToString() => $"{Min} - {Max}";
     }
 
-    public struct Line
+    public partial struct Line
     {
         public Point3d From, To;
         public Line(Point3d from, Point3d to) { From = from; To = to; }
@@ -154,7 +154,7 @@ namespace Rhino.Geometry
         public override string ToString() => $"{From} - {To}";
     }
 
-    public class Polyline : List<Point3d>
+    public partial class Polyline : List<Point3d>
     {
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
@@ -175,7 +175,7 @@ namespace Rhino.Geometry
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
     }
 
-    public struct Plane
+    public partial struct Plane
     {
         public Point3d Origin;
         public Vector3d XAxis, YAxis, ZAxis;
@@ -220,7 +220,7 @@ namespace Rhino.Geometry
         public override string ToString() => $"O({Origin}) Z({ZAxis})";
     }
 
-    public struct Circle
+    public partial struct Circle
     {
         public Plane Plane;
         public double Radius;
@@ -235,7 +235,7 @@ namespace Rhino.Geometry
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
     }
 
-    public struct Box
+    public partial struct Box
     {
         public Plane Plane;
         public Interval X, Y, Z;
@@ -257,7 +257,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>Geometry held as its defining points.</summary>
-    public abstract class GeometryBase
+    public abstract partial class GeometryBase
     {
         public abstract IEnumerable<Point3d> DefiningPoints();
         public virtual BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(DefiningPoints());
@@ -265,14 +265,14 @@ namespace Rhino.Geometry
         public virtual GeometryBase Duplicate() => (GeometryBase)MemberwiseClone();
     }
 
-    public class Point : GeometryBase
+    public partial class Point : GeometryBase
     {
         public Point3d Location;
         public Point(Point3d location) { Location = location; }
         public override IEnumerable<Point3d> DefiningPoints() { yield return Location; }
     }
 
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         public abstract Point3d PointAt(double t);
         public virtual Interval Domain => new Interval(0, 1);
@@ -296,7 +296,7 @@ namespace Rhino.Geometry
         public virtual bool TryGetPolyline(out Polyline polyline) { polyline = null; return false; }
     }
 
-    public class LineCurve : Curve
+    public partial class LineCurve : Curve
     {
         public Line Line;
         public LineCurve(Line line) { Line = line; }
@@ -307,7 +307,7 @@ namespace Rhino.Geometry
         public override bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline { Line.From, Line.To }; return true; }
     }
 
-    public class PolylineCurve : Curve
+    public partial class PolylineCurve : Curve
     {
         private readonly Polyline _points;
         public PolylineCurve(IEnumerable<Point3d> points) { _points = new Polyline(points); }
@@ -326,7 +326,7 @@ namespace Rhino.Geometry
         public Polyline ToPolyline() => new Polyline(_points);
     }
 
-    public class NurbsCurve : Curve
+    public partial class NurbsCurve : Curve
     {
         public List<Point3d> ControlPoints { get; }
         public NurbsCurve(IEnumerable<Point3d> controlPoints) { ControlPoints = controlPoints.ToList(); }
@@ -336,7 +336,7 @@ namespace Rhino.Geometry
         public override NurbsCurve ToNurbsCurve() => this;
     }
 
-    public class ArcCurve : Curve
+    public partial class ArcCurve : Curve
     {
         public Circle Circle;
         public ArcCurve(Circle circle) { Circle = circle; }
@@ -347,12 +347,12 @@ namespace Rhino.Geometry
         public override bool IsClosed => true;
     }
 
-    public abstract class Surface : GeometryBase
+    public abstract partial class Surface : GeometryBase
     {
         public virtual Brep ToBrep() => new Brep(DefiningPoints());
     }
 
-    public class Brep : GeometryBase
+    public partial class Brep : GeometryBase
     {
         public List<Point3d> Vertices { get; } = new List<Point3d>();
         public Brep() { }
@@ -361,7 +361,7 @@ namespace Rhino.Geometry
         public static Brep CreateFromBox(Box box) => new Brep(box.GetCorners());
     }
 
-    public class Mesh : GeometryBase
+    public partial class Mesh : GeometryBase
     {
         public List<Point3d> Vertices { get; } = new List<Point3d>();
         public List<int[]> Faces { get; } = new List<int[]>();

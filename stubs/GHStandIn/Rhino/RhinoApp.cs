@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace Rhino
 {
-    public static class RhinoApp
+    public static partial class RhinoApp
     {
         private static readonly ConcurrentQueue<Action> s_uiQueue = new ConcurrentQueue<Action>();
         private static int s_uiThreadId = Thread.CurrentThread.ManagedThreadId;
