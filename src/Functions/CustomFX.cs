@@ -212,5 +212,49 @@ namespace GalneTix.Functions
         }
 
         #endregion
+
+        #region SD image info
+
+        /// <summary>
+        /// The text of line lineNo of the file, counting the first line as 1; null when the file
+        /// has fewer lines.
+        /// </summary>
+        public static string GetLine(string path, int lineNo)
+        {
+            using (var reader = new System.IO.StreamReader(path))
+            {
+                for (int i = 1; i < lineNo; i++)
+                {
+                    if (reader.ReadLine() == null)
+                    {
+                        return null;
+                    }
+                }
+                return lineNo < 1 ? null : reader.ReadLine();
+            }
+        }
+
+        /// <summary>
+        /// The first object of the document whose nickname is nickName (and, when type is given,
+        /// of that type); null when there is none.
+        /// </summary>
+        public static Grasshopper.Kernel.IGH_DocumentObject FindObj(Grasshopper.Kernel.GH_Document doc, string nickName, Type type = null)
+        {
+            if (doc == null)
+            {
+                return null;
+            }
+            return doc.Objects.FirstOrDefault(o => o.NickName == nickName && (type == null || type.IsInstanceOfType(o)));
+        }
+
+        /// <summary>
+        /// Seconds since 1970-01-01 UTC as the local time of this computer.
+        /// </summary>
+        public static DateTime UnixTimeStampToDateTime(double unixTimeStamp)
+        {
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(unixTimeStamp).ToLocalTime();
+        }
+
+        #endregion
     }
 }

@@ -20,7 +20,10 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
   --valuelist INPUT[=a,b] wire a new value list (items given, or filled by the component) into INPUT
   --select INPUT=ITEM     select the item (by name or index) in the value list wired to INPUT
   --slider INPUT=V[,MIN,MAX]  wire a new number slider into INPUT
+  --namedslider NAME=V[,MIN,MAX]  place a number slider nicknamed NAME, wired to nothing
   --place NAME            place another component (selected), e.g. for components that act on a selection
+  --target NAME           send the steps after it to the component NAME (placed now unless already there)
+  --wire INPUT=FROM       wire the source of input FROM (e.g. a value list) into INPUT too
   --solve                 solve now and print
   --menu TEXT             click the right-click menu item with that text, then solve and print
   --menus                 print the right-click menu
@@ -79,13 +82,16 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
         private static int Run(Host host, string name, List<string> steps)
         {
             var comp = host.Place(name);
+            var main = comp;
             bool solved = false;
             void SolveAndPrint()
             {
                 host.Solve();
                 solved = true;
-                foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != comp)) Console.Write(Host.Format(obj));
-                Console.Write(Host.Format(comp));
+                foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != main)) Console.Write(Host.Format(obj));
+                Console.Write(Host.Format(main));
+                foreach (var s in host.Document.Objects.OfType<Grasshopper.Kernel.Special.GH_NumberSlider>())
+                    Console.WriteLine($"== Slider {s.NickName}: {s.Slider.Value} ({s.Slider.Minimum} to {s.Slider.Maximum})");
             }
             void EnsureSolved() { if (!solved) SolveAndPrint(); }
 
@@ -137,6 +143,17 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                             i++;
                             break;
                         }
+                    case "--namedslider":
+                        {
+                            var n = value.Split(',').Select(s => decimal.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                            var slider = new Grasshopper.Kernel.Special.GH_NumberSlider { NickName = key };
+                            slider.Slider.Minimum = n.Length > 1 ? n[1] : Math.Min(0, n[0]);
+                            slider.Slider.Maximum = n.Length > 2 ? n[2] : Math.Max(100, n[0]);
+                            slider.SetSliderValue(n[0]);
+                            host.Document.AddObject(slider, false);
+                            i++;
+                            break;
+                        }
                     case "--place":
                         {
                             var other = host.Place(arg);
@@ -144,6 +161,17 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                             i++;
                             break;
                         }
+                    case "--target":
+                        FlushInputs();
+                        comp = host.Document.Objects.OfType<GH_Component>().FirstOrDefault(o => host.Find(arg)?.Guid == o.ComponentGuid) ?? host.Place(arg);
+                        i++;
+                        break;
+                    case "--wire":
+                        FlushInputs();
+                        Host.Input(comp, key).AddSource(Host.Input(comp, value).Sources.FirstOrDefault() ?? throw new ArgumentException($"Nothing is wired to {value}"));
+                        solved = false;
+                        i++;
+                        break;
                     case "--load":
                         Host.Load(comp, File.ReadAllText(arg));
                         i++;
@@ -185,8 +213,8 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         EnsureSolved();
                         host.Pump(double.Parse(arg, CultureInfo.InvariantCulture));
                         Console.WriteLine($"-- after waiting {arg} s");
-                        foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != comp)) Console.Write(Host.Format(obj));
-                        if (host.Document.Objects.Contains(comp)) Console.Write(Host.Format(comp));
+                        foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != main)) Console.Write(Host.Format(obj));
+                        if (host.Document.Objects.Contains(main)) Console.Write(Host.Format(main));
                         i++;
                         break;
                     case "--render":
@@ -209,7 +237,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
             }
             FlushInputs();
             if (!solved) SolveAndPrint();
-            if (!host.Document.Objects.Contains(comp)) Console.WriteLine($"-- {comp.Name} is no longer in the document");
+            if (!host.Document.Objects.Contains(main)) Console.WriteLine($"-- {main.Name} is no longer in the document");
             return 0;
         }
     }

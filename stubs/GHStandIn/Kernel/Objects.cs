@@ -43,6 +43,7 @@ namespace Grasshopper.Kernel
         bool AppendMenuItems(ToolStripDropDown menu);
         bool Write(GH_IWriter writer);
         bool Read(GH_IReader reader);
+        event EventHandler<GH_ObjectChangedEventArgs> ObjectChanged;
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject

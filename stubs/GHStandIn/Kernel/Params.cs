@@ -97,6 +97,7 @@ namespace Grasshopper.Kernel
         {
             Owner?.Params.OnParameterSourcesChanged(this);
             ExpireSolution(false);
+            OnObjectChanged("Sources");
         }
         #endregion
 
