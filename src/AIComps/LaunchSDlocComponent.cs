@@ -92,7 +92,8 @@ namespace GalneTix.AIComps
                         ProcessStartInfo startInfo = new ProcessStartInfo
                         {
                             FileName = windows ? "cmd.exe" : "bash",
-                            Arguments = (windows ? "/c " : "") + "\"" + script + "\" " + argLine,
+                            // The script is named relative to the web UI folder, its working directory.
+                            Arguments = (windows ? "/c " : "") + Path.GetFileName(script) + " " + argLine,
                             WorkingDirectory = sdFolder,
                             UseShellExecute = false
                         };
