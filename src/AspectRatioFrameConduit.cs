@@ -372,7 +372,8 @@ public class AspectRatioFrameConduit : DisplayConduit
 
         e.Display.DrawPolyline(points, _frameColor, 2);
     }
-    public Rectangle GetSafeFrame() => _safeFrame;
+    /// <summary>Null while no frame has been set, so callers fall back to the full viewport.</summary>
+    public Rectangle? GetSafeFrame() => _safeFrame.IsEmpty ? (Rectangle?)null : _safeFrame;
 
     public void SetCapturing(bool capturing)
     {

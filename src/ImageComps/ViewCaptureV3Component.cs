@@ -483,11 +483,11 @@ namespace GalneTix.ImageComps
 
             // Menu item for toggling the frame
             Menu_AppendItem(menu, "Show Custom AR Frame",
-                Menu_ToggleFrame, enabled: true, checkState: this.showFrame);
+                Menu_ToggleFrame, enabled: true, @checked: this.showFrame);
 
             // Menu item for using active viewport AR
             Menu_AppendItem(menu, "Set active viewport AR",
-                Menu_ToggleActiveViewAR, enabled: true, checkState: this.useActiveViewAR);
+                Menu_ToggleActiveViewAR, enabled: true, @checked: this.useActiveViewAR);
 
             // Separator
             Menu_AppendSeparator(menu);

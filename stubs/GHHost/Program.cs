@@ -28,6 +28,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
   --dblclick X,Y|center   double-click there
   --wait SECONDS          keep the UI thread alive so scheduled solutions and background work settle, then print
   --render FILE.png       render the canvas with its objects to a PNG
+  --viewshot FILE.png     save what Rhino's active view shows (grid and display conduits) to a PNG; list named views
   --save FILE             save the component's settings (Write)
   --load FILE             load settings (Read) into the component (use before the first solve)";
 
@@ -196,6 +197,16 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         Console.WriteLine($"-- canvas rendered to {arg}");
                         i++;
                         break;
+                    case "--viewshot":
+                        {
+                            FlushInputs();
+                            EnsureSolved();
+                            var doc = Rhino.RhinoDoc.ActiveDoc;
+                            using (var bmp = doc.Views.ActiveView.CaptureToBitmap()) bmp.Save(arg, System.Drawing.Imaging.ImageFormat.Png);
+                            Console.WriteLine($"-- active view saved to {arg}; named views: {string.Join(", ", doc.NamedViews.Select(v => v.Name))}");
+                            i++;
+                            break;
+                        }
                     case "--save":
                         FlushInputs();
                         EnsureSolved();

@@ -72,7 +72,7 @@ namespace Grasshopper.Kernel
 
     public abstract partial class GH_DocumentObject : IGH_DocumentObject
     {
-        private IGH_Attributes m_attributes;
+        protected IGH_Attributes m_attributes;
         internal GH_Document m_document;
 
         protected GH_DocumentObject(string name, string nickname, string description, string category, string subCategory)
