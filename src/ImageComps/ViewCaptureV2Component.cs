@@ -417,6 +417,7 @@ namespace GalneTix.ImageComps
                     {
                         // Disable other active instances
                         vCap.showFrame = false;
+                        vCap.Message = "Custom AR disabled";
                         vCap.frameConduit.Enabled = false;
                         vCap.frameConduit.ForceDisable();
                         vCap.ExpireSolution(true);

@@ -521,6 +521,7 @@ namespace GalneTix.ImageComps
                     if (obj is ViewCaptureV3Component comp && comp != this && comp.showFrame)
                     {
                         comp.showFrame = false;
+                        comp.Message = "Custom AR disabled";
                         comp.frameConduit.Enabled = false;
                         // ForceDisable is called besides setting Enabled to false, so the other
                         // instance's overlay is fully torn down.
