@@ -483,11 +483,11 @@ namespace GalneTix.ImageComps
 
             // Menu item for toggling the frame
             Menu_AppendItem(menu, "Show Custom AR Frame",
-                Menu_ToggleFrame, enabled: true, checkState: this.showFrame);
+                Menu_ToggleFrame, enabled: true, @checked: this.showFrame);
 
             // Menu item for using active viewport AR
             Menu_AppendItem(menu, "Set active viewport AR",
-                Menu_ToggleActiveViewAR, enabled: true, checkState: this.useActiveViewAR);
+                Menu_ToggleActiveViewAR, enabled: true, @checked: this.useActiveViewAR);
 
             // Separator
             Menu_AppendSeparator(menu);
@@ -521,6 +521,7 @@ namespace GalneTix.ImageComps
                     if (obj is ViewCaptureV3Component comp && comp != this && comp.showFrame)
                     {
                         comp.showFrame = false;
+                        comp.Message = "Custom AR disabled";
                         comp.frameConduit.Enabled = false;
                         // ForceDisable is called besides setting Enabled to false, so the other
                         // instance's overlay is fully torn down.
