@@ -9,7 +9,7 @@ namespace GalneTix.ExtraComps
     public partial class AlkemycKaballahV1Component : GH_Component
     {
         /// <summary>
-        /// Reads four inputs in order: language, surname, first name and birth date. It then
+        /// Reads four inputs: language, first name (input 1), surname (input 2) and birth date. It then
         /// derives the civil and essence numbers and looks up their texts. Last, it counts which
         /// reduced numbers recur or are missing and writes fifteen outputs. Any input that fails to
         /// read ends the solve early, and no output is set.
@@ -26,11 +26,11 @@ namespace GalneTix.ExtraComps
             // The raw strings are kept exactly as given. Any handling of case, spaces or accents
             // is left to the CustomFX helpers that receive them.
             string Surname = "";
-            if (!DA.GetData(1, ref Surname)) { return; }
+            if (!DA.GetData(2, ref Surname)) { return; }
             string surnamein = Surname;
 
             string FirstName = "";
-            if (!DA.GetData(2, ref FirstName)) { return; }
+            if (!DA.GetData(1, ref FirstName)) { return; }
             string firstnamein = FirstName;
 
             string Date = "";
