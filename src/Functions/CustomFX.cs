@@ -212,5 +212,39 @@ namespace GalneTix.Functions
         }
 
         #endregion
+
+        #region Stable Diffusion images
+
+        /// <summary>
+        /// Decodes a base64 image (as the web UI sends it) into a Bitmap. The stream stays open with the
+        /// Bitmap, so its PropertyItems can be read and it can be saved later.
+        /// </summary>
+        public static System.Drawing.Bitmap Base64StringToBitmap(string base64String)
+        {
+            byte[] bytes = Convert.FromBase64String(base64String);
+            return new System.Drawing.Bitmap(new System.IO.MemoryStream(bytes));
+        }
+
+        /// <summary>
+        /// Encodes the image in the given format as plain base64 (no data-URI prefix).
+        /// </summary>
+        public static string ToBase64String(System.Drawing.Image image, System.Drawing.Imaging.ImageFormat format)
+        {
+            using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
+            {
+                image.Save(stream, format);
+                return Convert.ToBase64String(stream.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Seconds since 1970-01-01 UTC to local date and time.
+        /// </summary>
+        public static DateTime UnixTimeStampToDateTime(double unixTimeStamp)
+        {
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(unixTimeStamp).ToLocalTime();
+        }
+
+        #endregion
     }
 }

@@ -8,17 +8,12 @@ using System.Text;
 using Newtonsoft.Json;
 using Grasshopper.Kernel.Parameters;
 using System.Drawing;
-using Grasshopper.Kernel.Types.Transforms;
 using Grasshopper.Kernel.Special;
 using System.Linq;
-using Rhino.UI.Selection;
 using System.IO.Compression;
 using System.Windows.Forms;
 using System.Threading;
 using Grasshopper.Kernel.Types;
-using Rhino.Render;
-using Rhino.Render.ChangeQueue;
-using Rhino.Display;
 using System.Drawing.Imaging;
 
 namespace GalneTix.Obsolete

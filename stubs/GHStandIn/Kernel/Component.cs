@@ -36,7 +36,8 @@ namespace Grasshopper.Kernel
 
         public List<IGH_Param> Input { get; } = new List<IGH_Param>();
         public List<IGH_Param> Output { get; } = new List<IGH_Param>();
-        public event EventHandler<GH_ParamServerEventArgs> ParameterSourcesChanged;
+        public delegate void ParameterSourcesChangedEventHandler(object sender, GH_ParamServerEventArgs e);
+        public event ParameterSourcesChangedEventHandler ParameterSourcesChanged;
 
         internal void OnParameterSourcesChanged(IGH_Param param)
         {

@@ -26,6 +26,7 @@ namespace Grasshopper.Kernel
     {
         string Name { get; set; }
         string NickName { get; set; }
+        bool MutableNickName { get; set; }
         string Description { get; set; }
         string Category { get; set; }
         string SubCategory { get; set; }

@@ -14,7 +14,6 @@ namespace Grasshopper.Kernel
     {
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
-        bool MutableNickName { get; set; }
         GH_DataMapping DataMapping { get; set; }
         bool Simplify { get; set; }
         bool Reverse { get; set; }
