@@ -1860,7 +1860,7 @@ namespace GalneTix.AIComps
                         // "I2I_CN-cny_img_1700000000_1.png". All images from one run share the
                         // timestamp and differ only by the index. Two runs within the same second
                         // with the same mode therefore produce the same names.
-                        string dirPathFileName = dirPath + "\\" + custFileName;
+                        string dirPathFileName = Path.Combine(dirPath, custFileName);
 
                         imageOut.Save(dirPathFileName);
                     }

@@ -643,7 +643,7 @@ namespace GalneTix.AIComps
                     p0WB.SetPropertyItem(propItem);
                     //Saving the final image to the directory path
                     string filename = string.Format("{0}-{1}_img_{2}_{3}.png", request, keysCN1modulesEsh[p2_Mode], ets, i + 1);
-                    string path = p1_directoryPath + "\\" + filename;
+                    string path = Path.Combine(p1_directoryPath, filename);
                     p0WB.Save(path);
                 }
                 data = Directory.GetFiles(p1_directoryPath, "*.png").ToList();

@@ -896,7 +896,7 @@ namespace GalneTix.AIComps
                         // Set the metadata
                         bitmap.SetPropertyItem(propItem);
                         string fileName = $"{genType}-{strTrunk[modeCN_OID]}_img_{timeStamp}_{i + 1}.png";
-                        string fullPath = directoryPath + "\\" + fileName;
+                        string fullPath = Path.Combine(directoryPath, fileName);
                         bitmap.Save(fullPath);
                     }
                     // This lists every PNG in the folder, not only the ones made by this run.

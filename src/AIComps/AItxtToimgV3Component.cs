@@ -175,7 +175,7 @@ namespace GalneTix.AIComps
         }
 
         private void SamplerParamSourcesChanged(object sender, GH_ParamServerEventArgs eSamp) {
-            if ((eSamp.ParameterSide == GH_ParameterSide.Input) && (eSamp.ParameterIndex == 16)) {
+            if ((eSamp.ParameterSide == GH_ParameterSide.Input) && (eSamp.ParameterIndex == 17)) {
                 foreach (IGH_Param param in eSamp.Parameter.Sources) {
                     if (param is GH_ValueList) {
                         GH_ValueList valueList = param as GH_ValueList;
@@ -1072,7 +1072,7 @@ namespace GalneTix.AIComps
 
                         // Create filename con timestamp fisso e indice
                         string fileName1 = $"{typeZips}-{cnMO[modeCN]}_img_{timestamp}_{i + 1}.png";
-                        string filePath = directory + "\\" + fileName1;
+                        string filePath = Path.Combine(directory, fileName1);
                         imageOutput.Save(filePath);
 
                         // Update file list

@@ -997,9 +997,7 @@ namespace GalneTix.Obsolete
 
                     // Save image with metadata
                     string fileName = string.Format("{0}-{1}_img_{2}_{3}.png", outPNT, nickname[Mode], unixTimestamp, i + 1);
-                    // The path is built with a backslash separator, so dirpath is expected without
-                    // a trailing separator to avoid a doubled one.
-                    string fpath = dirpath + "\\" + fileName;
+                    string fpath = Path.Combine(dirpath, fileName);
                     bmp.Save(fpath);
 
                     i++;

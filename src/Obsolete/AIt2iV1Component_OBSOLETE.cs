@@ -773,7 +773,7 @@ namespace GalneTix.Obsolete
                     img.SetPropertyItem(pp);
 
                     string img_title = string.Format("{0}-img_{1}_{2}.png", img_titlePrefix, timestampUnix, i + 1);
-                    string imgPath = path + @"\" + img_title;
+                    string imgPath = Path.Combine(path, img_title);
                     img.Save(imgPath);
                 }
 

@@ -1176,7 +1176,7 @@ namespace GalneTix.Obsolete
                     // each other's files.
                     string imageName = $"{T2Ip_mode}-{keysModuleDropDown[controlnetMode]}_img_{UnixDate}_{i + 1}.png";
                     // PATH
-                    string imgPath = dirPath + "\\" + imageName;
+                    string imgPath = Path.Combine(dirPath, imageName);
                     tempIMG64.Save(imgPath);
                 }
 

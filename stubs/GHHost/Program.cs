@@ -86,6 +86,9 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                 solved = true;
                 foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != comp)) Console.Write(Host.Format(obj));
                 Console.Write(Host.Format(comp));
+                foreach (var input in comp.Params.Input)
+                    foreach (var vl in input.Sources.OfType<Grasshopper.Kernel.Special.GH_ValueList>())
+                        Console.WriteLine($"  value list {vl.NickName} -> {input.NickName}: {string.Join(", ", vl.ListItems.Select(it => (it.Selected ? "*" : "") + it.Name))}");
             }
             void EnsureSolved() { if (!solved) SolveAndPrint(); }
 
