@@ -1759,10 +1759,10 @@ namespace GalneTix.AIComps
                         if (currentSelectionCN0 != 0)
                         {
                             // The extra ControlNet lines appear only in ControlNet modes. The mode
-                            // label is taken from keysCN1mode by index.
+                            // label is taken by index from the version's keys list.
                             infoLines.AddRange(new[] {
                                 $"ControlNet version: {controlNetVersion}",
-                                $"ATk CN Mode: {keysCN1mode[currentSelectionCN0]}",
+                                $"ATk CN Mode: {(inputCNver == 0 ? keysCN0mode : keysCN1mode)[currentSelectionCN0]}",
                                 $"Preprocess: {preCN[currentSelectionCN0]}",
                                 $"Preprocess Model: {preN[currentSelectionCN0]}",
                                 $"Weight: {w}",

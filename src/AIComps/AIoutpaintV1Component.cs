@@ -558,8 +558,10 @@ namespace GalneTix.AIComps
                 string infoTexts1 = string.Join(" ", infoTexts0);
                 List<string> allMatches = new List<string>();
                 //Step 1 - Retrieve last-important parts by replacing one by one the splitters with alias tags, and set up a final splitting at x string to get the target string
-                string p1 = @"\n";
-                string p2 = @"\";
+                // Each line break of the indented JSON becomes CR and a backslash, as on Windows, so the
+                // fixed cuts below fit the text on every platform.
+                string p1 = @"\r?\n";
+                string p2 = "\r\\";
                 string tagS = Regex.Replace(infoTexts1, p1, p2);
                 string cnSARM = tagS.Split(new string[] { "\"infotexts\": [" }, StringSplitOptions.None)[1].Replace("\\] \"version\":", "*").Split('*')[0];
                 string cnString = cnSARM.Replace("\\\"", "").Substring(5);
