@@ -1356,7 +1356,7 @@ namespace GalneTix.AIComps
             if (!_autoPopulateEnabled) return;
 
             // Find the Type parameter
-            var typeParam = Params.Input.FirstOrDefault(p => p.Name == "Type");
+            var typeParam = Params.Input.FirstOrDefault(p => p.NickName == "Type");
             if (typeParam == null) return;
 
             // Find connected ValueList

@@ -21,6 +21,8 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
   --select INPUT=ITEM     select the item (by name or index) in the value list wired to INPUT
   --slider INPUT=V[,MIN,MAX]  wire a new number slider into INPUT
   --place NAME            place another component (selected), e.g. for components that act on a selection
+  --set INPUT=VALUE       set an input's own data on the component placed last with --place
+  --wire OUTPUT=INPUT     wire that placed component's OUTPUT into INPUT
   --solve                 solve now and print
   --menu TEXT             click the right-click menu item with that text, then solve and print
   --menus                 print the right-click menu
@@ -79,6 +81,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
         private static int Run(Host host, string name, List<string> steps)
         {
             var comp = host.Place(name);
+            GH_Component placed = null;
             bool solved = false;
             void SolveAndPrint()
             {
@@ -144,6 +147,22 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         {
                             var other = host.Place(arg);
                             other.Attributes.Selected = true;
+                            placed = other;
+                            i++;
+                            break;
+                        }
+                    case "--set":
+                        Host.SetInput(placed ?? throw new ArgumentException("--set needs a component placed with --place"), key, value);
+                        solved = false;
+                        i++;
+                        break;
+                    case "--wire":
+                        {
+                            FlushInputs();
+                            var output = placed?.Params.Output.FirstOrDefault(o => string.Equals(o.Name, key, StringComparison.OrdinalIgnoreCase) || string.Equals(o.NickName, key, StringComparison.OrdinalIgnoreCase))
+                                         ?? throw new ArgumentException($"No placed component with output '{key}'");
+                            Host.Input(comp, value).AddSource(output);
+                            solved = false;
                             i++;
                             break;
                         }
