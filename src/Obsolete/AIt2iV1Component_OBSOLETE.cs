@@ -8,17 +8,12 @@ using System.Text;
 using Newtonsoft.Json;
 using Grasshopper.Kernel.Parameters;
 using System.Drawing;
-using Grasshopper.Kernel.Types.Transforms;
 using Grasshopper.Kernel.Special;
 using System.Linq;
-using Rhino.UI.Selection;
 using System.IO.Compression;
 using System.Windows.Forms;
 using System.Threading;
 using Grasshopper.Kernel.Types;
-using Rhino.Render;
-using Rhino.Render.ChangeQueue;
-using Rhino.Display;
 using System.Drawing.Imaging;
 
 namespace GalneTix.Obsolete
@@ -778,7 +773,7 @@ namespace GalneTix.Obsolete
                     img.SetPropertyItem(pp);
 
                     string img_title = string.Format("{0}-img_{1}_{2}.png", img_titlePrefix, timestampUnix, i + 1);
-                    string imgPath = path + @"\" + img_title;
+                    string imgPath = Path.Combine(path, img_title);
                     img.Save(imgPath);
                 }
 

@@ -24,6 +24,8 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
   --place NAME            place another component (selected), e.g. for components that act on a selection
   --target NAME           send the steps after it to the component NAME (placed now unless already there)
   --wire INPUT=FROM       wire the source of input FROM (e.g. a value list) into INPUT too
+  --set INPUT=VALUE       set an input's own data on the component placed last with --place
+  --connect OUTPUT=INPUT  wire that placed component's OUTPUT into INPUT
   --solve                 solve now and print
   --menu TEXT             click the right-click menu item with that text, then solve and print
   --menus                 print the right-click menu
@@ -84,6 +86,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
         {
             var comp = host.Place(name);
             var main = comp;
+            GH_Component placed = null;
             bool solved = false;
             void SolveAndPrint()
             {
@@ -93,6 +96,9 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                 Console.Write(Host.Format(main));
                 foreach (var s in host.Document.Objects.OfType<Grasshopper.Kernel.Special.GH_NumberSlider>())
                     Console.WriteLine($"== Slider {s.NickName}: {s.Slider.Value} ({s.Slider.Minimum} to {s.Slider.Maximum})");
+                foreach (var input in main.Params.Input)
+                    foreach (var vl in input.Sources.OfType<Grasshopper.Kernel.Special.GH_ValueList>())
+                        Console.WriteLine($"  value list {vl.NickName} -> {input.NickName}: {string.Join(", ", vl.ListItems.Select(it => (it.Selected ? "*" : "") + it.Name))}");
             }
             void EnsureSolved() { if (!solved) SolveAndPrint(); }
 
@@ -159,6 +165,22 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         {
                             var other = host.Place(arg);
                             other.Attributes.Selected = true;
+                            placed = other;
+                            i++;
+                            break;
+                        }
+                    case "--set":
+                        Host.SetInput(placed ?? throw new ArgumentException("--set needs a component placed with --place"), key, value);
+                        solved = false;
+                        i++;
+                        break;
+                    case "--connect":
+                        {
+                            FlushInputs();
+                            var output = placed?.Params.Output.FirstOrDefault(o => string.Equals(o.Name, key, StringComparison.OrdinalIgnoreCase) || string.Equals(o.NickName, key, StringComparison.OrdinalIgnoreCase))
+                                         ?? throw new ArgumentException($"No placed component with output '{key}'");
+                            Host.Input(comp, value).AddSource(output);
+                            solved = false;
                             i++;
                             break;
                         }
