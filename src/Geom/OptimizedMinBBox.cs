@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Grasshopper.Kernel;
-using Rhino.Display;
 using Rhino.Geometry;
-using Rhino.Runtime;
 
 namespace GalneTix.Geom
 {

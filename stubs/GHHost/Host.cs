@@ -133,14 +133,27 @@ namespace GHHost
             {
                 case "line": { var p = Points(body); return new LineCurve(p[0], p[1]); }
                 case "polyline": return new PolylineCurve(Points(body));
-                case "box": { var p = Points(body); return Brep.CreateFromBox(new Box(new BoundingBox(p))); }
+                case "box":
+                    {
+                        // box:corners[|origin;x-axis;y-axis]: the corners' box, measured in the plane when one is given
+                        var parts = body.Split('|');
+                        var b = new BoundingBox(Points(parts[0]));
+                        var pl = parts.Length > 1 ? Points(parts[1]) : null;
+                        var plane = pl == null ? Plane.WorldXY : new Plane(pl[0], pl[1] - Point3d.Origin, pl[2] - Point3d.Origin);
+                        return Brep.CreateFromBox(new Box(plane, new Interval(b.Min.X, b.Max.X), new Interval(b.Min.Y, b.Max.Y), new Interval(b.Min.Z, b.Max.Z)));
+                    }
+                case "circle": { var parts = body.Split('|'); return new ArcCurve(new Circle(Points(parts[0])[0], double.Parse(parts[1], CultureInfo.InvariantCulture))); }
                 case "mesh":
                     {
                         var parts = body.Split('|');
                         var mesh = new Mesh();
-                        mesh.Vertices.AddRange(Points(parts[0]));
+                        mesh.Vertices.AddVertices(Points(parts[0]));
                         if (parts.Length > 1)
-                            foreach (var f in parts[1].Split(';')) mesh.Faces.Add(f.Split(',').Select(int.Parse).ToArray());
+                            foreach (var f in parts[1].Split(';'))
+                            {
+                                var ix = f.Split(',').Select(int.Parse).ToArray();
+                                if (ix.Length == 3) mesh.Faces.AddFace(ix[0], ix[1], ix[2]); else mesh.Faces.AddFace(ix[0], ix[1], ix[2], ix[3]);
+                            }
                         return mesh;
                     }
             }

@@ -16,7 +16,7 @@ namespace GHHost
 GHHost [--plugin FILE.gha] run NAME [steps...]
   steps run in order; the component solves (and prints) before the first step that needs results and at the end:
   --in INPUT=VALUE        set an input's own data (repeat for a list; VALUE may be {0;1}=value for a tree branch,
-                          a point x,y,z, or line:p;p  polyline:p;p;...  box:min;max  mesh:v;v;...|a,b,c;...)
+                          a point x,y,z, or line:p;p  polyline:p;p;...  box:min;max[|o;x;y]  circle:c|r  mesh:v;v;...|a,b,c[,d];...)
   --valuelist INPUT[=a,b] wire a new value list (items given, or filled by the component) into INPUT
   --select INPUT=ITEM     select the item (by name or index) in the value list wired to INPUT
   --slider INPUT=V[,MIN,MAX]  wire a new number slider into INPUT

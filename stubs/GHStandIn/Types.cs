@@ -20,6 +20,7 @@ namespace Grasshopper.Kernel.Types
     public interface IGH_GeometricGoo : IGH_Goo
     {
         BoundingBox Boundingbox { get; }
+        Guid ReferenceID { get; set; }
     }
 
     public abstract partial class GH_Goo<T> : IGH_Goo
@@ -180,7 +181,7 @@ namespace Grasshopper.Kernel.Types
         public override bool CastFrom(object source)
         {
             object raw = source is IGH_Goo goo ? goo.ScriptVariable() : source;
-            if (raw is GeometryBase || raw is Point3d || raw is Line || raw is Polyline || raw is Box || raw is Circle)
+            if (raw is GeometryBase || raw is Point3d || raw is Line || raw is Polyline || raw is Box || raw is Circle || raw is Sphere)
             {
                 m_value = raw;
                 return true;

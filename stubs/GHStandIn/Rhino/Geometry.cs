@@ -1,4 +1,5 @@
-// Stand-in for Rhino.Geometry (RhinoCommon): value types with their real maths, and geometry held as its points.
+// Stand-in for Rhino.Geometry (RhinoCommon): the value types with their real maths.
+// Curves are in GeometryCurves.cs; surfaces, Breps, meshes and the kernel calls in GeometrySolids.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -6,13 +7,22 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
+    internal static class RhMath
+    {
+        public const double UnsetValue = -1.23432101234321E+308;
+        public const double ZeroTolerance = 2.3283064365386963e-10;
+        public static bool IsValidDouble(double v) => !double.IsNaN(v) && !double.IsInfinity(v) && Math.Abs(v) < 1e308;
+        public static string F(double v) => v.ToString("0.######", CultureInfo.InvariantCulture);
+    }
+
     public partial struct Point3d
     {
         public double X, Y, Z;
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Point3d(Vector3d v) { X = v.X; Y = v.Y; Z = v.Z; }
         public static Point3d Origin => new Point3d(0, 0, 0);
-        public static Point3d Unset => new Point3d(-1.23432101234321E+308, -1.23432101234321E+308, -1.23432101234321E+308);
-        public bool IsValid => !double.IsNaN(X) && !double.IsNaN(Y) && !double.IsNaN(Z) && X > -1e308;
+        public static Point3d Unset => new Point3d(RhMath.UnsetValue, RhMath.UnsetValue, RhMath.UnsetValue);
+        public bool IsValid => RhMath.IsValidDouble(X) && RhMath.IsValidDouble(Y) && RhMath.IsValidDouble(Z);
         public double DistanceTo(Point3d other) => (this - other).Length;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
@@ -45,6 +55,8 @@ namespace Rhino.Geometry
     {
         public float X, Y, Z;
         public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+        public override bool Equals(object obj) => obj is Point3f p && p.X == X && p.Y == Y && p.Z == Z;
+        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() << 1) ^ (Z.GetHashCode() << 2);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
 
@@ -57,18 +69,29 @@ namespace Rhino.Geometry
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public static Vector3d Zero => new Vector3d(0, 0, 0);
+        public static Vector3d Unset => new Vector3d(RhMath.UnsetValue, RhMath.UnsetValue, RhMath.UnsetValue);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double SquareLength => X * X + Y * Y + Z * Z;
-        public bool IsValid => !double.IsNaN(X) && !double.IsNaN(Y) && !double.IsNaN(Z);
+        public bool IsValid => RhMath.IsValidDouble(X) && RhMath.IsValidDouble(Y) && RhMath.IsValidDouble(Z);
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
         public bool Unitize()
         {
             double l = Length;
-            if (l <= 0) return false;
+            if (!(l > 0) || !IsValid) return false;
             X /= l; Y /= l; Z /= l;
             return true;
         }
         public void Reverse() { X = -X; Y = -Y; Z = -Z; }
+        /// <summary>1 when parallel, -1 when anti-parallel, 0 otherwise (default tolerance one degree).</summary>
+        public int IsParallelTo(Vector3d other) => IsParallelTo(other, Math.PI / 180.0);
+        public int IsParallelTo(Vector3d other, double angleTolerance)
+        {
+            double ll = Length * other.Length;
+            if (!(ll > 0)) return 0;
+            double cos = (this * other) / ll, cosTol = Math.Cos(angleTolerance);
+            return cos >= cosTol ? 1 : cos <= -cosTol ? -1 : 0;
+        }
+        public static double Multiply(Vector3d a, Vector3d b) => a * b;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static double VectorAngle(Vector3d a, Vector3d b)
         {
@@ -97,11 +120,12 @@ namespace Rhino.Geometry
     {
         public double T0, T1;
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
+        public static Interval Unset => new Interval(RhMath.UnsetValue, RhMath.UnsetValue);
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
         public double Length => T1 - T0;
         public double Mid => (T0 + T1) / 2;
-        public bool IsValid => !double.IsNaN(T0) && !double.IsNaN(T1);
+        public bool IsValid => RhMath.IsValidDouble(T0) && RhMath.IsValidDouble(T1);
         public bool IsIncreasing => T1 > T0;
         public bool IncludesParameter(double t) => t >= Min && t <= Max;
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
@@ -120,7 +144,7 @@ namespace Rhino.Geometry
             foreach (var p in points) Union(p);
         }
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
-        public bool IsValid => Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
+        public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => (Min + Max) * 0.5;
         public Vector3d Diagonal => Max - Min;
         public void Union(Point3d p)
@@ -179,6 +203,7 @@ namespace Rhino.Geometry
     {
         public Point3d Origin;
         public Vector3d XAxis, YAxis, ZAxis;
+        public Plane(Plane other) { this = other; }
         public Plane(Point3d origin, Vector3d normal)
         {
             Origin = origin;
@@ -189,6 +214,7 @@ namespace Rhino.Geometry
             XAxis.Unitize();
             YAxis = Vector3d.CrossProduct(ZAxis, XAxis);
         }
+        /// <summary>Orthonormalises: X along xDirection, Z along xDirection x yDirection, Y = Z x X.</summary>
         public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
         {
             Origin = origin;
@@ -201,8 +227,18 @@ namespace Rhino.Geometry
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         public static Plane WorldYZ => new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
         public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
+        public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public Vector3d Normal => ZAxis;
-        public bool IsValid => XAxis.IsValid && !XAxis.IsZero;
+        public bool IsValid
+        {
+            get
+            {
+                if (!Origin.IsValid || !XAxis.IsValid || !YAxis.IsValid || !ZAxis.IsValid) return false;
+                const double tol = 1e-6;
+                return Math.Abs(XAxis.Length - 1) < tol && Math.Abs(YAxis.Length - 1) < tol && Math.Abs(ZAxis.Length - 1) < tol
+                    && Math.Abs(XAxis * YAxis) < tol && Math.Abs(YAxis * ZAxis) < tol && Math.Abs(ZAxis * XAxis) < tol;
+            }
+        }
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
         public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
         public bool RemapToPlaneSpace(Point3d p, out Point3d local)
@@ -217,7 +253,23 @@ namespace Rhino.Geometry
             return PointAt(l.X, l.Y);
         }
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
-        public override string ToString() => $"O({Origin}) Z({ZAxis})";
+        /// <summary>Rotates the plane about an axis through its origin.</summary>
+        public bool Rotate(double angle, Vector3d axis)
+        {
+            if (!axis.Unitize()) return false;
+            var r = Rhino.Geometry.Transform.Rotation(angle, axis, Origin);
+            XAxis = r.Apply(XAxis); YAxis = r.Apply(YAxis); ZAxis = r.Apply(ZAxis);
+            return true;
+        }
+        public bool Transform(Transform xform)
+        {
+            var o = xform * Origin;
+            var p = new Plane(o, xform * (Origin + XAxis) - o, xform * (Origin + YAxis) - o);
+            if (!p.IsValid) return false;
+            this = p;
+            return true;
+        }
+        public override string ToString() => $"O({Origin}) X({XAxis}) Y({YAxis}) Z({ZAxis})";
     }
 
     public partial struct Circle
@@ -227,12 +279,54 @@ namespace Rhino.Geometry
         public Circle(double radius) : this(Plane.WorldXY, radius) { }
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
         public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.ZAxis), radius) { }
+        public static Circle Unset => new Circle(Plane.Unset, RhMath.UnsetValue);
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.ZAxis;
         public double Circumference => 2 * Math.PI * Radius;
-        public bool IsValid => Radius > 0;
+        public bool IsValid => RhMath.IsValidDouble(Radius) && Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
+        public override string ToString() => $"Circle C({Center}) R={RhMath.F(Radius)}";
+    }
+
+    public partial struct Arc
+    {
+        public Plane Plane;
+        public double Radius;
+        public Interval AngleDomain;
+        public Arc(Circle circle, double angleRadians) : this(circle, new Interval(0, angleRadians)) { }
+        public Arc(Circle circle, Interval angleIntervalRadians) { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
+        public Arc(Plane plane, double radius, double angleRadians) : this(new Circle(plane, radius), angleRadians) { }
+        public double Angle => AngleDomain.Length;
+        public Point3d Center => Plane.Origin;
+        public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) < 1e-12;
+        public bool IsValid => RhMath.IsValidDouble(Radius) && Radius > 0 && Plane.IsValid && Angle != 0 && Math.Abs(Angle) <= 2 * Math.PI + 1e-12;
+        public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
+        public Point3d StartPoint => PointAt(AngleDomain.T0);
+        public Point3d EndPoint => PointAt(AngleDomain.T1);
+        public Point3d MidPoint => PointAt(AngleDomain.Mid);
+        public double Length => Math.Abs(Angle) * Radius;
+    }
+
+    public partial struct Ellipse
+    {
+        public Plane Plane;
+        public double Radius1, Radius2;
+        public Ellipse(Plane plane, double radius1, double radius2) { Plane = plane; Radius1 = radius1; Radius2 = radius2; }
+    }
+
+    public partial struct Sphere
+    {
+        public Plane EquatorialPlane;
+        public double Radius;
+        public Sphere(Point3d center, double radius) { EquatorialPlane = new Plane(center, Vector3d.XAxis, Vector3d.YAxis); Radius = radius; }
+        public Sphere(Plane equatorialPlane, double radius) { EquatorialPlane = equatorialPlane; Radius = radius; }
+        public static Sphere Unset => new Sphere(Plane.Unset, RhMath.UnsetValue);
+        public Point3d Center => EquatorialPlane.Origin;
+        public double Diameter => 2 * Radius;
+        public bool IsValid => RhMath.IsValidDouble(Radius) && Radius > 0 && EquatorialPlane.IsValid;
+        public BoundingBox BoundingBox => new BoundingBox(Center - new Vector3d(Radius, Radius, Radius), Center + new Vector3d(Radius, Radius, Radius));
+        public override string ToString() => $"Sphere C({Center}) R={RhMath.F(Radius)}";
     }
 
     public partial struct Box
@@ -242,7 +336,9 @@ namespace Rhino.Geometry
         public Box(Plane plane, Interval x, Interval y, Interval z) { Plane = plane; X = x; Y = y; Z = z; }
         public Box(BoundingBox b) : this(Plane.WorldXY, new Interval(b.Min.X, b.Max.X), new Interval(b.Min.Y, b.Max.Y), new Interval(b.Min.Z, b.Max.Z)) { }
         public static Box Empty => new Box(Plane.WorldXY, new Interval(0, 0), new Interval(0, 0), new Interval(0, 0));
-        public bool IsValid => Plane.IsValid && X.Length >= 0 && Y.Length >= 0 && Z.Length >= 0 && (X.Length > 0 || Y.Length > 0 || Z.Length > 0);
+        public static Box Unset => new Box(Plane.Unset, Interval.Unset, Interval.Unset, Interval.Unset);
+        /// <summary>A box is valid with a valid plane and ordered intervals; a flat box (zero extent) is still valid.</summary>
+        public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid && Z.IsValid && X.T0 <= X.T1 && Y.T0 <= Y.T1 && Z.T0 <= Z.T1;
         public double Volume => Math.Abs(X.Length * Y.Length * Z.Length);
         public double Area => 2 * (Math.Abs(X.Length * Y.Length) + Math.Abs(Y.Length * Z.Length) + Math.Abs(Z.Length * X.Length));
         public Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
@@ -254,117 +350,118 @@ namespace Rhino.Geometry
         };
         public BoundingBox BoundingBox => new BoundingBox(GetCorners());
         public Brep ToBrep() => Brep.CreateFromBox(this);
+        public override string ToString() => $"Box {RhMath.F(X.Length)} x {RhMath.F(Y.Length)} x {RhMath.F(Z.Length)} C({Center}) X({Plane.XAxis}) Y({Plane.YAxis})";
     }
 
-    /// <summary>Geometry held as its defining points.</summary>
-    public abstract partial class GeometryBase
+    /// <summary>A 4x4 matrix, row-major, acting on column vectors.</summary>
+    public partial struct Transform
     {
-        public abstract IEnumerable<Point3d> DefiningPoints();
-        public virtual BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(DefiningPoints());
-        public virtual bool IsValid => DefiningPoints().Any();
-        public virtual GeometryBase Duplicate() => (GeometryBase)MemberwiseClone();
-    }
-
-    public partial class Point : GeometryBase
-    {
-        public Point3d Location;
-        public Point(Point3d location) { Location = location; }
-        public override IEnumerable<Point3d> DefiningPoints() { yield return Location; }
-    }
-
-    public abstract partial class Curve : GeometryBase
-    {
-        public abstract Point3d PointAt(double t);
-        public virtual Interval Domain => new Interval(0, 1);
-        public Point3d PointAtStart => PointAt(Domain.T0);
-        public Point3d PointAtEnd => PointAt(Domain.T1);
-        public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) < 1e-9;
-        public virtual double GetLength()
+        public double M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33;
+        public Transform(double diagonalValue) : this() { M00 = M11 = M22 = M33 = diagonalValue; }
+        public static Transform Identity => new Transform(1.0);
+        public double this[int row, int column]
         {
-            var pts = Sample(256);
-            double l = 0;
-            for (int i = 1; i < pts.Count; i++) l += pts[i - 1].DistanceTo(pts[i]);
-            return l;
+            get
+            {
+                switch (row * 4 + column)
+                {
+                    case 0: return M00; case 1: return M01; case 2: return M02; case 3: return M03;
+                    case 4: return M10; case 5: return M11; case 6: return M12; case 7: return M13;
+                    case 8: return M20; case 9: return M21; case 10: return M22; case 11: return M23;
+                    case 12: return M30; case 13: return M31; case 14: return M32; case 15: return M33;
+                    default: throw new IndexOutOfRangeException();
+                }
+            }
+            set
+            {
+                switch (row * 4 + column)
+                {
+                    case 0: M00 = value; break; case 1: M01 = value; break; case 2: M02 = value; break; case 3: M03 = value; break;
+                    case 4: M10 = value; break; case 5: M11 = value; break; case 6: M12 = value; break; case 7: M13 = value; break;
+                    case 8: M20 = value; break; case 9: M21 = value; break; case 10: M22 = value; break; case 11: M23 = value; break;
+                    case 12: M30 = value; break; case 13: M31 = value; break; case 14: M32 = value; break; case 15: M33 = value; break;
+                    default: throw new IndexOutOfRangeException();
+                }
+            }
         }
-        public virtual List<Point3d> Sample(int count)
+
+        /// <summary>The full 4x4 determinant (Gaussian elimination with partial pivoting).</summary>
+        public double Determinant
         {
-            var list = new List<Point3d>();
-            for (int i = 0; i <= count; i++) list.Add(PointAt(Domain.ParameterAt((double)i / count)));
-            return list;
+            get
+            {
+                var a = new double[4, 4];
+                for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) a[r, c] = this[r, c];
+                double det = 1;
+                for (int k = 0; k < 4; k++)
+                {
+                    int p = k;
+                    for (int r = k + 1; r < 4; r++) if (Math.Abs(a[r, k]) > Math.Abs(a[p, k])) p = r;
+                    if (a[p, k] == 0) return 0;
+                    if (p != k) { for (int c = 0; c < 4; c++) { double t = a[k, c]; a[k, c] = a[p, c]; a[p, c] = t; } det = -det; }
+                    det *= a[k, k];
+                    for (int r = k + 1; r < 4; r++)
+                    {
+                        double f = a[r, k] / a[k, k];
+                        for (int c = k; c < 4; c++) a[r, c] -= f * a[k, c];
+                    }
+                }
+                return det;
+            }
         }
-        public virtual NurbsCurve ToNurbsCurve() => new NurbsCurve(Sample(64));
-        public virtual bool TryGetPolyline(out Polyline polyline) { polyline = null; return false; }
-    }
 
-    public partial class LineCurve : Curve
-    {
-        public Line Line;
-        public LineCurve(Line line) { Line = line; }
-        public LineCurve(Point3d a, Point3d b) : this(new Line(a, b)) { }
-        public override Point3d PointAt(double t) => Line.PointAt(t);
-        public override IEnumerable<Point3d> DefiningPoints() { yield return Line.From; yield return Line.To; }
-        public override double GetLength() => Line.Length;
-        public override bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline { Line.From, Line.To }; return true; }
-    }
-
-    public partial class PolylineCurve : Curve
-    {
-        private readonly Polyline _points;
-        public PolylineCurve(IEnumerable<Point3d> points) { _points = new Polyline(points); }
-        public int PointCount => _points.Count;
-        public Point3d Point(int index) => _points[index];
-        public override Interval Domain => new Interval(0, Math.Max(1, _points.Count - 1));
-        public override Point3d PointAt(double t)
+        public static Transform Translation(Vector3d motion)
         {
-            if (_points.Count == 1) return _points[0];
-            int i = Math.Max(0, Math.Min(_points.Count - 2, (int)Math.Floor(t)));
-            return new Line(_points[i], _points[i + 1]).PointAt(t - i);
+            var t = Identity;
+            t.M03 = motion.X; t.M13 = motion.Y; t.M23 = motion.Z;
+            return t;
         }
-        public override IEnumerable<Point3d> DefiningPoints() => _points;
-        public override double GetLength() => _points.Length;
-        public override bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline(_points); return true; }
-        public Polyline ToPolyline() => new Polyline(_points);
-    }
 
-    public partial class NurbsCurve : Curve
-    {
-        public List<Point3d> ControlPoints { get; }
-        public NurbsCurve(IEnumerable<Point3d> controlPoints) { ControlPoints = controlPoints.ToList(); }
-        public override Interval Domain => new Interval(0, Math.Max(1, ControlPoints.Count - 1));
-        public override Point3d PointAt(double t) => new PolylineCurve(ControlPoints).PointAt(t);
-        public override IEnumerable<Point3d> DefiningPoints() => ControlPoints;
-        public override NurbsCurve ToNurbsCurve() => this;
-    }
+        public static Transform Scale(Point3d anchor, double scaleFactor)
+        {
+            var t = new Transform(scaleFactor) { M33 = 1 };
+            t.M03 = (1 - scaleFactor) * anchor.X; t.M13 = (1 - scaleFactor) * anchor.Y; t.M23 = (1 - scaleFactor) * anchor.Z;
+            return t;
+        }
 
-    public partial class ArcCurve : Curve
-    {
-        public Circle Circle;
-        public ArcCurve(Circle circle) { Circle = circle; }
-        public override Interval Domain => new Interval(0, 2 * Math.PI);
-        public override Point3d PointAt(double t) => Circle.PointAt(t);
-        public override IEnumerable<Point3d> DefiningPoints() => Sample(64);
-        public override double GetLength() => Circle.Circumference;
-        public override bool IsClosed => true;
-    }
+        /// <summary>Rotation by angle (radians, right hand) about the axis through center.</summary>
+        public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
+        {
+            var k = rotationAxis;
+            k.Unitize();
+            double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians), v = 1 - c;
+            var t = Identity;
+            t.M00 = c + k.X * k.X * v; t.M01 = k.X * k.Y * v - k.Z * s; t.M02 = k.X * k.Z * v + k.Y * s;
+            t.M10 = k.Y * k.X * v + k.Z * s; t.M11 = c + k.Y * k.Y * v; t.M12 = k.Y * k.Z * v - k.X * s;
+            t.M20 = k.Z * k.X * v - k.Y * s; t.M21 = k.Z * k.Y * v + k.X * s; t.M22 = c + k.Z * k.Z * v;
+            var moved = t.Apply(new Vector3d(rotationCenter));
+            t.M03 = rotationCenter.X - moved.X; t.M13 = rotationCenter.Y - moved.Y; t.M23 = rotationCenter.Z - moved.Z;
+            return t;
+        }
 
-    public abstract partial class Surface : GeometryBase
-    {
-        public virtual Brep ToBrep() => new Brep(DefiningPoints());
-    }
+        /// <summary>The linear part applied to a vector.</summary>
+        internal Vector3d Apply(Vector3d v) => new Vector3d(M00 * v.X + M01 * v.Y + M02 * v.Z, M10 * v.X + M11 * v.Y + M12 * v.Z, M20 * v.X + M21 * v.Y + M22 * v.Z);
 
-    public partial class Brep : GeometryBase
-    {
-        public List<Point3d> Vertices { get; } = new List<Point3d>();
-        public Brep() { }
-        public Brep(IEnumerable<Point3d> vertices) { Vertices.AddRange(vertices); }
-        public override IEnumerable<Point3d> DefiningPoints() => Vertices;
-        public static Brep CreateFromBox(Box box) => new Brep(box.GetCorners());
-    }
+        public static Point3d operator *(Transform t, Point3d p)
+        {
+            double w = t.M30 * p.X + t.M31 * p.Y + t.M32 * p.Z + t.M33;
+            if (w == 0) w = 1;
+            return new Point3d((t.M00 * p.X + t.M01 * p.Y + t.M02 * p.Z + t.M03) / w,
+                               (t.M10 * p.X + t.M11 * p.Y + t.M12 * p.Z + t.M13) / w,
+                               (t.M20 * p.X + t.M21 * p.Y + t.M22 * p.Z + t.M23) / w);
+        }
 
-    public partial class Mesh : GeometryBase
-    {
-        public List<Point3d> Vertices { get; } = new List<Point3d>();
-        public List<int[]> Faces { get; } = new List<int[]>();
-        public override IEnumerable<Point3d> DefiningPoints() => Vertices;
+        public static Transform operator *(Transform a, Transform b)
+        {
+            var r = new Transform();
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                {
+                    double s = 0;
+                    for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j];
+                    r[i, j] = s;
+                }
+            return r;
+        }
     }
 }
