@@ -319,6 +319,7 @@ namespace Rhino.Geometry
         public MeshVertexList Vertices { get; } = new MeshVertexList();
         public MeshFaceList Faces { get; } = new MeshFaceList();
         public override IEnumerable<Point3d> DefiningPoints() => Vertices.Select(v => (Point3d)v);
+        public override bool HasBrepForm => true;
         internal IEnumerable<int[]> Triangles() => Faces.SelectMany(f => f.IsQuad ? new[] { new[] { f.A, f.B, f.C }, new[] { f.A, f.C, f.D } } : new[] { new[] { f.A, f.B, f.C } });
         /// <summary>Closed when every face side is shared by exactly two faces.</summary>
         public bool IsClosed
