@@ -161,9 +161,9 @@ namespace GalneTix.About
             protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
             {
                 RectangleF bounds = Bounds;
-                // Only the content channel is drawn here; wires and the other channels use the
+                // Only the objects channel is drawn here; wires and the other channels use the
                 // base rendering.
-                if (channel == GH_CanvasChannel.Content)
+                if (channel == GH_CanvasChannel.Objects)
                 {
                     // Drawing is skipped when the component lies more than 10 units outside the
                     // view.

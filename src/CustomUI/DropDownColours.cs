@@ -1,16 +1,13 @@
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI;
 using System.Drawing;
-using Grasshopper.GUI.Canvas.Interaction;
 using Grasshopper.Kernel;
 using System.Drawing.Drawing2D;
 using RhinoCommon = Rhino.Geometry;
 using GH_IO.Serialization;
-using Grasshopper.Kernel.Undo;
-using Grasshopper.Kernel.Undo.Actions;
 using Grasshopper.Kernel.Data;
 
-namespace CustomUI
+namespace GalneTix.CustomUI
 {
     public class DropDownColours
     {

@@ -212,5 +212,23 @@ namespace GalneTix.Functions
         }
 
         #endregion
+
+        #region File checksum
+
+        /// <summary>
+        /// MD5 of the file's content as 32 lower-case hex digits: the same content always gives
+        /// the same text, whatever the file is named, and the text holds no '_' (the
+        /// SwitchGradLibrary storage lines are split on '_').
+        /// </summary>
+        public static string GetChecksum(string filePath)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            using (var stream = System.IO.File.OpenRead(filePath))
+            {
+                return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", string.Empty).ToLowerInvariant();
+            }
+        }
+
+        #endregion
     }
 }

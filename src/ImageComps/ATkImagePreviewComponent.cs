@@ -362,8 +362,8 @@ namespace GalneTix.ImageComps
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             base.Render(canvas, graphics, channel);
-            // The preview is painted during the wires pass, after the base component has drawn.
-            if (channel == GH_CanvasChannel.Wires)
+            // The preview is painted during the objects pass, after the base component has drawn.
+            if (channel == GH_CanvasChannel.Objects)
             {
                 var component = Owner as ATkImagePreviewComponent;
                 if (component?.PreviewImage == null) return;

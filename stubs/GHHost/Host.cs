@@ -69,7 +69,8 @@ namespace GHHost
 
         public IGH_ObjectProxy Find(string name)
         {
-            var proxies = Instances.ComponentServer.ObjectProxies;
+            // A hidden (obsolete) component sharing a name is not on the toolbar: the shown one comes first.
+            var proxies = Instances.ComponentServer.ObjectProxies.OrderBy(p => p.Exposure == GH_Exposure.hidden).ToList();
             return proxies.FirstOrDefault(p => string.Equals(p.Desc.Name, name, StringComparison.OrdinalIgnoreCase))
                 ?? proxies.FirstOrDefault(p => string.Equals(p.Desc.NickName, name, StringComparison.OrdinalIgnoreCase))
                 ?? proxies.FirstOrDefault(p => string.Equals(p.Type.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -179,6 +180,26 @@ namespace GHHost
             return slider;
         }
 
+        /// <summary>
+        /// Wires a new floating Data parameter holding the values into the input, as a panel would;
+        /// when the host wired one there before, sets its values instead.
+        /// </summary>
+        public Param_GenericObject WireData(GH_Component comp, string input, params string[] values)
+        {
+            var target = Input(comp, input);
+            var data = target.Sources.OfType<Param_GenericObject>().FirstOrDefault(p => p.NickName == "HostData");
+            if (data == null)
+            {
+                data = new Param_GenericObject { NickName = "HostData" };
+                data.Attributes.Pivot = new PointF(comp.Attributes.Pivot.X - 160, comp.Attributes.Pivot.Y + 30 * comp.Params.Input.IndexOf(target));
+                Document.AddObject(data, false);
+                target.AddSource(data);
+            }
+            data.SetPersistentData(values.Cast<object>().ToArray());
+            data.ExpireSolution(false);
+            return data;
+        }
+
         public void Solve() => Document.NewSolution(false);
 
         /// <summary>Finds a right-click menu item by its text (at any depth) and clicks it.</summary>
@@ -233,6 +254,54 @@ namespace GHHost
             } while (DateTime.Now < end);
         }
 
+        /// <summary>
+        /// Closes each open form (a dialog, a message box, a viewer) once it has been open for the given time,
+        /// reporting its title: under the host a modal dialog would otherwise wait forever. Dispose the timer to stop.
+        /// </summary>
+        public static Timer CloseDialogsAfter(double seconds, Action<string> closed)
+        {
+            var opened = new Dictionary<Form, DateTime>();
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!opened.ContainsKey(form)) opened[form] = DateTime.Now;
+                    else if ((DateTime.Now - opened[form]).TotalSeconds >= seconds)
+                    {
+                        opened.Remove(form);
+                        closed?.Invoke(form.Text);
+                        form.Close();
+                    }
+                }
+            };
+            timer.Start();
+            return timer;
+        }
+
+        private static IEnumerable<Control> OpenControls()
+        {
+            IEnumerable<Control> Walk(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Walk));
+            return Application.OpenForms.Cast<Form>().ToList().SelectMany(Walk);
+        }
+
+        /// <summary>Selects a row of the list view in an open form, as a click on it does.</summary>
+        public static bool SelectFormRow(int row)
+        {
+            var list = OpenControls().OfType<ListView>().FirstOrDefault(l => row >= 0 && row < l.Items.Count);
+            if (list == null) return false;
+            list.Items[row].Selected = true;
+            return true;
+        }
+
+        /// <summary>Clicks the button with that text in an open form.</summary>
+        public static bool ClickFormButton(string text)
+        {
+            var button = OpenControls().OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
+            button?.PerformClick();
+            return button != null;
+        }
+
         /// <summary>Saves the component's settings (Write) to a text archive.</summary>
         public static string Save(IGH_DocumentObject obj)
         {
@@ -252,6 +321,7 @@ namespace GHHost
             obj.Attributes.PerformLayout();
             var b = obj.Attributes.Bounds;
             if (spec == "center" || string.IsNullOrEmpty(spec)) return new PointF(b.X + b.Width / 2, b.Y + b.Height / 2);
+            if (spec == "bottom") return new PointF(b.X + b.Width / 2, b.Bottom - 8);
             var xy = spec.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
             return new PointF(b.X + xy[0], b.Y + xy[1]);
         }
@@ -282,6 +352,8 @@ namespace GHHost
             sb.AppendLine($"== {obj.Name} ({obj.NickName})" + (obj is IGH_Component c0 && !string.IsNullOrEmpty(c0.Message) ? $"  Message: {c0.Message}" : ""));
             foreach (var level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })
                 foreach (var m in obj.RuntimeMessages(level)) sb.AppendLine($"  {level}: {m}");
+            if (obj is GH_ValueList list)
+                foreach (var item in list.ListItems) sb.AppendLine($"  item {item.Name} = {item.Expression}{(item.Selected ? " (selected)" : "")}");
             if (obj is IGH_Component comp)
             {
                 foreach (var output in comp.Params.Output)

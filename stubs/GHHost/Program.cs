@@ -24,8 +24,13 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
   --solve                 solve now and print
   --menu TEXT             click the right-click menu item with that text, then solve and print
   --menus                 print the right-click menu
-  --click X,Y|center      mouse down and up at that point of the component's attributes
+  --wire INPUT=a,b        wire a Data parameter holding these values into INPUT, as a panel would (again: new values)
+  --click X,Y|center|bottom  mouse down and up at that point of the component's attributes (bottom: its button row)
   --dblclick X,Y|center   double-click there
+  --close-dialogs SECONDS from now on, close each dialog or window open that long, printing its title
+  --form-select N         select row N of the list in an open window
+  --form-click TEXT       click the button with that text in an open window, then solve and print
+  --clipboard             print the clipboard's text
   --wait SECONDS          keep the UI thread alive so scheduled solutions and background work settle, then print
   --render FILE.png       render the canvas with its objects to a PNG
   --save FILE             save the component's settings (Write)
@@ -84,10 +89,12 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
             {
                 host.Solve();
                 solved = true;
-                foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != comp)) Console.Write(Host.Format(obj));
-                Console.Write(Host.Format(comp));
+                foreach (var obj in Others()) Console.Write(Host.Format(obj));
+                if (host.Document.Objects.Contains(comp)) Console.Write(Host.Format(comp));
             }
             void EnsureSolved() { if (!solved) SolveAndPrint(); }
+            IEnumerable<IGH_ActiveObject> Others() => host.Document.Objects.OfType<IGH_ActiveObject>()
+                .Where(o => o != comp && (o is IGH_Component || o is Grasshopper.Kernel.Special.GH_ValueList));
 
             var pendingIn = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             void FlushInputs()
@@ -137,6 +144,30 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                             i++;
                             break;
                         }
+                    case "--wire":
+                        FlushInputs();
+                        host.WireData(comp, key, value.Split(','));
+                        solved = false;
+                        i++;
+                        break;
+                    case "--close-dialogs":
+                        Host.CloseDialogsAfter(double.Parse(arg, CultureInfo.InvariantCulture), title => Console.WriteLine($"-- closed window \"{title}\""));
+                        i++;
+                        break;
+                    case "--form-select":
+                        if (!Host.SelectFormRow(int.Parse(arg))) throw new ArgumentException($"No open window has a list row {arg}");
+                        i++;
+                        break;
+                    case "--form-click":
+                        Console.WriteLine($"-- window button \"{arg}\"");
+                        if (!Host.ClickFormButton(arg)) throw new ArgumentException($"No open window has a button '{arg}'");
+                        host.Pump(0.2);
+                        SolveAndPrint();
+                        i++;
+                        break;
+                    case "--clipboard":
+                        Console.WriteLine("-- clipboard: " + System.Windows.Forms.Clipboard.GetText().Replace("\r", "").Replace("\n", "\\n"));
+                        break;
                     case "--place":
                         {
                             var other = host.Place(arg);
@@ -185,7 +216,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         EnsureSolved();
                         host.Pump(double.Parse(arg, CultureInfo.InvariantCulture));
                         Console.WriteLine($"-- after waiting {arg} s");
-                        foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != comp)) Console.Write(Host.Format(obj));
+                        foreach (var obj in Others()) Console.Write(Host.Format(obj));
                         if (host.Document.Objects.Contains(comp)) Console.Write(Host.Format(comp));
                         i++;
                         break;

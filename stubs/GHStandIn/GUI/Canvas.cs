@@ -141,6 +141,7 @@ namespace Grasshopper.Kernel.Attributes
         }
         protected virtual void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
+            if (channel == GH_CanvasChannel.Wires && Owner is IGH_Param param) GH_Canvas.RenderIncomingWires(graphics, param);
             if (channel != GH_CanvasChannel.Objects) return;
             var r = Rectangle.Round(Bounds);
             using (var fill = new SolidBrush(Color.FromArgb(200, 200, 200))) graphics.FillRectangle(fill, r);
@@ -166,29 +167,55 @@ namespace Grasshopper.Kernel.Attributes
 
         protected override void Layout()
         {
-            int rows = Math.Max(1, Math.Max(Owner.Params.Input.Count, Owner.Params.Output.Count));
-            Bounds = new RectangleF(Pivot, new SizeF(120, Math.Max(40, rows * 20)));
+            m_innerBounds = LayoutComponentBox(Owner);
+            LayoutInputParams(Owner, m_innerBounds);
+            LayoutOutputParams(Owner, m_innerBounds);
+            Bounds = LayoutBounds(Owner, m_innerBounds);
         }
 
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
+            if (channel == GH_CanvasChannel.Wires) foreach (var input in Owner.Params.Input) GH_Canvas.RenderIncomingWires(graphics, input);
             if (channel != GH_CanvasChannel.Objects) return;
             RenderComponentCapsule(canvas, graphics, true, true, true, true, true, true);
         }
 
         protected void RenderComponentCapsule(GH_Canvas canvas, Graphics graphics, bool drawComponentBaseBox, bool drawComponentNameBox, bool drawJaggedEdges, bool drawParameterGrips, bool drawParameterNames, bool drawZuiElements)
         {
-            var r = Rectangle.Round(Bounds);
-            var level = Owner.RuntimeMessageLevel;
-            Color fill = level == GH_RuntimeMessageLevel.Error ? Color.FromArgb(200, 80, 60) : level == GH_RuntimeMessageLevel.Warning ? Color.FromArgb(230, 150, 50) : Color.FromArgb(190, 190, 190);
-            using (var b = new SolidBrush(fill)) graphics.FillRectangle(b, r);
-            graphics.DrawRectangle(Pens.Black, r);
-            using (var font = new Font(FontFamily.GenericSansSerif, 7f))
+            var palette = GH_CapsuleRenderEngine.GetImpliedPalette(Owner);
+            var style = GH_CapsuleRenderEngine.GetImpliedStyle(palette, Selected, Owner.Locked, Owner.Hidden);
+            if (drawComponentBaseBox)
+                using (var capsule = GH_Capsule.CreateCapsule(Bounds, palette, 4, 0)) capsule.Render(graphics, style);
+            if (drawComponentNameBox)
             {
-                var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                graphics.DrawString(Owner.NickName ?? string.Empty, font, Brushes.Black, r, format);
+                var icon = Owner.IconDisplayMode == GH_IconDisplayMode.icon ? Owner.Icon_24x24 : null;
+                using (var box = GH_Capsule.CreateTextCapsule(m_innerBounds, m_innerBounds, GH_Palette.Black, icon == null ? Owner.NickName : null, 2, 0))
+                {
+                    box.Font = GH_FontServer.Small;
+                    box.Render(graphics, Selected, Owner.Locked, false);
+                }
+                if (icon != null) graphics.DrawImage(icon, m_innerBounds.X + (m_innerBounds.Width - icon.Width) / 2, m_innerBounds.Y + (m_innerBounds.Height - icon.Height) / 2);
+            }
+            using (var text = new SolidBrush(style.Text))
+            using (var edge = new Pen(style.Edge))
+            {
+                foreach (var side in new[] { Owner.Params.Input, Owner.Params.Output })
+                    foreach (var p in side)
+                    {
+                        var b = p.Attributes.Bounds;
+                        bool input = side == Owner.Params.Input;
+                        if (drawParameterNames)
+                            graphics.DrawString(p.NickName, GH_FontServer.Small, text, RectangleF.Inflate(b, -4, 0), input ? GH_TextRenderingConstants.NearCenter : GH_TextRenderingConstants.FarCenter);
+                        if (drawParameterGrips)
+                        {
+                            float x = input ? b.Left : b.Right, y = b.Top + b.Height / 2;
+                            graphics.FillEllipse(Brushes.White, x - 3, y - 3, 6, 6);
+                            graphics.DrawEllipse(edge, x - 3, y - 3, 6, 6);
+                        }
+                    }
                 if (!string.IsNullOrEmpty(Owner.Message))
-                    graphics.DrawString(Owner.Message, font, Brushes.Black, new RectangleF(r.X, r.Bottom, r.Width, 14), format);
+                    graphics.DrawString(Owner.Message, GH_FontServer.Small, Brushes.Black, new RectangleF(Bounds.X - 40, Bounds.Bottom + 2, Bounds.Width + 80, 30),
+                        new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near });
             }
         }
     }

@@ -12,7 +12,7 @@ using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
 {
-    public interface IGH_Component : IGH_ActiveObject
+    public partial interface IGH_Component : IGH_ActiveObject
     {
         GH_ComponentParamServer Params { get; }
         string Message { get; set; }

@@ -27,7 +27,7 @@ namespace Grasshopper.Kernel.Data
         }
     }
 
-    public interface IGH_Structure
+    public partial interface IGH_Structure
     {
         IList<GH_Path> Paths { get; }
         int PathCount { get; }

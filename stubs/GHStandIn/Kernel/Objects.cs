@@ -22,7 +22,7 @@ namespace Grasshopper.Kernel
     public enum GH_ObjectResponse { Ignore, Capture, Release, Handled }
     public enum GH_SolutionPhase { Blank, Collecting, Collected, Computing, Computed, Failed }
 
-    public interface IGH_DocumentObject
+    public partial interface IGH_DocumentObject
     {
         string Name { get; set; }
         string NickName { get; set; }
@@ -72,7 +72,7 @@ namespace Grasshopper.Kernel
 
     public abstract partial class GH_DocumentObject : IGH_DocumentObject
     {
-        private IGH_Attributes m_attributes;
+        protected IGH_Attributes m_attributes;
         internal GH_Document m_document;
 
         protected GH_DocumentObject(string name, string nickname, string description, string category, string subCategory)

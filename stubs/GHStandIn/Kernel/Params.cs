@@ -157,16 +157,22 @@ namespace Grasshopper.Kernel
             return GH_Convert.TryCast(item, typeof(T), out object v) ? (IGH_Goo)v : null;
         }
 
+        /// <summary>Sets the item at that index of the branch (a second call for the same index replaces it).</summary>
         public void AddVolatileData(GH_Path path, int index, object data)
         {
-            var goo = data as IGH_Goo ?? GH_Convert.ToGoo(data);
-            var converted = goo == null ? null : Convert(goo) ?? goo;
-            m_data.Append(converted, path);
+            var branch = m_data.EnsurePath(path);
+            while (branch.Count <= index) branch.Add(null);
+            branch[index] = ToOwnGoo(data);
         }
         public void AddVolatileDataList(GH_Path path, System.Collections.IEnumerable list)
         {
             m_data.EnsurePath(path);
-            foreach (var item in list) AddVolatileData(path, 0, item);
+            foreach (var item in list) m_data.Append(ToOwnGoo(item), path);
+        }
+        private IGH_Goo ToOwnGoo(object data)
+        {
+            var goo = data as IGH_Goo ?? GH_Convert.ToGoo(data);
+            return goo == null ? null : Convert(goo) ?? goo;
         }
 
         /// <summary>A floating parameter collects its data when the document solves it.</summary>
