@@ -79,7 +79,9 @@ namespace GalneTix.Utils{
             // Close() on a form shown with ShowDialog returns DialogResult.Cancel, because no
             // DialogResult is set.
             closeButton.Click += (sender, e) => this.Close();
-            tableLayoutPanel.Controls.Add(closeButton, 1, 1);
+            // The button spans the whole bottom row from column 0; a span running past the last
+            // column is refused by some WinForms layouts (Mono's) and the dialog never opens.
+            tableLayoutPanel.Controls.Add(closeButton, 0, 1);
             tableLayoutPanel.SetColumnSpan(closeButton, 2);
         }
     }
@@ -143,7 +145,7 @@ namespace GalneTix.Utils{
                 Dock = DockStyle.Right
             };
             closeButton.Click += (sender, e) => this.Close();
-            tableLayoutPanel.Controls.Add(closeButton, 1, 1);
+            tableLayoutPanel.Controls.Add(closeButton, 0, 1);
             tableLayoutPanel.SetColumnSpan(closeButton, 2);  
         }
     }

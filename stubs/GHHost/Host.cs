@@ -352,6 +352,12 @@ namespace GHHost
             sb.AppendLine($"== {obj.Name} ({obj.NickName})" + (obj is IGH_Component c0 && !string.IsNullOrEmpty(c0.Message) ? $"  Message: {c0.Message}" : ""));
             foreach (var level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })
                 foreach (var m in obj.RuntimeMessages(level)) sb.AppendLine($"  {level}: {m}");
+            if (obj is IGH_Param floating)
+            {
+                string Name(IGH_Param p) => (p.GetType().GetProperty("Owner")?.GetValue(p) is IGH_DocumentObject o ? o.NickName + "." : "") + p.NickName;
+                if (floating.SourceCount > 0) sb.AppendLine($"  from: {string.Join(", ", floating.Sources.Select(Name))}");
+                if (floating.Recipients.Count > 0) sb.AppendLine($"  to: {string.Join(", ", floating.Recipients.Select(Name))}");
+            }
             if (obj is GH_ValueList list)
                 foreach (var item in list.ListItems) sb.AppendLine($"  item {item.Name} = {item.Expression}{(item.Selected ? " (selected)" : "")}");
             if (obj is IGH_Component comp)

@@ -81,6 +81,16 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
             }
         }
 
+        /// <summary>
+        /// Runs a click or menu handler; an exception it throws is printed, as Grasshopper reports one from
+        /// an object's handler, and the run goes on.
+        /// </summary>
+        private static void Report(Action action)
+        {
+            try { action(); }
+            catch (Exception ex) when (!(ex is ArgumentException)) { Console.WriteLine($"-- exception: {ex.GetType().Name}: {ex.Message}"); }
+        }
+
         private static int Run(Host host, string name, List<string> steps)
         {
             var comp = host.Place(name);
@@ -94,7 +104,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
             }
             void EnsureSolved() { if (!solved) SolveAndPrint(); }
             IEnumerable<IGH_ActiveObject> Others() => host.Document.Objects.OfType<IGH_ActiveObject>()
-                .Where(o => o != comp && (o is IGH_Component || o is Grasshopper.Kernel.Special.GH_ValueList));
+                .Where(o => o != comp && (o is IGH_Component || o is IGH_Param));
 
             var pendingIn = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             void FlushInputs()
@@ -121,6 +131,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                     case "--valuelist":
                         FlushInputs();
                         host.WireValueList(comp, key ?? arg, value == null ? new string[0] : value.Split(','));
+                        solved = false;
                         i++;
                         break;
                     case "--select":
@@ -187,7 +198,9 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         FlushInputs();
                         EnsureSolved();
                         Console.WriteLine($"-- menu \"{arg}\"");
-                        if (!Host.RunMenu(comp, arg)) throw new ArgumentException($"No menu item '{arg}'");
+                        bool found = false;
+                        Report(() => found = Host.RunMenu(comp, arg));
+                        if (!found) throw new ArgumentException($"No menu item '{arg}'");
                         SolveAndPrint();
                         i++;
                         break;
@@ -204,8 +217,11 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                             host.Canvas.RenderToBitmap().Dispose();
                             var p = host.ClickPoint(comp, arg);
                             Console.WriteLine($"-- {step.Substring(2)} at {p.X},{p.Y}");
-                            if (step == "--click") { host.Canvas.SendMouseDown(p); host.Canvas.SendMouseUp(p); }
-                            else host.Canvas.SendMouseDoubleClick(p);
+                            Report(() =>
+                            {
+                                if (step == "--click") { host.Canvas.SendMouseDown(p); host.Canvas.SendMouseUp(p); }
+                                else host.Canvas.SendMouseDoubleClick(p);
+                            });
                             host.Pump(0.2);
                             SolveAndPrint();
                             i++;
