@@ -63,6 +63,12 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                 Console.WriteLine("Error: " + ex.Message);
                 return 1;
             }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                // Thrown by Process.Start of a link, which this Mono can't open.
+                Console.WriteLine($"Error: {ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}");
+                return 1;
+            }
         }
 
         private static void PrintList(Host host)
