@@ -29,8 +29,13 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
   --solve                 solve now and print
   --menu TEXT             click the right-click menu item with that text, then solve and print
   --menus                 print the right-click menu
-  --click X,Y|center      mouse down and up at that point of the component's attributes
+  --feed INPUT=a,b        wire a Data parameter holding these values into INPUT, as a panel would (again: new values)
+  --click X,Y|center|bottom  mouse down and up at that point of the component's attributes (bottom: its button row)
   --dblclick X,Y|center   double-click there
+  --close-dialogs SECONDS from now on, close each dialog or window open that long, printing its title
+  --form-select N         select row N of the list in an open window
+  --form-click TEXT       click the button with that text in an open window, then solve and print
+  --clipboard             print the clipboard's text
   --wait SECONDS          keep the UI thread alive so scheduled solutions and background work settle, then print
   --render FILE.png       render the canvas with its objects to a PNG
   --viewshot FILE.png     save what Rhino's active view shows (grid and display conduits) to a PNG; list named views
@@ -64,6 +69,12 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                 Console.WriteLine("Error: " + ex.Message);
                 return 1;
             }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                // Thrown by Process.Start of a link, which this Mono can't open.
+                Console.WriteLine($"Error: {ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}");
+                return 1;
+            }
         }
 
         private static void PrintList(Host host)
@@ -82,6 +93,16 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
             }
         }
 
+        /// <summary>
+        /// Runs a click or menu handler; an exception it throws is printed, as Grasshopper reports one from
+        /// an object's handler, and the run goes on.
+        /// </summary>
+        private static void Report(Action action)
+        {
+            try { action(); }
+            catch (Exception ex) when (!(ex is ArgumentException)) { Console.WriteLine($"-- exception: {ex.GetType().Name}: {ex.Message}"); }
+        }
+
         private static int Run(Host host, string name, List<string> steps)
         {
             var comp = host.Place(name);
@@ -92,15 +113,12 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
             {
                 host.Solve();
                 solved = true;
-                foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != main)) Console.Write(Host.Format(obj));
-                Console.Write(Host.Format(main));
-                foreach (var s in host.Document.Objects.OfType<Grasshopper.Kernel.Special.GH_NumberSlider>())
-                    Console.WriteLine($"== Slider {s.NickName}: {s.Slider.Value} ({s.Slider.Minimum} to {s.Slider.Maximum})");
-                foreach (var input in main.Params.Input)
-                    foreach (var vl in input.Sources.OfType<Grasshopper.Kernel.Special.GH_ValueList>())
-                        Console.WriteLine($"  value list {vl.NickName} -> {input.NickName}: {string.Join(", ", vl.ListItems.Select(it => (it.Selected ? "*" : "") + it.Name))}");
+                foreach (var obj in Others()) Console.Write(Host.Format(obj));
+                if (host.Document.Objects.Contains(main)) Console.Write(Host.Format(main));
             }
             void EnsureSolved() { if (!solved) SolveAndPrint(); }
+            IEnumerable<IGH_ActiveObject> Others() => host.Document.Objects.OfType<IGH_ActiveObject>()
+                .Where(o => o != main && (o is IGH_Component || o is IGH_Param));
 
             var pendingIn = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             void FlushInputs()
@@ -127,6 +145,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                     case "--valuelist":
                         FlushInputs();
                         host.WireValueList(comp, key ?? arg, value == null ? new string[0] : value.Split(','));
+                        solved = false;
                         i++;
                         break;
                     case "--select":
@@ -161,6 +180,30 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                             i++;
                             break;
                         }
+                    case "--feed":
+                        FlushInputs();
+                        host.WireData(comp, key, value.Split(','));
+                        solved = false;
+                        i++;
+                        break;
+                    case "--close-dialogs":
+                        Host.CloseDialogsAfter(double.Parse(arg, CultureInfo.InvariantCulture), title => Console.WriteLine($"-- closed window \"{title}\""));
+                        i++;
+                        break;
+                    case "--form-select":
+                        if (!Host.SelectFormRow(int.Parse(arg))) throw new ArgumentException($"No open window has a list row {arg}");
+                        i++;
+                        break;
+                    case "--form-click":
+                        Console.WriteLine($"-- window button \"{arg}\"");
+                        if (!Host.ClickFormButton(arg)) throw new ArgumentException($"No open window has a button '{arg}'");
+                        host.Pump(0.2);
+                        SolveAndPrint();
+                        i++;
+                        break;
+                    case "--clipboard":
+                        Console.WriteLine("-- clipboard: " + System.Windows.Forms.Clipboard.GetText().Replace("\r", "").Replace("\n", "\\n"));
+                        break;
                     case "--place":
                         {
                             var other = host.Place(arg);
@@ -207,7 +250,9 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         FlushInputs();
                         EnsureSolved();
                         Console.WriteLine($"-- menu \"{arg}\"");
-                        if (!Host.RunMenu(comp, arg)) throw new ArgumentException($"No menu item '{arg}'");
+                        bool found = false;
+                        Report(() => found = Host.RunMenu(comp, arg));
+                        if (!found) throw new ArgumentException($"No menu item '{arg}'");
                         SolveAndPrint();
                         i++;
                         break;
@@ -224,8 +269,11 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                             host.Canvas.RenderToBitmap().Dispose();
                             var p = host.ClickPoint(comp, arg);
                             Console.WriteLine($"-- {step.Substring(2)} at {p.X},{p.Y}");
-                            if (step == "--click") { host.Canvas.SendMouseDown(p); host.Canvas.SendMouseUp(p); }
-                            else host.Canvas.SendMouseDoubleClick(p);
+                            Report(() =>
+                            {
+                                if (step == "--click") { host.Canvas.SendMouseDown(p); host.Canvas.SendMouseUp(p); }
+                                else host.Canvas.SendMouseDoubleClick(p);
+                            });
                             host.Pump(0.2);
                             SolveAndPrint();
                             i++;
@@ -236,7 +284,7 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         EnsureSolved();
                         host.Pump(double.Parse(arg, CultureInfo.InvariantCulture));
                         Console.WriteLine($"-- after waiting {arg} s");
-                        foreach (var obj in host.Document.Objects.OfType<IGH_Component>().Where(o => o != main)) Console.Write(Host.Format(obj));
+                        foreach (var obj in Others()) Console.Write(Host.Format(obj));
                         if (host.Document.Objects.Contains(main)) Console.Write(Host.Format(main));
                         i++;
                         break;

@@ -22,7 +22,7 @@ namespace Grasshopper.Kernel
     public enum GH_ObjectResponse { Ignore, Capture, Release, Handled }
     public enum GH_SolutionPhase { Blank, Collecting, Collected, Computing, Computed, Failed }
 
-    public interface IGH_DocumentObject
+    public partial interface IGH_DocumentObject
     {
         string Name { get; set; }
         string NickName { get; set; }
