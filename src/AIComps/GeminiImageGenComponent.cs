@@ -1,5 +1,4 @@
 using Grasshopper.Kernel;
-using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -1326,7 +1325,6 @@ namespace GalneTix.AIComps
             }
 
             _useApiKeyFromEnv = useEnvKey;
-            _currentModel = model;
 
             // While a run is in flight, only the status output is set. Images and SavePath stay
             // empty until completion.
@@ -1351,6 +1349,8 @@ namespace GalneTix.AIComps
             else if (!_isGenerating && _generatedImage != null && _progressPercentage >= 95)
             {
                 DA.SetData(0, Messages.GenerationCompleted);
+                // Shown once per finished run, so later solves compare inputs and can start anew.
+                _progressPercentage = 0;
                 
                 var imagesList = new List<GH_Image>();
                 if (_generatedImages.Count > 0)
@@ -1372,8 +1372,6 @@ namespace GalneTix.AIComps
             else if (!generate)
             {
                 // Once the trigger goes off after a completed run, the status returns to Ready.
-                // Progress keeps its value, so the completed branch above can still match on later
-                // solves.
                 if (_progressStatus == "Generation completed" || _progressStatus == "Generation completed (forced)")
                 {
                     _progressStatus = Messages.Ready;
@@ -1498,7 +1496,8 @@ namespace GalneTix.AIComps
                         { "topK", topK },
                         { "topP", topP },
                         { "maxOutputTokens", maxTokens },
-                        { "candidateCount", numImages }
+                        { "candidateCount", numImages },
+                        { "model", model }
                     };
 
                     _currentModel = model;
@@ -1690,8 +1689,7 @@ namespace GalneTix.AIComps
             var modelMenu = Menu_AppendItem(menu, "Select Model", null, true);
             foreach (string availableModel in AVAILABLE_MODELS)
             {
-                // The check mark follows _currentModel, which SolveInstance overwrites with the
-                // Model input on the next solve.
+                // The check mark follows _currentModel, the model of the last started run.
                 Menu_AppendItem(modelMenu.DropDown, availableModel, ModelSelectionClicked, true, availableModel == _currentModel);
             }
             
@@ -1800,8 +1798,9 @@ namespace GalneTix.AIComps
         {
             if (sender is ToolStripMenuItem clickedItem)
             {
-                // Uses the menu text, which always comes from AVAILABLE_MODELS.
-                _currentModel = clickedItem.Text;
+                // The menu text, which always comes from AVAILABLE_MODELS, becomes the Model input's
+                // own value, so the next generate sends it (a wired Model input still wins).
+                ((Grasshopper.Kernel.Parameters.Param_String)Params.Input[7]).SetPersistentData(clickedItem.Text);
                 ExpireSolution(true);
             }
         }

@@ -2,7 +2,6 @@ using GalneTix.Utils.GeminiAPI;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Rhino;
-using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -149,7 +149,8 @@ namespace GalneTix.AIComps
             string filename = "";
             string body_file = "";
             string outputPathI = "";
-            string url = "https://api.openai.com/v1/images/generations";
+            // OPENAI_API_BASE_URL points the request at another endpoint (e.g. a local stand-in).
+            string url = (Environment.GetEnvironmentVariable("OPENAI_API_BASE_URL") ?? "https://api.openai.com/v1") + "/images/generations";
             // An empty APIkey input falls back to the OPENAI_API_KEY environment variable; when
             // that is unset, key is null and the request stops with a warning before anything is
             // sent.
@@ -243,9 +244,7 @@ namespace GalneTix.AIComps
 
                     //--------Printing result to PNG file----------
                     string fileNamePNG = filename + ".png";
-                    // The path is joined with a backslash, so Dirpath should not end in one; the
-                    // prompt file uses Path.Combine instead.
-                    outputPathI = Dirpath + $"\\{fileNamePNG}";
+                    outputPathI = Path.Combine(Dirpath, fileNamePNG);
                     resultImageData.Save(outputPathI);
 
                 }

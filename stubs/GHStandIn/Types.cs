@@ -41,11 +41,16 @@ namespace Grasshopper.Kernel.Types
             return false;
         }
 
-        public virtual bool CastTo<Q>(out Q target)
+        public virtual bool CastTo<Q>(ref Q target)
         {
             if (GH_Convert.TryCast(m_value, typeof(Q), out object v)) { target = (Q)v; return true; }
-            target = default(Q);
             return false;
+        }
+
+        bool IGH_Goo.CastTo<Q>(out Q target)
+        {
+            target = default(Q);
+            return CastTo(ref target);
         }
     }
 

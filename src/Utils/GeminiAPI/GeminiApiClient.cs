@@ -18,7 +18,8 @@ namespace GalneTix.Utils.GeminiAPI
     public class GeminiApiClient : IDisposable
     {
         // Configuration
-        private readonly string _apiBaseUrl = "https://generativelanguage.googleapis.com/v1beta";
+        // GEMINI_API_BASE_URL points the client at another endpoint (e.g. a local stand-in).
+        private readonly string _apiBaseUrl = Environment.GetEnvironmentVariable("GEMINI_API_BASE_URL") ?? "https://generativelanguage.googleapis.com/v1beta";
         private readonly string _defaultModel = "gemini-2.0-flash-exp-image-generation";
         private string _apiKey = string.Empty;
 

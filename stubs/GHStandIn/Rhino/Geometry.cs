@@ -363,8 +363,8 @@ namespace Rhino.Geometry
 
     public partial class Mesh : GeometryBase
     {
-        public List<Point3d> Vertices { get; } = new List<Point3d>();
-        public List<int[]> Faces { get; } = new List<int[]>();
+        public Collections.MeshVertexList Vertices { get; } = new Collections.MeshVertexList();
+        public Collections.MeshFaceList Faces { get; } = new Collections.MeshFaceList();
         public override IEnumerable<Point3d> DefiningPoints() => Vertices;
     }
 }
