@@ -12,9 +12,6 @@ namespace GalneTix.AIComps
 {
     public class LaunchSDlocComponent : GH_Component
     {
-        // The web UI started by this component; a new one is started only once it has exited.
-        private Process webuiProcess;
-
         public LaunchSDlocComponent() : base("LaunchSD_loc", "LA_LaunchSD_loc",
                 "This component points the AI components at your local Stable Diffusion web UI folder " +
                 "(styles.csv, ControlNet version) and launches it with the API enabled " +
@@ -68,44 +65,36 @@ namespace GalneTix.AIComps
             }
             else if (launch)
             {
-                if (webuiProcess != null && !webuiProcess.HasExited)
+                bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+                string script = Path.Combine(sdFolder, windows ? "webui-user.bat" : "webui.sh");
+
+                // Each flag and each path is one argument; a path with spaces is quoted.
+                List<string> args = new List<string> { "--api" };
+                args.AddRange(ModelPathsShared.GenerateModelPathArgumentsList());
+                string argLine = string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
+
+                try
                 {
-                    this.AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Stable Diffusion is already launched");
-                    status.Add($"Already launched (process {webuiProcess.Id})");
+                    if (!File.Exists(script))
+                    {
+                        throw new FileNotFoundException("Start script not found: " + script);
+                    }
+                    ProcessStartInfo startInfo = new ProcessStartInfo
+                    {
+                        FileName = windows ? "cmd.exe" : "bash",
+                        // The script is named relative to the web UI folder, its working directory.
+                        Arguments = (windows ? "/c " : "") + Path.GetFileName(script) + " " + argLine,
+                        WorkingDirectory = sdFolder,
+                        UseShellExecute = false
+                    };
+                    Process webuiProcess = Process.Start(startInfo);
+                    this.AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Stable Diffusion launched");
+                    status.Add($"Launched {Path.GetFileName(script)} (process {webuiProcess.Id}): {argLine}");
                 }
-                else
+                catch (Exception ex)
                 {
-                    bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-                    string script = Path.Combine(sdFolder, windows ? "webui-user.bat" : "webui.sh");
-
-                    // Each flag and each path is one argument; a path with spaces is quoted.
-                    List<string> args = new List<string> { "--api" };
-                    args.AddRange(ModelPathsShared.GenerateModelPathArgumentsList());
-                    string argLine = string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
-
-                    try
-                    {
-                        if (!File.Exists(script))
-                        {
-                            throw new FileNotFoundException("Start script not found: " + script);
-                        }
-                        ProcessStartInfo startInfo = new ProcessStartInfo
-                        {
-                            FileName = windows ? "cmd.exe" : "bash",
-                            // The script is named relative to the web UI folder, its working directory.
-                            Arguments = (windows ? "/c " : "") + Path.GetFileName(script) + " " + argLine,
-                            WorkingDirectory = sdFolder,
-                            UseShellExecute = false
-                        };
-                        webuiProcess = Process.Start(startInfo);
-                        this.AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Stable Diffusion launched");
-                        status.Add($"Launched {Path.GetFileName(script)} (process {webuiProcess.Id}): {argLine}");
-                    }
-                    catch (Exception ex)
-                    {
-                        this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to launch Stable Diffusion: " + ex.Message);
-                        status.Add("Launch failed: " + ex.Message);
-                    }
+                    this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to launch Stable Diffusion: " + ex.Message);
+                    status.Add("Launch failed: " + ex.Message);
                 }
             }
             else

@@ -229,7 +229,7 @@ namespace GalneTix.Tests
         }
 
         [Fact]
-        public void LaunchSdReportsAMissingFolderOrScriptAndLaunchesOnlyOnce()
+        public void LaunchSdReportsAMissingFolderOrScript()
         {
             string dir = TestHost.TempDir();
             var host = TestHost.New();
@@ -244,8 +244,6 @@ namespace GalneTix.Tests
             File.WriteAllText(Path.Combine(dir, "webui.sh"), "sleep 3\n");
             host.Document.NewSolution(true);
             Assert.Contains("Launched webui.sh", TestHost.Out(launcher, 0).Single());
-            host.Document.NewSolution(true);
-            Assert.Contains("Already launched (process ", TestHost.Out(launcher, 0).Single());
         }
 
         [Fact]
