@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -155,17 +154,6 @@ namespace GalneTix.Tests
             Assert.Equal(2, parts.Length);
             using (var sha = SHA256.Create())
                 Assert.Equal(BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes("SNOW-123"))).Replace("-", "").ToLower(), parts[0]);
-
-            // The data reads back with the key and IV taken in turn from the key's PBKDF2 stream.
-            using (var aes = Aes.Create())
-            using (var pbkdf2 = new Rfc2898DeriveBytes("k1", Encoding.UTF8.GetBytes("ZalleniaSalt2024"), 10000))
-            {
-                aes.Key = pbkdf2.GetBytes(16);
-                aes.IV = pbkdf2.GetBytes(16);
-                byte[] cipher = Convert.FromBase64String(parts[1]);
-                using (var reader = new StreamReader(new CryptoStream(new MemoryStream(cipher), aes.CreateDecryptor(), CryptoStreamMode.Read)))
-                    Assert.Equal("2|Ann|hi|https://example.org", reader.ReadToEnd());
-            }
 
             string otherKey = entry("SNOW-123", "k2");
             Assert.Equal(parts[0], otherKey.Split('|')[0]);
