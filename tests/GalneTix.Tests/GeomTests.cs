@@ -13,7 +13,7 @@ namespace GalneTix.Tests
         private static readonly Point3d[] TetraPts = { new Point3d(1, 1, 1), new Point3d(1, -1, -1), new Point3d(-1, 1, -1), new Point3d(-1, -1, 1) };
 
         private static object[] Vals(GH_Component comp, int output) =>
-            comp.Params.Output[output].VolatileData.AllGoo.Select(g => g?.ScriptVariable()).ToArray();
+            comp.Params.Output[output].VolatileData.AllData(false).Select(g => g?.ScriptVariable()).ToArray();
 
         private static bool Encloses(Sphere s, params Point3d[] pts) => pts.All(p => p.DistanceTo(s.Center) <= s.Radius);
 

@@ -34,7 +34,7 @@ namespace GalneTix.Tests
         }
 
         public static string[] Out(GH_Component comp, int output) =>
-            comp.Params.Output[output].VolatileData.AllGoo.Select(Host.Describe).ToArray();
+            comp.Params.Output[output].VolatileData.AllData(false).Select(Host.Describe).ToArray();
 
         public static string TempDir()
         {

@@ -69,8 +69,7 @@ namespace Grasshopper.Kernel
 
         private void SetOwner(IGH_Param param)
         {
-            var prop = param.GetType().GetProperty("Owner");
-            prop?.SetValue(param, m_owner);
+            if (param is IGH_ParamRecipients p) p.Owner = m_owner;
         }
     }
 
@@ -315,7 +314,7 @@ namespace Grasshopper.Kernel
             return false;
         }
 
-        private List<IGH_Goo> Items(IGH_Param param) => param.VolatileData.AllGoo.ToList();
+        private List<IGH_Goo> Items(IGH_Param param) => param.VolatileData.AllData(false).ToList();
 
         public bool GetData<T>(int index, ref T destination)
         {

@@ -33,7 +33,6 @@ namespace Grasshopper.Kernel.Data
         int PathCount { get; }
         int DataCount { get; }
         IList get_Branch(GH_Path path);
-        IEnumerable<IGH_Goo> AllGoo { get; }
     }
 
     public partial class GH_Structure<T> : IGH_Structure where T : IGH_Goo
@@ -52,7 +51,6 @@ namespace Grasshopper.Kernel.Data
         public List<T> get_Branch(int index) => Branches[index];
         public bool PathExists(GH_Path path) => _branches.ContainsKey(path);
         public IEnumerable<T> AllData(bool skipNulls) => _branches.Values.SelectMany(b => b).Where(x => !skipNulls || x != null);
-        public IEnumerable<IGH_Goo> AllGoo => _branches.Values.SelectMany(b => b).Cast<IGH_Goo>();
         public List<T> FlattenData() => AllData(false).ToList();
 
         public List<T> EnsurePath(GH_Path path)

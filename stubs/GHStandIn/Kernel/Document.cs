@@ -120,8 +120,7 @@ namespace Grasshopper.Kernel
 
         private static IGH_DocumentObject TopLevel(IGH_DocumentObject obj)
         {
-            if (obj is IGH_Param p && p.GetType().GetProperty("Owner")?.GetValue(p) is GH_Component owner) return owner;
-            return obj;
+            return (obj as IGH_ParamRecipients)?.Owner ?? obj;
         }
 
         private static IEnumerable<IGH_Param> Outputs(IGH_DocumentObject obj)

@@ -49,6 +49,7 @@ namespace Grasshopper.Kernel
         /// <summary>The component that holds this parameter; null for a floating one.</summary>
         public GH_Component Owner { get; internal set; }
         List<IGH_Param> IGH_ParamRecipients.RecipientList => m_recipients;
+        GH_Component IGH_ParamRecipients.Owner { get => Owner; set => Owner = value; }
         public GH_ParamAccess Access { get; set; }
         public bool Optional { get; set; }
         public GH_DataMapping DataMapping { get; set; }
@@ -185,10 +186,11 @@ namespace Grasshopper.Kernel
         #endregion
     }
 
-    /// <summary>Gives access to the list that Recipients reads.</summary>
+    /// <summary>Gives the stand-in access to the list that Recipients reads and to the owning component.</summary>
     internal interface IGH_ParamRecipients
     {
         List<IGH_Param> RecipientList { get; }
+        GH_Component Owner { get; set; }
     }
 
     public abstract partial class GH_PersistentParam<T> : GH_Param<T> where T : class, IGH_Goo
