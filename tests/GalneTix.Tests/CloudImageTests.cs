@@ -27,12 +27,8 @@ namespace GalneTix.Tests
             return (host, host.Place(name), TestHost.TempDir());
         }
 
-        private static void PumpUntil(Host host, Func<bool> done)
-        {
-            var end = DateTime.Now.AddSeconds(60);
-            while (!done() && DateTime.Now < end) host.Pump(0.1);
-            Assert.True(done(), "background work did not finish");
-        }
+        private static void PumpUntil(Host host, Func<bool> done) =>
+            Assert.True(TestHost.PumpUntil(host, done, 60), "background work did not finish");
 
         private static string Status(GH_Component comp) => TestHost.Out(comp, 0).FirstOrDefault();
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -36,25 +35,16 @@ namespace GalneTix.Tests
         private static string[] Levels(Grasshopper.Kernel.GH_Component comp) =>
             Enumerable.Range(1, 9).Select(i => TestHost.Out(comp, i).Single()).ToArray();
 
-        /// <summary>Runs the action on its own UI thread; unless told not to, a WinForms timer closes every form it opens (message boxes too).</summary>
+        /// <summary>Runs the action on its own UI thread; unless told not to, the host closes every form it opens (message boxes too).</summary>
         private static List<string> RunClosingForms(Action action, bool closeForms = true)
         {
             var seen = new List<string>();
             Exception error = null;
             var thread = new Thread(() =>
             {
-                var timer = new System.Windows.Forms.Timer { Interval = 200 };
-                timer.Tick += (s, e) =>
-                {
-                    foreach (Form f in new ArrayList(Application.OpenForms))
-                    {
-                        seen.Add(f.Text);
-                        f.Close();
-                    }
-                };
-                if (closeForms) timer.Start();
+                var timer = closeForms ? Host.CloseDialogsAfter(0.2, seen.Add) : null;
                 try { action(); } catch (Exception ex) { error = ex; }
-                timer.Stop();
+                timer?.Stop();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();

@@ -36,6 +36,14 @@ namespace GalneTix.Tests
         public static string[] Out(GH_Component comp, int output) =>
             comp.Params.Output[output].VolatileData.AllData(false).Select(Host.Describe).ToArray();
 
+        /// <summary>Keeps the host's UI thread alive until done() holds or the time runs out; returns done().</summary>
+        public static bool PumpUntil(Host host, Func<bool> done, double seconds)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end) host.Pump(0.05);
+            return done();
+        }
+
         public static string TempDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "galnetix-tests", Guid.NewGuid().ToString("N"));

@@ -23,12 +23,6 @@ namespace GalneTix.Tests
             return TestHost.New();
         }
 
-        private static void PumpUntil(Host host, Func<bool> done, double seconds = 30)
-        {
-            var end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end) host.Pump(0.05);
-        }
-
         /// <summary>Pixels of the frame colour on the middle row and middle column.</summary>
         private static int FramePixels(Bitmap bmp)
         {
@@ -160,7 +154,7 @@ namespace GalneTix.Tests
                     pulses.Add($"{TestHost.Out(comp, 0)[0]} {TestHost.Out(comp, 1)[0]} {viewport.CameraTarget}");
             };
             host.Solve();
-            PumpUntil(host, () => comp.Message == "Completed!");
+            TestHost.PumpUntil(host, () => comp.Message == "Completed!", 30);
 
             Assert.Equal(new[] { "wide 2 20,10,0", "tall 0.5 15,40,0" }, pulses.Distinct().ToArray());
             Assert.Equal(start, viewport.CameraTarget);
@@ -183,7 +177,7 @@ namespace GalneTix.Tests
             Host.SetInput(comp, "Run", "true");
             host.Solve();
             Assert.Equal("Processing...", comp.Message);
-            PumpUntil(host, () => comp.Message == "Ready" && TestHost.Out(comp, 1).Length == 2);
+            TestHost.PumpUntil(host, () => comp.Message == "Ready" && TestHost.Out(comp, 1).Length == 2, 30);
 
             string grey = Path.Combine(dir, "masks", "GrayMsk_m_150_0.2_5_3.png");
             string blur = Path.Combine(dir, "masks", "BlurMsk_m_150_0.2_5_3.png");
