@@ -181,6 +181,7 @@ namespace GHHost
             return list;
         }
 
+        /// <summary>Places a number slider beside the component and wires it into the input (none: left unwired).</summary>
         public GH_NumberSlider WireSlider(GH_Component comp, string input, decimal value, decimal min, decimal max)
         {
             var slider = new GH_NumberSlider();
@@ -189,7 +190,7 @@ namespace GHHost
             slider.SetSliderValue(value);
             slider.Attributes.Pivot = new PointF(comp.Attributes.Pivot.X - 160, comp.Attributes.Pivot.Y + 30);
             Document.AddObject(slider, false);
-            Input(comp, input).AddSource(slider);
+            if (input != null) Input(comp, input).AddSource(slider);
             return slider;
         }
 
@@ -373,6 +374,8 @@ namespace GHHost
             }
             if (obj is GH_ValueList list)
                 foreach (var item in list.ListItems) sb.AppendLine($"  item {item.Name} = {item.Expression}{(item.Selected ? " (selected)" : "")}");
+            if (obj is GH_NumberSlider slider)
+                sb.AppendLine($"  value {slider.Slider.Value} ({slider.Slider.Minimum} to {slider.Slider.Maximum})");
             if (obj is IGH_Component comp)
             {
                 foreach (var output in comp.Params.Output)

@@ -162,21 +162,12 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                             break;
                         }
                     case "--slider":
+                    case "--namedslider":
                         {
                             FlushInputs();
                             var n = value.Split(',').Select(s => decimal.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-                            host.WireSlider(comp, key, n[0], n.Length > 1 ? n[1] : Math.Min(0, n[0]), n.Length > 2 ? n[2] : Math.Max(100, n[0]));
-                            i++;
-                            break;
-                        }
-                    case "--namedslider":
-                        {
-                            var n = value.Split(',').Select(s => decimal.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-                            var slider = new Grasshopper.Kernel.Special.GH_NumberSlider { NickName = key };
-                            slider.Slider.Minimum = n.Length > 1 ? n[1] : Math.Min(0, n[0]);
-                            slider.Slider.Maximum = n.Length > 2 ? n[2] : Math.Max(100, n[0]);
-                            slider.SetSliderValue(n[0]);
-                            host.Document.AddObject(slider, false);
+                            var slider = host.WireSlider(comp, step == "--slider" ? key : null, n[0], n.Length > 1 ? n[1] : Math.Min(0, n[0]), n.Length > 2 ? n[2] : Math.Max(100, n[0]));
+                            if (step == "--namedslider") slider.NickName = key;
                             i++;
                             break;
                         }
