@@ -129,12 +129,7 @@ namespace GalneTix.Functions
             steps.Add(total);
             while (total > 9)
             {
-                int digitSum = 0;
-                for (int rest = total; rest > 0; rest /= 10)
-                {
-                    digitSum += rest % 10;
-                }
-                total = digitSum;
+                total = DigitSum(total);
                 steps.Add(total);
             }
 
@@ -200,15 +195,20 @@ namespace GalneTix.Functions
             int reduced = value;
             while (reduced > 9)
             {
-                int digitSum = 0;
-                for (int rest = reduced; rest > 0; rest /= 10)
-                {
-                    digitSum += rest % 10;
-                }
-                reduced = digitSum;
+                reduced = DigitSum(reduced);
             }
 
             return reduced;
+        }
+
+        private static int DigitSum(int value)
+        {
+            int digitSum = 0;
+            for (int rest = value; rest > 0; rest /= 10)
+            {
+                digitSum += rest % 10;
+            }
+            return digitSum;
         }
 
         #endregion
