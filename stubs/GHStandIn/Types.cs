@@ -243,13 +243,6 @@ namespace Grasshopper.Kernel
             }
         }
 
-        public static bool ToString(object data, out string destination, GH_Conversion conversion_level)
-        {
-            bool ok = TryCast(data, typeof(string), out object v);
-            destination = ok ? (string)v : null;
-            return ok;
-        }
-
         /// <summary>
         /// Converts a goo or plain value into the target type as Grasshopper's automatic casts do:
         /// text to number/integer/boolean, integer to number, number to integer (rounded), anything to text.
@@ -372,6 +365,4 @@ namespace Grasshopper.Kernel
             return false;
         }
     }
-
-    public enum GH_Conversion { Primary, Secondary, Both }
 }

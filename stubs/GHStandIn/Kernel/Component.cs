@@ -61,11 +61,7 @@ namespace Grasshopper.Kernel
             Output.Insert(Math.Min(index, Output.Count), param);
             return true;
         }
-        public bool UnregisterInputParameter(IGH_Param param) => Input.Remove(param);
         public bool UnregisterOutputParameter(IGH_Param param) => Output.Remove(param);
-        public int IndexOfInputParam(string name) => Input.FindIndex(p => p.Name == name);
-        public int IndexOfOutputParam(string name) => Output.FindIndex(p => p.Name == name);
-        public void OnParametersChanged() { }
 
         private void SetOwner(IGH_Param param)
         {
@@ -85,7 +81,6 @@ namespace Grasshopper.Kernel
 
         public GH_ComponentParamServer Params { get; }
         public string Message { get; set; }
-        public int RunCount { get; private set; }
 
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
@@ -148,14 +143,12 @@ namespace Grasshopper.Kernel
                 try
                 {
                     SolveInstance(access);
-                    RunCount++;
                 }
                 catch (Exception ex)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Solution exception:" + ex.Message);
                     break;
                 }
-                if (access.Aborted) break;
             }
             AfterSolveInstance();
             Phase = GH_SolutionPhase.Computed;
@@ -166,9 +159,6 @@ namespace Grasshopper.Kernel
             foreach (var p in Params.Input) p.ClearData();
             foreach (var p in Params.Output) p.ClearData();
         }
-
-        public override bool Write(GH_IO.Serialization.GH_IWriter writer) => base.Write(writer);
-        public override bool Read(GH_IO.Serialization.GH_IReader reader) => base.Read(reader);
 
         #region Parameter managers
         public abstract partial class GH_ParamManager
@@ -245,7 +235,6 @@ namespace Grasshopper.Kernel
             internal GH_InputParamManager(GH_Component owner) : base(owner) { }
             protected override List<IGH_Param> List => m_owner.Params.Input;
             protected override void Register(IGH_Param param) => m_owner.Params.RegisterInputParam(param);
-            public void HideParameter(int index) { }
         }
 
         public partial class GH_OutputParamManager : GH_ParamManager
@@ -253,7 +242,6 @@ namespace Grasshopper.Kernel
             internal GH_OutputParamManager(GH_Component owner) : base(owner) { }
             protected override List<IGH_Param> List => m_owner.Params.Output;
             protected override void Register(IGH_Param param) => m_owner.Params.RegisterOutputParam(param);
-            public void HideParameter(int index) { }
         }
         #endregion
     }
@@ -273,9 +261,6 @@ namespace Grasshopper.Kernel
         bool SetDataList(string paramName, IEnumerable data);
         bool SetDataTree(int paramIndex, IGH_Structure tree);
         bool SetDataTree(int paramIndex, IGH_DataTree tree);
-        void AbortComponentSolution();
-        void DisableGapLogic();
-        void DisableGapLogic(int paramIndex);
     }
 
     /// <summary>A tree of plain values that SetDataTree can take (Grasshopper.DataTree implements it).</summary>
@@ -291,7 +276,6 @@ namespace Grasshopper.Kernel
         private readonly int m_iterations;
         internal GH_DataAccess(GH_Component owner, int iterations) { m_owner = owner; m_iterations = iterations; }
         public int Iteration { get; internal set; }
-        internal bool Aborted { get; private set; }
 
         private IGH_Param Input(int index) => m_owner.Params.Input[index];
         private int InputIndex(string name)
@@ -389,8 +373,5 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public void AbortComponentSolution() { Aborted = true; }
-        public void DisableGapLogic() { }
-        public void DisableGapLogic(int paramIndex) { }
     }
 }

@@ -49,9 +49,7 @@ namespace Grasshopper.Kernel.Data
         public List<T> this[GH_Path path] => _branches.TryGetValue(path, out var b) ? b : null;
         public IList get_Branch(GH_Path path) => this[path];
         public List<T> get_Branch(int index) => Branches[index];
-        public bool PathExists(GH_Path path) => _branches.ContainsKey(path);
         public IEnumerable<T> AllData(bool skipNulls) => _branches.Values.SelectMany(b => b).Where(x => !skipNulls || x != null);
-        public List<T> FlattenData() => AllData(false).ToList();
 
         public List<T> EnsurePath(GH_Path path)
         {
@@ -88,7 +86,6 @@ namespace Grasshopper
         }
         public void Add(T data, GH_Path path) => EnsurePath(path).Add(data);
         public void AddRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
-        public bool PathExists(GH_Path path) => _branches.ContainsKey(path);
         public IEnumerable<T> AllData() => _branches.Values.SelectMany(b => b);
     }
 }

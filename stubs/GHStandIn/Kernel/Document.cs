@@ -39,13 +39,7 @@ namespace Grasshopper.Kernel
         public List<IGH_DocumentObject> Objects => m_objects.ToList();
         public int ObjectCount => m_objects.Count;
         public GH_SolutionState SolutionState { get; private set; } = GH_SolutionState.Idle;
-        public bool Enabled { get; set; } = true;
-        public string DisplayName { get; set; } = "Untitled";
-        public string FilePath { get; set; }
-        public bool IsScheduled => m_schedule.Count > 0;
 
-        public event EventHandler<GH_DocObjectEventArgs> ObjectsAdded;
-        public event EventHandler<GH_DocObjectEventArgs> ObjectsDeleted;
         public event EventHandler SolutionEnd;
 
         public bool AddObject(IGH_DocumentObject obj, bool update) => AddObject(obj, update, m_objects.Count);
@@ -56,7 +50,6 @@ namespace Grasshopper.Kernel
             if (obj is GH_DocumentObject d) d.m_document = this;
             obj.Attributes.PerformLayout();
             obj.AddedToDocument(this);
-            ObjectsAdded?.Invoke(this, new GH_DocObjectEventArgs(this, obj));
             if (update) obj.ExpireSolution(true);
             return true;
         }
@@ -72,14 +65,11 @@ namespace Grasshopper.Kernel
             }
             obj.RemovedFromDocument(this);
             if (obj is GH_DocumentObject d) d.m_document = null;
-            ObjectsDeleted?.Invoke(this, new GH_DocObjectEventArgs(this, obj));
             if (update) NewSolution(false);
             return true;
         }
 
-        public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly) => m_objects.FirstOrDefault(o => o.InstanceGuid == id);
         public List<IGH_DocumentObject> SelectedObjects() => m_objects.Where(o => o.Attributes.Selected).ToList();
-        public IEnumerable<IGH_ActiveObject> ActiveObjects() => m_objects.OfType<IGH_ActiveObject>();
 
         public void ScheduleSolution(int delay) => ScheduleSolution(delay, null);
         public void ScheduleSolution(int delay, GH_ScheduleDelegate callback)
@@ -164,13 +154,6 @@ namespace Grasshopper.Kernel
         }
     }
 
-    public partial class GH_DocObjectEventArgs : EventArgs
-    {
-        public GH_DocObjectEventArgs(GH_Document doc, IGH_DocumentObject obj) { Document = doc; Objects = new List<IGH_DocumentObject> { obj }; }
-        public GH_Document Document { get; }
-        public IList<IGH_DocumentObject> Objects { get; }
-    }
-
     public partial class GH_ComponentServer
     {
         private readonly Dictionary<string, string> m_shortNames = new Dictionary<string, string>();
@@ -186,10 +169,6 @@ namespace Grasshopper.Kernel
 
         /// <summary>Every registered object proxy, by ComponentGuid.</summary>
         public List<IGH_ObjectProxy> ObjectProxies { get; } = new List<IGH_ObjectProxy>();
-        public IGH_ObjectProxy FindObjectByName(string name, bool ignoreCase, bool ignoreSpaces) =>
-            ObjectProxies.FirstOrDefault(p => string.Equals(p.Desc.Name, name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
-                                           || string.Equals(p.Desc.NickName, name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
-        public IGH_DocumentObject EmitObject(Guid id) => ObjectProxies.FirstOrDefault(p => p.Guid == id)?.CreateInstance();
     }
 
     public interface IGH_ObjectProxy
@@ -228,7 +207,6 @@ namespace Grasshopper
         public static GH_ComponentServer ComponentServer { get; } = new GH_ComponentServer();
         public static GH_Canvas ActiveCanvas { get; set; }
         public static GH_DocumentServer DocumentServer { get; } = new GH_DocumentServer();
-        public static System.Windows.Forms.Form DocumentEditor { get; set; }
         public static void RedrawCanvas() => ActiveCanvas?.Invalidate();
     }
 

@@ -1,7 +1,6 @@
 // Stand-in for GH_IO.Serialization (Grasshopper's archive): an in-memory archive of named values that round-trips.
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 
 namespace GH_IO.Serialization
 {
@@ -18,7 +17,6 @@ namespace GH_IO.Serialization
         void SetDouble(string itemName, double itemValue);
         void SetString(string itemName, string itemValue);
         void SetGuid(string itemName, Guid itemValue);
-        void SetDrawingColor(string itemName, Color itemValue);
     }
 
     public interface GH_IReader
@@ -28,12 +26,7 @@ namespace GH_IO.Serialization
         int GetInt32(string itemName);
         double GetDouble(string itemName);
         string GetString(string itemName);
-        Guid GetGuid(string itemName);
-        Color GetDrawingColor(string itemName);
         bool TryGetBoolean(string itemName, ref bool value);
-        bool TryGetInt32(string itemName, ref int value);
-        bool TryGetDouble(string itemName, ref double value);
-        bool TryGetString(string itemName, ref string value);
     }
 
     /// <summary>One named chunk of the archive; writer and reader at once.</summary>
@@ -50,7 +43,6 @@ namespace GH_IO.Serialization
         public void SetDouble(string itemName, double itemValue) => _items[itemName] = itemValue;
         public void SetString(string itemName, string itemValue) => _items[itemName] = itemValue;
         public void SetGuid(string itemName, Guid itemValue) => _items[itemName] = itemValue;
-        public void SetDrawingColor(string itemName, Color itemValue) => _items[itemName] = itemValue;
 
         public bool ItemExists(string itemName) => _items.ContainsKey(itemName);
         private T Get<T>(string itemName)
@@ -62,8 +54,6 @@ namespace GH_IO.Serialization
         public int GetInt32(string itemName) => Get<int>(itemName);
         public double GetDouble(string itemName) => Get<double>(itemName);
         public string GetString(string itemName) => Get<string>(itemName);
-        public Guid GetGuid(string itemName) => Get<Guid>(itemName);
-        public Color GetDrawingColor(string itemName) => Get<Color>(itemName);
         private bool TryGet<T>(string itemName, ref T value)
         {
             if (!(_items.TryGetValue(itemName, out object v) && v is T t)) return false;
@@ -71,9 +61,6 @@ namespace GH_IO.Serialization
             return true;
         }
         public bool TryGetBoolean(string itemName, ref bool value) => TryGet(itemName, ref value);
-        public bool TryGetInt32(string itemName, ref int value) => TryGet(itemName, ref value);
-        public bool TryGetDouble(string itemName, ref double value) => TryGet(itemName, ref value);
-        public bool TryGetString(string itemName, ref string value) => TryGet(itemName, ref value);
 
         /// <summary>The chunk as text, one "type name value" line an item.</summary>
         public string Serialize()
@@ -81,9 +68,8 @@ namespace GH_IO.Serialization
             var sb = new System.Text.StringBuilder();
             foreach (var kv in _items)
             {
-                string type = kv.Value is bool ? "bool" : kv.Value is int ? "int" : kv.Value is double ? "double" : kv.Value is Guid ? "guid" : kv.Value is Color ? "color" : "string";
-                string value = kv.Value is double d ? d.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
-                    : kv.Value is Color c ? c.ToArgb().ToString() : Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture);
+                string type = kv.Value is bool ? "bool" : kv.Value is int ? "int" : kv.Value is double ? "double" : kv.Value is Guid ? "guid" : "string";
+                string value = kv.Value is double d ? d.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture);
                 sb.Append(type).Append('\t').Append(Escape(kv.Key)).Append('\t').Append(Escape(value)).Append('\n');
             }
             return sb.ToString();
@@ -104,7 +90,6 @@ namespace GH_IO.Serialization
                     case "int": chunk.SetInt32(name, int.Parse(value, inv)); break;
                     case "double": chunk.SetDouble(name, double.Parse(value, inv)); break;
                     case "guid": chunk.SetGuid(name, Guid.Parse(value)); break;
-                    case "color": chunk.SetDrawingColor(name, Color.FromArgb(int.Parse(value, inv))); break;
                     default: chunk.SetString(name, value); break;
                 }
             }

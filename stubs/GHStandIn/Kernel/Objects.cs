@@ -113,7 +113,6 @@ namespace Grasshopper.Kernel
         {
             OnPingDocument()?.ExpireObject(this, recompute);
         }
-        public virtual void ExpirePreview(bool redraw) { }
 
         public event EventHandler<GH_ObjectChangedEventArgs> ObjectChanged;
         protected void OnObjectChanged(string what) => ObjectChanged?.Invoke(this, new GH_ObjectChangedEventArgs(this, what));
@@ -208,7 +207,6 @@ namespace Grasshopper.Kernel
 
         public GH_RuntimeMessageLevel RuntimeMessageLevel => m_messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : m_messages.Max(m => m.Key);
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => m_messages.Where(m => m.Key == level).Select(m => m.Value).ToList();
-        public IList<KeyValuePair<GH_RuntimeMessageLevel, string>> AllRuntimeMessages => m_messages.ToList();
 
         public virtual void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text)
         {
