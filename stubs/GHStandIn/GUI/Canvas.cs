@@ -18,9 +18,6 @@ namespace Grasshopper.GUI.Canvas
             CanvasLocation = canvasLocation; Button = button; Clicks = clicks;
         }
         public PointF CanvasLocation { get; }
-        public float CanvasX => CanvasLocation.X;
-        public float CanvasY => CanvasLocation.Y;
-        public Point ControlLocation => Point.Round(CanvasLocation);
         public MouseButtons Button { get; }
         public int Clicks { get; }
     }
@@ -36,7 +33,6 @@ namespace Grasshopper.GUI.Canvas
 
         public GH_Document Document { get; set; }
         public Graphics Graphics { get; private set; }
-        public bool IsDocument => Document != null;
 
         protected override void OnPaint(PaintEventArgs e)
         {

@@ -61,7 +61,6 @@ namespace Grasshopper.Kernel
             Output.Insert(Math.Min(index, Output.Count), param);
             return true;
         }
-        public bool UnregisterOutputParameter(IGH_Param param) => Output.Remove(param);
 
         private void SetOwner(IGH_Param param)
         {
@@ -220,12 +219,6 @@ namespace Grasshopper.Kernel
                 => Add(new Param_Vector(), name, nickname, description, access, null);
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add(new Param_Curve(), name, nickname, description, access, null);
-            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add(new Param_Brep(), name, nickname, description, access, null);
-            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add(new Param_Mesh(), name, nickname, description, access, null);
-            public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add(new Param_Surface(), name, nickname, description, access, null);
             public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add(new Param_Geometry(), name, nickname, description, access, null);
         }

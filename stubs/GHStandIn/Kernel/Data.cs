@@ -15,7 +15,6 @@ namespace Grasshopper.Kernel.Data
         public GH_Path(GH_Path other) { Indices = other.Indices.ToArray(); }
         public int Length => Indices.Length;
         public int this[int index] => Indices[index];
-        public GH_Path AppendElement(int index) => new GH_Path(Indices.Concat(new[] { index }).ToArray());
         public override string ToString() => "{" + string.Join(";", Indices) + "}";
         public override bool Equals(object obj) => obj is GH_Path p && p.Indices.SequenceEqual(Indices);
         public override int GetHashCode() => Indices.Aggregate(17, (h, i) => h * 31 + i);
@@ -59,7 +58,6 @@ namespace Grasshopper.Kernel.Data
         public List<T> EnsurePath(params int[] path) => EnsurePath(new GH_Path(path));
         public void Append(T data) => EnsurePath(new GH_Path(0)).Add(data);
         public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
-        public void AppendRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
         public void Clear() => _branches.Clear();
         public override string ToString() => $"Tree (PathCount={PathCount} DataCount={DataCount})";
     }

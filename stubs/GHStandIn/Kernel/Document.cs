@@ -12,10 +12,7 @@ namespace Grasshopper.Kernel
         public virtual Bitmap Icon => null;
         public virtual string Description => string.Empty;
         public virtual Guid Id => Guid.Empty;
-        public virtual string AuthorName => string.Empty;
-        public virtual string AuthorContact => string.Empty;
         public virtual string Version => string.Empty;
-        public virtual string AssemblyVersion => Version;
     }
 
     public abstract partial class GH_AssemblyPriority

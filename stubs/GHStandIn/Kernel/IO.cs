@@ -36,7 +36,6 @@ namespace GH_IO.Serialization
 
         public GH_Chunk(string name) { Name = name; }
         public string Name { get; }
-        public IEnumerable<string> ItemNames => _items.Keys;
 
         public void SetBoolean(string itemName, bool itemValue) => _items[itemName] = itemValue;
         public void SetInt32(string itemName, int itemValue) => _items[itemName] = itemValue;

@@ -155,14 +155,6 @@ namespace Grasshopper.Kernel
             menu?.Items.Add(separator);
             return separator;
         }
-        public static ToolStripTextBox Menu_AppendTextItem(ToolStrip menu, string text, KeyEventHandler keydown, EventHandler textchanged, bool lockOnFocus)
-        {
-            var box = new ToolStripTextBox { Text = text };
-            if (keydown != null) box.KeyDown += keydown;
-            if (textchanged != null) box.TextChanged += textchanged;
-            menu?.Items.Add(box);
-            return box;
-        }
         #endregion
 
         #region Archive

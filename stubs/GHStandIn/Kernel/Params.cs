@@ -293,24 +293,6 @@ namespace Grasshopper.Kernel.Parameters
         public override Guid ComponentGuid => new Guid("d5967b9f-e8ee-436b-a8ad-29fdcecf32d5");
     }
 
-    public partial class Param_Brep : GH_PersistentParam<GH_Brep>
-    {
-        public Param_Brep() : base("Brep", "Brep", "Contains a collection of Breps", "Params", "Geometry") { }
-        public override Guid ComponentGuid => new Guid("919e146f-30ae-4aae-be34-4d72f555e7da");
-    }
-
-    public partial class Param_Mesh : GH_PersistentParam<GH_Mesh>
-    {
-        public Param_Mesh() : base("Mesh", "Mesh", "Contains a collection of polygon meshes", "Params", "Geometry") { }
-        public override Guid ComponentGuid => new Guid("1e936df3-0eea-4246-8549-514cb8862b7a");
-    }
-
-    public partial class Param_Surface : GH_PersistentParam<GH_Surface>
-    {
-        public Param_Surface() : base("Surface", "Srf", "Contains a collection of generic surfaces", "Params", "Geometry") { }
-        public override Guid ComponentGuid => new Guid("deaf8653-5528-4286-807c-3de8b8dad781");
-    }
-
     public partial class Param_Geometry : GH_PersistentParam<IGH_GeometricGoo>
     {
         public Param_Geometry() : base("Geometry", "Geo", "Contains a collection of generic geometry", "Params", "Geometry") { }

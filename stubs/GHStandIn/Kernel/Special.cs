@@ -49,17 +49,12 @@ namespace Grasshopper.Kernel.Special
         public List<GH_ValueListItem> ListItems { get; } = new List<GH_ValueListItem>();
         public GH_ValueListMode ListMode { get; set; } = GH_ValueListMode.DropDown;
         public List<GH_ValueListItem> SelectedItems => ListItems.Where(i => i.Selected).ToList();
-        public GH_ValueListItem FirstSelectedItem => ListItems.FirstOrDefault(i => i.Selected);
 
         public void SelectItem(int index)
         {
             if (index < 0 || index >= ListItems.Count) return;
             if (ListMode != GH_ValueListMode.CheckList) foreach (var i in ListItems) i.Selected = false;
             ListItems[index].Selected = true;
-        }
-        public void ToggleItem(int index)
-        {
-            if (index >= 0 && index < ListItems.Count) ListItems[index].Selected = !ListItems[index].Selected;
         }
 
         protected override void CollectVolatileData_Custom()
@@ -115,7 +110,6 @@ namespace Grasshopper.Kernel.Special
         public GH_NumberSlider() : base(new GH_InstanceDescription("Number Slider", "Slider", "Numeric slider for single values", "Params", "Input"), GH_ParamAccess.item) { }
         public override Guid ComponentGuid => new Guid("57da07bd-ecab-415d-9d86-af36d7073abc");
         public GH_SliderBase Slider { get; } = new GH_SliderBase();
-        public decimal CurrentValue => Slider.Value;
 
         public bool SetSliderValue(decimal value)
         {

@@ -24,7 +24,6 @@ namespace Rhino.Display
         public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; set; } = "Top";
         public Size Size { get; set; }
-        public bool IsParallelProjection => true;
 
         public Point3d CameraLocation => m_location;
         public Point3d CameraTarget => m_location + m_direction * m_distance;
@@ -121,7 +120,6 @@ namespace Rhino.Display
         public RhinoView(Size size) { ActiveViewport = new RhinoViewport(size); }
 
         public RhinoViewport ActiveViewport { get; }
-        public RhinoViewport MainViewport => ActiveViewport;
         public Color BackgroundColor { get; set; } = Color.FromArgb(160, 160, 160);
 
         /// <summary>The stand-in draws a view only when it is captured.</summary>
