@@ -126,10 +126,7 @@ namespace Rhino.Geometry
         public double Length => T1 - T0;
         public double Mid => (T0 + T1) / 2;
         public bool IsValid => RhMath.IsValidDouble(T0) && RhMath.IsValidDouble(T1);
-        public bool IsIncreasing => T1 > T0;
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
-        public double NormalizedParameterAt(double t) => Length == 0 ? 0 : (t - T0) / Length;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0} To {1}", T0, T1);
     }
 
@@ -195,8 +192,6 @@ namespace Rhino.Geometry
         }
         public int SegmentCount => Math.Max(0, Count - 1);
         public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
-        public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
     }
 
     public partial struct Plane
@@ -247,11 +242,6 @@ namespace Rhino.Geometry
             local = new Point3d(d * XAxis, d * YAxis, d * ZAxis);
             return true;
         }
-        public Point3d ClosestPoint(Point3d p)
-        {
-            RemapToPlaneSpace(p, out Point3d l);
-            return PointAt(l.X, l.Y);
-        }
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
         /// <summary>Rotates the plane about an axis through its origin.</summary>
         public bool Rotate(double angle, Vector3d axis)
@@ -282,7 +272,6 @@ namespace Rhino.Geometry
         public static Circle Unset => new Circle(Plane.Unset, RhMath.UnsetValue);
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.ZAxis;
-        public double Circumference => 2 * Math.PI * Radius;
         public bool IsValid => RhMath.IsValidDouble(Radius) && Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
@@ -304,7 +293,6 @@ namespace Rhino.Geometry
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public Point3d StartPoint => PointAt(AngleDomain.T0);
         public Point3d EndPoint => PointAt(AngleDomain.T1);
-        public Point3d MidPoint => PointAt(AngleDomain.Mid);
         public double Length => Math.Abs(Angle) * Radius;
     }
 
@@ -323,7 +311,6 @@ namespace Rhino.Geometry
         public Sphere(Plane equatorialPlane, double radius) { EquatorialPlane = equatorialPlane; Radius = radius; }
         public static Sphere Unset => new Sphere(Plane.Unset, RhMath.UnsetValue);
         public Point3d Center => EquatorialPlane.Origin;
-        public double Diameter => 2 * Radius;
         public bool IsValid => RhMath.IsValidDouble(Radius) && Radius > 0 && EquatorialPlane.IsValid;
         public BoundingBox BoundingBox => new BoundingBox(Center - new Vector3d(Radius, Radius, Radius), Center + new Vector3d(Radius, Radius, Radius));
         public override string ToString() => $"Sphere C({Center}) R={RhMath.F(Radius)}";
@@ -408,13 +395,6 @@ namespace Rhino.Geometry
                 }
                 return det;
             }
-        }
-
-        public static Transform Translation(Vector3d motion)
-        {
-            var t = Identity;
-            t.M03 = motion.X; t.M13 = motion.Y; t.M23 = motion.Z;
-            return t;
         }
 
         public static Transform Scale(Point3d anchor, double scaleFactor)

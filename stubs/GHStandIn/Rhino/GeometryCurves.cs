@@ -230,7 +230,6 @@ namespace Rhino.Geometry
     {
         private readonly Polyline _points;
         public PolylineCurve(IEnumerable<Point3d> points) { _points = new Polyline(points); }
-        public int PointCount => _points.Count;
         public Point3d Point(int index) => _points[index];
         public override Interval Domain => new Interval(0, Math.Max(1, _points.Count - 1));
         public override Point3d PointAt(double t)
@@ -244,7 +243,6 @@ namespace Rhino.Geometry
         public override double GetLength() => _points.Length;
         public override bool IsClosed => _points.Count > 2 && _points[0].DistanceTo(_points[_points.Count - 1]) < RhMath.ZeroTolerance;
         public override bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline(_points); return true; }
-        public Polyline ToPolyline() => new Polyline(_points);
     }
 
     public partial class ArcCurve : Curve
@@ -253,7 +251,6 @@ namespace Rhino.Geometry
         public ArcCurve(Circle circle) { Arc = new Arc(circle, 2 * Math.PI); }
         public ArcCurve(Arc arc) { Arc = arc; }
         public double Radius => Arc.Radius;
-        public bool IsCompleteCircle => Arc.IsCircle;
         public override Interval Domain => Arc.AngleDomain;
         public override Point3d PointAt(double t) => Arc.PointAt(t);
         internal override IEnumerable<double> SampleParameters()

@@ -124,7 +124,6 @@ namespace Rhino.Geometry
     {
         private readonly Curve _curve;
         internal BrepEdge(Curve curve) { _curve = curve; }
-        public Curve EdgeCurve => _curve;
         public override Interval Domain => _curve.Domain;
         public override Point3d PointAt(double t) => _curve.PointAt(t);
         internal override IEnumerable<double> SampleParameters() => _curve.SampleParameters();
