@@ -398,9 +398,10 @@ public class RandomizerComponent : GH_Component
                 values = new List<double>();
                 List<double> availableValues = new List<double>(uniqueValues);
 
-                // Min caps the loop at the pool size. RemoveAt removes each picked value so it
-                // cannot be drawn again.
-                for (int i = 0; i < Math.Min(maxCount, availableValues.Count); i++)
+                // Min caps the loop at the pool size, taken once before RemoveAt shrinks the pool.
+                // RemoveAt removes each picked value so it cannot be drawn again.
+                int pickCount = Math.Min(maxCount, availableValues.Count);
+                for (int i = 0; i < pickCount; i++)
                 {
                     int randomIndex = _rand.Next(availableValues.Count);
                     values.Add(availableValues[randomIndex]);

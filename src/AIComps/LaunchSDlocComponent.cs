@@ -66,7 +66,7 @@ namespace GalneTix.AIComps
             else if (launch)
             {
                 bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-                string script = Path.Combine(sdFolder, windows ? "webui-user.bat" : "webui.sh");
+                string script = Path.Combine(sdFolder, windows ? "webui.bat" : "webui.sh");
 
                 // Each flag and each path is one argument; a path with spaces is quoted.
                 List<string> args = new List<string> { "--api" };

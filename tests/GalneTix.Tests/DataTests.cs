@@ -102,6 +102,21 @@ namespace GalneTix.Tests
         }
 
         [Fact]
+        public void RandomizerUniqueValuesDrawsTheCountAskedWithoutRepeats()
+        {
+            var host = TestHost.New();
+            var comp = host.Place("Randomizer");
+            Assert.True(Host.RunMenu(comp, "Unique Values"));
+            Host.SetInput(comp, "List", "1.2", "3.7", "5", "8.4", "10");
+            Host.SetInput(comp, "Count", "4");
+            Host.SetInput(comp, "Seed", "7");
+            host.Solve();
+            var values = TestHost.Out(comp, 0);
+            Assert.Equal(4, values.Distinct().Count());
+            Assert.All(values, v => Assert.Contains(v, new[] { "1.2", "3.7", "5", "8.4", "10" }));
+        }
+
+        [Fact]
         public void GradientDecoderReadsColoursAndGripPositions()
         {
             var host = TestHost.New();
