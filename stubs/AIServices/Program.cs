@@ -1,6 +1,5 @@
 // Stand-in for the AI services GalneTix calls: the Stable Diffusion web UI API on 127.0.0.1:7860 and the Gemini / OpenAI image APIs on a second loopback port. Entry point, HTTP plumbing and the cloud routes.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -126,15 +125,11 @@ namespace AIServices
 
         public static void Send(HttpListenerContext ctx, int status, JToken json)
         {
-            Send(ctx, status, "application/json", Encoding.UTF8.GetBytes(json.ToString(Formatting.None)));
-        }
-
-        public static void Send(HttpListenerContext ctx, int status, string contentType, byte[] bytes)
-        {
+            byte[] bytes = Encoding.UTF8.GetBytes(json.ToString(Formatting.None));
             try
             {
                 ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = contentType;
+                ctx.Response.ContentType = "application/json";
                 ctx.Response.ContentLength64 = bytes.Length;
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 ctx.Response.OutputStream.Close();
@@ -148,14 +143,12 @@ namespace AIServices
     }
 
     /// <summary>
-    /// Stand-in for the Gemini API (POST /v1beta/models/{model}:generateContent, GET
-    /// /v1beta/models) and the OpenAI Images API (POST /v1/images/generations).
+    /// Stand-in for the Gemini API (POST /v1beta/models/{model}:generateContent) and the
+    /// OpenAI Images API (POST /v1/images/generations).
     /// </summary>
     internal static class Cloud
     {
         private static readonly Regex GenerateRoute = new Regex(@"^/v1beta/models/([^/:]+):generateContent$");
-        private static readonly Regex FileRoute = new Regex(@"^/v1/images/files/([0-9a-f]+)\.png$");
-        private static readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
 
         // Gemini 2.5 Flash Image output sizes per aspect ratio.
         private static readonly Dictionary<string, Size> GeminiSizes = new Dictionary<string, Size>
@@ -166,12 +159,8 @@ namespace AIServices
             ["21:9"] = new Size(1536, 672),
         };
 
-        private static readonly Dictionary<string, string[]> OpenAiSizes = new Dictionary<string, string[]>
-        {
-            ["dall-e-2"] = new[] { "256x256", "512x512", "1024x1024" },
-            ["dall-e-3"] = new[] { "1024x1024", "1792x1024", "1024x1792" },
-            ["gpt-image-1"] = new[] { "1024x1024", "1536x1024", "1024x1536", "auto" },
-        };
+        // DALL-E 2, the model used when a request names none.
+        private static readonly string[] OpenAiSizes = { "256x256", "512x512", "1024x1024" };
 
         public static bool Handle(HttpListenerContext ctx, string method, string path)
         {
@@ -181,36 +170,9 @@ namespace AIServices
                 GenerateContent(ctx, match.Groups[1].Value);
                 return true;
             }
-            if (method == "GET" && path == "/v1beta/models")
-            {
-                if (GoogleKey(ctx) == null)
-                {
-                    return true;
-                }
-                var models = new JArray();
-                foreach (string name in new[] { "gemini-2.0-flash-exp-image-generation", "gemini-2.5-flash-image-preview", "gemini-2.5-flash-image" })
-                {
-                    models.Add(new JObject
-                    {
-                        ["name"] = "models/" + name,
-                        ["version"] = "2.0",
-                        ["displayName"] = name,
-                        ["supportedGenerationMethods"] = new JArray { "generateContent", "countTokens" },
-                    });
-                }
-                Http.Send(ctx, 200, new JObject { ["models"] = models });
-                return true;
-            }
             if (method == "POST" && path == "/v1/images/generations")
             {
                 ImagesGenerations(ctx);
-                return true;
-            }
-            match = FileRoute.Match(path);
-            byte[] png;
-            if (method == "GET" && match.Success && Files.TryGetValue(match.Groups[1].Value, out png))
-            {
-                Http.Send(ctx, 200, "image/png", png);
                 return true;
             }
             return false;
@@ -222,16 +184,11 @@ namespace AIServices
         }
 
         /// <summary>
-        /// The key from ?key= or the x-goog-api-key header; without one, sends the 403 and
-        /// returns null.
+        /// The key from ?key=; without one, sends the 403 and returns null.
         /// </summary>
         private static string GoogleKey(HttpListenerContext ctx)
         {
             string key = ctx.Request.QueryString["key"];
-            if (string.IsNullOrEmpty(key))
-            {
-                key = ctx.Request.Headers["x-goog-api-key"];
-            }
             if (string.IsNullOrEmpty(key))
             {
                 Http.Send(ctx, 403, GoogleError(403, "Method doesn't allow unregistered callers (callers without established identity). Please use API Key or other form of API consumer identity to call this API.", "PERMISSION_DENIED"));
@@ -265,7 +222,7 @@ namespace AIServices
                         {
                             texts.Add((string)part["text"]);
                         }
-                        JToken inline = part["inlineData"] ?? part["inline_data"];
+                        JToken inline = part["inlineData"];
                         if (inline != null)
                         {
                             images.Add(Renderer.Decode((string)inline["data"]));
@@ -282,7 +239,7 @@ namespace AIServices
                 var config = req["generationConfig"] as JObject ?? new JObject();
                 int count = Math.Max(1, Math.Min(8, SdWebUi.Int(config, "candidateCount", 1)));
                 long seed = config["seed"] != null ? SdWebUi.Long(config, "seed", 0) : (long)(Renderer.Hash(prompt) & 0x7fffffff);
-                string ratio = (string)(config["imageConfig"]?["aspectRatio"] ?? config["image_config"]?["aspect_ratio"]);
+                string ratio = (string)config["imageConfig"]?["aspectRatio"];
                 Size size;
                 if (ratio == null || !GeminiSizes.TryGetValue(ratio, out size))
                 {
@@ -294,7 +251,7 @@ namespace AIServices
                         size = GeminiSizes.Values.OrderBy(s => Math.Abs(Math.Log((double)s.Width / s.Height / shape))).First();
                     }
                 }
-                var modalities = (config["responseModalities"] ?? config["response_modalities"]) as JArray;
+                var modalities = config["responseModalities"] as JArray;
                 bool withText = modalities == null || modalities.Any(m => ((string)m).Equals("text", StringComparison.OrdinalIgnoreCase));
 
                 var candidates = new JArray();
@@ -378,7 +335,7 @@ namespace AIServices
         }
 
         /// <summary>
-        /// OpenAI images/generations: n PNGs of size, as b64_json or as a url served here.
+        /// OpenAI images/generations (DALL-E 2): n PNGs of size, as b64_json.
         /// </summary>
         private static void ImagesGenerations(HttpListenerContext ctx)
         {
@@ -390,37 +347,30 @@ namespace AIServices
             }
             JObject req = Http.ReadJson(ctx);
             string prompt = SdWebUi.Str(req, "prompt", null);
-            string model = SdWebUi.Str(req, "model", "dall-e-2");
-            string size = SdWebUi.Str(req, "size", model == "gpt-image-1" ? "auto" : "1024x1024");
+            string size = SdWebUi.Str(req, "size", "1024x1024");
             int n = SdWebUi.Int(req, "n", 1);
-            string format = SdWebUi.Str(req, "response_format", model == "gpt-image-1" ? "b64_json" : "url");
-            string[] sizes;
+            string format = SdWebUi.Str(req, "response_format", "url");
             if (string.IsNullOrEmpty(prompt))
             {
                 Http.Send(ctx, 400, OpenAiError("Missing required parameter: 'prompt'.", "prompt"));
                 return;
             }
-            if (!OpenAiSizes.TryGetValue(model, out sizes))
+            if (!OpenAiSizes.Contains(size))
             {
-                Http.Send(ctx, 400, OpenAiError($"Invalid value for 'model' = {model}.", "model"));
+                Http.Send(ctx, 400, OpenAiError($"'{size}' is not one of [{string.Join(", ", OpenAiSizes.Select(s => "'" + s + "'"))}] - 'size'", "size"));
                 return;
             }
-            if (!sizes.Contains(size))
+            if (n < 1 || n > 10)
             {
-                Http.Send(ctx, 400, OpenAiError($"'{size}' is not one of [{string.Join(", ", sizes.Select(s => "'" + s + "'"))}] - 'size'", "size"));
+                Http.Send(ctx, 400, OpenAiError($"{n} is not within [1, 10] - 'n'", "n"));
                 return;
             }
-            if (n < 1 || n > 10 || (model == "dall-e-3" && n != 1))
+            if (format != "b64_json")
             {
-                Http.Send(ctx, 400, OpenAiError(model == "dall-e-3" ? "You must provide n=1 for this model." : $"{n} is not within [1, 10] - 'n'", "n"));
+                Http.Send(ctx, 400, OpenAiError($"'{format}' is not one of ['b64_json'] - 'response_format'", "response_format"));
                 return;
             }
-            if (format != "url" && format != "b64_json")
-            {
-                Http.Send(ctx, 400, OpenAiError($"'{format}' is not one of ['url', 'b64_json'] - 'response_format'", "response_format"));
-                return;
-            }
-            string[] wh = (size == "auto" ? "1024x1024" : size).Split('x');
+            string[] wh = size.Split('x');
             int width = int.Parse(wh[0]), height = int.Parse(wh[1]);
             long seed = (long)(Renderer.Hash(prompt) & 0x7fffffff);
             var data = new JArray();
@@ -429,25 +379,10 @@ namespace AIServices
                 byte[] png;
                 using (Bitmap picture = Renderer.Draw(width, height, prompt, seed + i))
                 {
-                    Renderer.Label(picture, prompt, $"{model}  {width}x{height}  #{i + 1}");
+                    Renderer.Label(picture, prompt, $"dall-e-2  {width}x{height}  #{i + 1}");
                     png = Renderer.ToPng(picture);
                 }
-                var item = new JObject();
-                if (format == "b64_json")
-                {
-                    item["b64_json"] = Convert.ToBase64String(png);
-                }
-                else
-                {
-                    string id = Renderer.Hash(prompt + "\n" + i + "\n" + size + "\n" + model).ToString("x16");
-                    Files[id] = png;
-                    item["url"] = $"http://{ctx.Request.Url.Authority}/v1/images/files/{id}.png";
-                }
-                if (model == "dall-e-3")
-                {
-                    item["revised_prompt"] = prompt;
-                }
-                data.Add(item);
+                data.Add(new JObject { ["b64_json"] = Convert.ToBase64String(png) });
             }
             Http.Send(ctx, 200, new JObject
             {
