@@ -14,6 +14,7 @@ using System.IO.Compression;
 using System.Windows.Forms;
 using System.Threading;
 using Grasshopper.Kernel.Types;
+using Rhino.Display;
 using System.Drawing.Imaging;
 
 namespace GalneTix.Obsolete

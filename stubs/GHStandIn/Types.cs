@@ -19,7 +19,6 @@ namespace Grasshopper.Kernel.Types
 
     public interface IGH_GeometricGoo : IGH_Goo
     {
-        BoundingBox Boundingbox { get; }
         Guid ReferenceID { get; set; }
     }
 
@@ -102,7 +101,14 @@ namespace Grasshopper.Kernel.Types
         public GH_Point() { }
         public GH_Point(Point3d value) : base(value) { }
         public override string TypeName => "Point";
-        public BoundingBox Boundingbox => new BoundingBox(m_value, m_value);
+        public Guid ReferenceID { get; set; }
+    }
+
+    public partial class GH_Plane : GH_Goo<Plane>
+    {
+        public GH_Plane() { }
+        public GH_Plane(Plane value) : base(value) { }
+        public override string TypeName => "Plane";
     }
 
     public partial class GH_Vector : GH_Goo<Vector3d>
@@ -136,7 +142,7 @@ namespace Grasshopper.Kernel.Types
     {
         public GH_GeometricGoo() { }
         public GH_GeometricGoo(T value) : base(value) { }
-        public virtual BoundingBox Boundingbox => m_value == null ? BoundingBox.Empty : m_value.GetBoundingBox(true);
+        public Guid ReferenceID { get; set; }
     }
 
     public partial class GH_Curve : GH_GeometricGoo<Curve>
@@ -181,8 +187,7 @@ namespace Grasshopper.Kernel.Types
         public GH_GeometryGoo() { }
         public GH_GeometryGoo(object value) : base(value) { }
         public override string TypeName => m_value == null ? "Geometry" : m_value.GetType().Name;
-        public BoundingBox Boundingbox => m_value is GeometryBase g ? g.GetBoundingBox(true)
-            : m_value is Point3d p ? new BoundingBox(p, p) : BoundingBox.Empty;
+        public Guid ReferenceID { get; set; }
         public override bool CastFrom(object source)
         {
             object raw = source is IGH_Goo goo ? goo.ScriptVariable() : source;

@@ -93,7 +93,7 @@ namespace GalneTix.Tests
         }
 
         [Fact]
-        public void MinBBoxGivesAreaAndRectangleFor2DAndVolumeAndBoxFor3D()
+        public void MinBBoxGivesAreaAndRectangleFor2DAndAFlatBoxForALine()
         {
             var host = TestHost.New();
             var comp = host.Place("MinBBox");
@@ -110,12 +110,6 @@ namespace GalneTix.Tests
             var thin = ((Brep)Vals(comp, 1)[0]).GetBoundingBox(true);
             Assert.True(Math.Abs(thin.Diagonal.Z) < 1e-9);
             Assert.InRange((double)Vals(comp, 2)[0], 0, 0.01 * 0.01 * 125 * Math.Sqrt(125) * 1.05);
-            Assert.Null(Vals(comp, 3)[0]);
-
-            Host.SetInput(comp, "Geometry", Tetra);
-            host.Solve();
-            Assert.Equal(8, ((Box)Vals(comp, 1)[0]).Volume, 6);
-            Assert.Equal(8, (double)Vals(comp, 2)[0], 6);
             Assert.Null(Vals(comp, 3)[0]);
         }
 

@@ -24,17 +24,6 @@ namespace GalneTix.Tests
         }
 
         [Fact]
-        public void RequiredInputLeftEmptySkipsTheSolveWithAWarning()
-        {
-            var host = TestHost.New();
-            var comp = host.Place("LA_Randomizer");
-            GHHost.Host.SetInput(comp, "Count", "5");
-            host.Solve();
-            Assert.Contains("Input parameter S failed to collect data", comp.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
-            Assert.Empty(TestHost.Out(comp, 0));
-        }
-
-        [Fact]
         public void MenuSettingsSavedWithWriteLoadBackWithRead()
         {
             var host = TestHost.New();

@@ -9,7 +9,7 @@ using Grasshopper.Kernel;
 
 namespace Grasshopper.GUI.Canvas
 {
-    public enum GH_CanvasChannel { Groups = 10, Wires = 20, Objects = 30, Overlay = 40, First = 10, Last = 40 }
+    public enum GH_CanvasChannel { Groups = 10, Wires = 20, Objects = 30, Overlay = 40 }
 
     public partial class GH_CanvasMouseEvent
     {
@@ -94,7 +94,6 @@ namespace Grasshopper.Kernel
         bool Selected { get; set; }
         IGH_DocumentObject DocObject { get; }
         IGH_Attributes Parent { get; set; }
-        IGH_Attributes GetTopLevel { get; }
         void ExpireLayout();
         void PerformLayout();
         void RenderToCanvas(GH_Canvas canvas, GH_CanvasChannel channel);
@@ -114,7 +113,6 @@ namespace Grasshopper.Kernel.Attributes
         public T Owner { get; }
         public IGH_DocumentObject DocObject => Owner;
         public IGH_Attributes Parent { get; set; }
-        public IGH_Attributes GetTopLevel => Parent == null ? this : Parent.GetTopLevel;
         public virtual RectangleF Bounds { get; set; }
         public virtual PointF Pivot { get; set; }
         public bool Selected { get; set; }

@@ -80,6 +80,8 @@ namespace Grasshopper.Kernel
 
         public GH_ComponentParamServer Params { get; }
         public string Message { get; set; }
+        /// <summary>Whether the component draws a viewport preview (none is drawn here).</summary>
+        public virtual bool IsPreviewCapable => false;
 
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
@@ -219,6 +221,8 @@ namespace Grasshopper.Kernel
                 => Add(new Param_Vector(), name, nickname, description, access, null);
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add(new Param_Curve(), name, nickname, description, access, null);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access)
+                => Add(new Param_Plane(), name, nickname, description, access, null);
             public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add(new Param_Geometry(), name, nickname, description, access, null);
         }

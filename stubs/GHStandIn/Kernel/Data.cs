@@ -32,6 +32,7 @@ namespace Grasshopper.Kernel.Data
         int PathCount { get; }
         int DataCount { get; }
         IList get_Branch(GH_Path path);
+        IEnumerable<IGH_Goo> AllData(bool skipNulls);
     }
 
     public partial class GH_Structure<T> : IGH_Structure where T : IGH_Goo
@@ -49,6 +50,7 @@ namespace Grasshopper.Kernel.Data
         public IList get_Branch(GH_Path path) => this[path];
         public List<T> get_Branch(int index) => Branches[index];
         public IEnumerable<T> AllData(bool skipNulls) => _branches.Values.SelectMany(b => b).Where(x => !skipNulls || x != null);
+        IEnumerable<IGH_Goo> IGH_Structure.AllData(bool skipNulls) => AllData(skipNulls).Cast<IGH_Goo>();
 
         public List<T> EnsurePath(GH_Path path)
         {

@@ -39,6 +39,9 @@ namespace Grasshopper.Kernel
 
         public event EventHandler SolutionEnd;
 
+        /// <summary>The host takes no keyboard input, so Escape is never held down.</summary>
+        public static bool IsEscapeKeyDown() => false;
+
         public bool AddObject(IGH_DocumentObject obj, bool update) => AddObject(obj, update, m_objects.Count);
         public bool AddObject(IGH_DocumentObject obj, bool update, int index)
         {

@@ -4,12 +4,6 @@ using System.Collections.Generic;
 
 namespace GH_IO.Serialization
 {
-    public interface GH_ISerializable
-    {
-        bool Write(GH_IWriter writer);
-        bool Read(GH_IReader reader);
-    }
-
     public interface GH_IWriter
     {
         void SetBoolean(string itemName, bool itemValue);

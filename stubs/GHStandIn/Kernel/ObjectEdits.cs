@@ -1,6 +1,6 @@
 // Stand-in for Grasshopper.Kernel (Grasshopper SDK): the members that edit a document object's wiring and place
 // (IsolateObject, RemoveObject by attributes), its icon display mode and preview state, and untyped reads of a
-// parameter's data (IGH_Structure.AllData, get_Branch by index).
+// parameter's data (get_Branch by index).
 using System.Linq;
 
 namespace Grasshopper.Kernel

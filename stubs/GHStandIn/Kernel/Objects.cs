@@ -11,7 +11,7 @@ namespace Grasshopper.Kernel
     [Flags]
     public enum GH_Exposure
     {
-        hidden = -1, primary = 2, secondary = 4, tertiary = 8, quarternary = 16, quinary = 32, senary = 64, septenary = 128, obscure = 65536
+        hidden = -1, primary = 2, secondary = 4, tertiary = 8, quarternary = 16, quinary = 32, obscure = 65536
     }
 
     public enum GH_ParamAccess { item, list, tree }
@@ -107,6 +107,12 @@ namespace Grasshopper.Kernel
         public virtual void CreateAttributes() { m_attributes = new Attributes.GH_ObjectAttributes(this); }
 
         public virtual GH_Document OnPingDocument() => m_document;
+        public void OnDisplayExpired(bool redraw)
+        {
+            if (redraw) Instances.RedrawCanvas();
+        }
+        /// <summary>The stand-in keeps no undo stack: the event gets an id and nothing is stored.</summary>
+        public Guid RecordUndoEvent(string name) => Guid.NewGuid();
         public virtual void AddedToDocument(GH_Document document) { }
         public virtual void RemovedFromDocument(GH_Document document) { }
         public virtual void ExpireSolution(bool recompute)

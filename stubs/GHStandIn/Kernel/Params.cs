@@ -7,17 +7,10 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel
 {
-    public enum GH_DataMapping { None, Flatten, Graft }
-    public enum GH_ParamKind { unknown, floating, input, output }
-
     public interface IGH_Param : IGH_ActiveObject
     {
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
-        GH_DataMapping DataMapping { get; set; }
-        bool Simplify { get; set; }
-        bool Reverse { get; set; }
-        GH_ParamKind Kind { get; }
         Type Type { get; }
         string TypeName { get; }
         IList<IGH_Param> Sources { get; }
@@ -52,10 +45,6 @@ namespace Grasshopper.Kernel
         GH_Component IGH_ParamRecipients.Owner { get => Owner; set => Owner = value; }
         public GH_ParamAccess Access { get; set; }
         public bool Optional { get; set; }
-        public GH_DataMapping DataMapping { get; set; }
-        public bool Simplify { get; set; }
-        public bool Reverse { get; set; }
-        public GH_ParamKind Kind => Owner == null ? GH_ParamKind.floating : Owner.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output;
         public Type Type => typeof(T);
         public virtual string TypeName => typeof(T).IsAbstract || typeof(T).IsInterface ? "Data" : ((IGH_Goo)Activator.CreateInstance(typeof(T))).TypeName;
         public IList<IGH_Param> Sources => m_sources.AsReadOnly();
@@ -291,6 +280,12 @@ namespace Grasshopper.Kernel.Parameters
     {
         public Param_Curve() : base("Curve", "Crv", "Contains a collection of generic curves", "Params", "Geometry") { }
         public override Guid ComponentGuid => new Guid("d5967b9f-e8ee-436b-a8ad-29fdcecf32d5");
+    }
+
+    public partial class Param_Plane : GH_PersistentParam<GH_Plane>
+    {
+        public Param_Plane() : base("Plane", "Pln", "Contains a collection of three-dimensional axis-systems", "Params", "Geometry") { }
+        public override Guid ComponentGuid => new Guid("4f8984c4-7c7a-4d69-b0a2-183cbb330d20");
     }
 
     public partial class Param_Geometry : GH_PersistentParam<IGH_GeometricGoo>

@@ -1,6 +1,7 @@
 // Stand-in for Grasshopper.Kernel.Special (Grasshopper SDK): the value list and number slider objects.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using Grasshopper.Kernel.Data;
@@ -8,7 +9,7 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel.Special
 {
-    public enum GH_ValueListMode { CheckList, DropDown, Sequence, Cycle }
+    public enum GH_ValueListMode { CheckList, DropDown }
 
     public partial class GH_ValueListItem
     {
@@ -98,11 +99,19 @@ namespace Grasshopper.Kernel.Special
         public decimal Minimum { get; set; } = 0;
         public decimal Maximum { get; set; } = 1;
         public decimal Value { get; set; } = 0.25m;
-        public int DecimalPlaces { get; set; } = 3;
-        public GH_SliderAccuracy Type { get; set; } = GH_SliderAccuracy.Float;
-    }
+        public bool DrawControlBackground { get; set; }
+        public bool DrawControlBorder { get; set; }
+        public Color ControlEdgeColour { get; set; } = Color.Black;
+        public Color ControlBackColour { get; set; } = Color.White;
 
-    public enum GH_SliderAccuracy { Float, Integer, Even, Odd }
+        /// <summary>Puts Minimum below Maximum and the value inside the domain.</summary>
+        public void FixDomain()
+        {
+            if (Minimum > Maximum) { decimal t = Minimum; Minimum = Maximum; Maximum = t; }
+            if (Value < Minimum) Value = Minimum;
+            if (Value > Maximum) Value = Maximum;
+        }
+    }
 
     /// <summary>A number slider; outputs its value.</summary>
     public partial class GH_NumberSlider : GH_Param<GH_Number>
@@ -117,6 +126,14 @@ namespace Grasshopper.Kernel.Special
             if (value > Slider.Maximum) value = Slider.Maximum;
             Slider.Value = value;
             return true;
+        }
+
+        /// <summary>Sets the value, clamped to the domain; false when the value had to be clamped.</summary>
+        public bool TrySetSliderValue(decimal value)
+        {
+            bool inside = value >= Slider.Minimum && value <= Slider.Maximum;
+            SetSliderValue(value);
+            return inside;
         }
 
         protected override void CollectVolatileData_Custom()

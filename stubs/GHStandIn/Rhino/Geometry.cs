@@ -51,6 +51,13 @@ namespace Rhino.Geometry
         }
     }
 
+    public partial struct Point2d
+    {
+        public double X, Y;
+        public Point2d(double x, double y) { X = x; Y = y; }
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", X, Y);
+    }
+
     public partial struct Point3f
     {
         public float X, Y, Z;
@@ -191,7 +198,6 @@ namespace Rhino.Geometry
             }
         }
         public int SegmentCount => Math.Max(0, Count - 1);
-        public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
     }
 
     public partial struct Plane

@@ -32,7 +32,5 @@ namespace Rhino
             while (s_uiQueue.TryDequeue(out Action a)) { a(); n++; }
             return n;
         }
-
-        public static int PendingUiWork => s_uiQueue.Count;
     }
 }
