@@ -15,13 +15,13 @@ namespace GalneTix.AIComps
         public LaunchSDlocComponent() : base("LaunchSD_loc", "LA_LaunchSD_loc",
                 "This component points the AI components at your local Stable Diffusion web UI folder " +
                 "(styles.csv, ControlNet version) and launches it with the API enabled " +
-                "('webui-user.bat' on Windows, 'webui.sh' elsewhere), passing the model paths of the 'ModelPaths' component.\n" +
+                "('webui.bat' on Windows, 'webui.sh' elsewhere), passing the model paths of the 'ModelPaths' component.\n" +
                 "by Jane Doe", "Zallenia", "3.AI")
         { }
 
         protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
         {
-            pManager.AddTextParameter("SD folder", "SDfolder", "Your Stable Diffusion web UI folder (the one holding 'webui-user.bat' / 'webui.sh' and 'styles.csv')", GH_ParamAccess.item);
+            pManager.AddTextParameter("SD folder", "SDfolder", "Your Stable Diffusion web UI folder (the one holding 'webui.bat' / 'webui.sh' and 'styles.csv')", GH_ParamAccess.item);
             pManager.AddBooleanParameter("Launch SD", "Launch", "Start the Stable Diffusion web UI with '--api' and the model paths", GH_ParamAccess.item);
 
             pManager[0].MutableNickName = false;  // SDfolder
