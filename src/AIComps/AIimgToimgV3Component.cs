@@ -259,10 +259,10 @@ namespace GalneTix.AIComps
                 {
                     {
                         int targetNumber = 0;
-                        // This handler requires input 0 to have at least one source, because
-                        // Sources[0] is read without a check. CastTo is applied to every item, so
-                        // the last one wins. The result picks whether the v1.0 list or the v1.1
+                        // With no source on input 0 the version stays 0. CastTo is applied to
+                        // every item, so the last one wins. The result picks whether the v1.0 list or the v1.1
                         // list fills the Mode value list.
+                        if (Params.Input[0].SourceCount > 0)
                         foreach (IGH_Goo data in Params.Input[0].Sources[0].VolatileData.AllData(false))
                         {
                             data.CastTo(out targetNumber);
@@ -302,6 +302,7 @@ namespace GalneTix.AIComps
                 {
                     {
                         int targetNumber = 0;
+                        if (Params.Input[0].SourceCount > 0)
                         foreach (IGH_Goo data in Params.Input[0].Sources[0].VolatileData.AllData(false))
                         {
                             data.CastTo(out targetNumber);
@@ -1506,6 +1507,7 @@ namespace GalneTix.AIComps
 
                         }
 
+                        imgT.Dispose();
                         // The alwayson_scripts key differs by CN version: "ControlNet" is used for
                         // v1.1 and "controlnet" for v1.0. The version value decides which key the
                         // server receives.
@@ -1522,6 +1524,7 @@ namespace GalneTix.AIComps
                         {
                             Bitmap imgM = new Bitmap(imgMskPath);
                             string imgBase64M = CustomFX.ToBase64String(imgM, System.Drawing.Imaging.ImageFormat.Png);
+                            imgM.Dispose();
                             var body = new
                             {
                                 prompt = promptP,
@@ -1597,12 +1600,14 @@ namespace GalneTix.AIComps
                         // I2I Basic
                         Bitmap imgB = new Bitmap(imgPath);
                         string imgBase64B = CustomFX.ToBase64String(imgB, System.Drawing.Imaging.ImageFormat.Png);
+                        imgB.Dispose();
                         string imgBase64MB = "";
 
                         if (Params.Input[5].SourceCount != 0 && imgMskPath != "")
                         {
                             Bitmap imgMB = new Bitmap(imgMskPath);
                             imgBase64MB = CustomFX.ToBase64String(imgMB, System.Drawing.Imaging.ImageFormat.Png);
+                            imgMB.Dispose();
                             var body = new
                             {
                                 prompt = promptP,
