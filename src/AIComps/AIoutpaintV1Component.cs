@@ -317,6 +317,7 @@ namespace GalneTix.AIComps
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Default Mode set up on 'Inpaint only'");
                 DA.GetData(1, ref p2_Mode);
+                p2_Mode = 6;
             }
             else
             {
@@ -511,6 +512,8 @@ namespace GalneTix.AIComps
                     epPOST = JsonConvert.SerializeObject(new
                     {
                         prompt = p6_pos,
+                        negative_prompt = p7_neg,
+                        seed = p15b_seed,
                         sampler_name = keysSamplers[p19_samp],
                         steps = p12_steps,
                         cfg_scale = p13_cfg,
