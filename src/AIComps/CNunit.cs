@@ -909,18 +909,21 @@ namespace GalneTix.AIComps
             "LCM"
         };
 
-            // The path must name an image file that System.Drawing can open; otherwise the
-            // constructor throws. Re-saving it as PNG means the package always carries PNG bytes,
+            // An empty path, as Mode 0 allows, leaves the image empty. Any other path must name an
+            // image file that System.Drawing can open; otherwise the constructor throws. Re-saving it as PNG means the package always carries PNG bytes,
             // whatever the source format.
-            Bitmap image0 = new Bitmap(image);//Grasshopper 64bit
             string converted_image = "";
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+            if (!string.IsNullOrEmpty(image))
             {
-                image0.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                byte[] byteImage = ms.ToArray();
-                // The image goes into the arguments as a Base64 string of those PNG bytes.
-                string SigBase64 = Convert.ToBase64String(byteImage);        //convert from byte to base64 and return
-                converted_image = SigBase64;
+                Bitmap image0 = new Bitmap(image);//Grasshopper 64bit
+                using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+                {
+                    image0.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                    byte[] byteImage = ms.ToArray();
+                    // The image goes into the arguments as a Base64 string of those PNG bytes.
+                    string SigBase64 = Convert.ToBase64String(byteImage);        //convert from byte to base64 and return
+                    converted_image = SigBase64;
+                }
             }
             // Each list lookup here throws if mode, resize or controlMode falls outside its list.
             var args0 = new CNParameters.CNArgs
