@@ -908,9 +908,10 @@ namespace GalneTix.AIComps
                         else
                         {
                             File.AppendAllText(completionLog, $"{DateTime.Now}: WARNING: Result is null\n");
-                            // Reached when DoWork returned null. Any error text DoWork already set
-                            // is replaced with this fixed message.
-                            _errorMessage = "Failed to generate images - API service might be unavailable in your region (Error 404). Try using a VPN.";
+                            // Reached when DoWork returned null. This fixed message is used only
+                            // when DoWork set no error text.
+                            if (string.IsNullOrEmpty(_errorMessage))
+                                _errorMessage = "Failed to generate images - API service might be unavailable in your region (Error 404). Try using a VPN.";
                         }
                     }
                 }
@@ -1259,9 +1260,13 @@ namespace GalneTix.AIComps
                         
                         try 
                         {
-                            // Creating the Bitmap this way keeps the file open while the Bitmap
-                            // exists.
-                            var bitmap = new Bitmap(mostRecent);
+                            // The file is read into an in-memory copy, so the file is closed
+                            // right after loading.
+                            Bitmap bitmap;
+                            using (var fileBitmap = new Bitmap(mostRecent))
+                            {
+                                bitmap = new Bitmap(fileBitmap);
+                            }
                             var images = new List<GH_Image>();
                             images.Add(new GH_Image(bitmap));
                             DA.SetDataList(1, images);
