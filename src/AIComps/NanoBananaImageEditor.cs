@@ -221,7 +221,8 @@ namespace GalneTix.AIComps
             }
 
             // Get quality preset
-            DA.GetData(6, ref qualityPreset);
+            qualityPreset = (int)_selectedPreset;
+            if (Params.Input[6].SourceCount > 0) DA.GetData(6, ref qualityPreset);
             if (qualityPreset < 0 || qualityPreset >= Enum.GetValues(typeof(PhotorealisticEnhancer.QualityPreset)).Length)
             {
                 qualityPreset = 0;
