@@ -173,14 +173,13 @@ namespace GalneTix.AIComps
                 // it keep the body valid JSON. Size fills both halves, e.g. 512 gives "512x512".
                 string body = string.Format("{{\"prompt\": {0},\"n\": {1},\"size\": \"{2}x{2}\",\"response_format\":\"b64_json\"}}", JsonConvert.ToString(Prompt), k, sKey);
                 if (url == null) { return; }
-                // Encode the string message as ASCII bytes
-                byte[] bodyarray = Encoding.ASCII.GetBytes(body);
+                // Encode the string message as UTF-8 bytes
+                byte[] bodyarray = Encoding.UTF8.GetBytes(body);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "POST";
                 request.ContentType = "application/json";
-                // ContentLength counts chars of body while bodyarray holds its ASCII bytes; the
-                // two match here because ASCII maps each char to one byte.
-                request.ContentLength = body.Length;
+                // ContentLength counts the encoded bytes in bodyarray.
+                request.ContentLength = bodyarray.Length;
                 if (key == null)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "There is some issues with API key and/or authentication process");
@@ -224,9 +223,9 @@ namespace GalneTix.AIComps
                     byte[] buffer = Convert.FromBase64String(base64);
                     MemoryStream memoryStream = new MemoryStream(buffer);
                     memoryStream.Position = 0;
-                    // GDI+ can require the source stream for the bitmap's lifetime; the stream is
-                    // closed right after, before the bitmap is saved.
-                    ilnosrc = (Bitmap)Bitmap.FromStream(memoryStream); //set the bitmap source
+                    // GDI+ can require the source stream for the bitmap's lifetime, so the image is
+                    // copied into a new bitmap before the stream is closed.
+                    using (Image srcImage = Image.FromStream(memoryStream)) { ilnosrc = new Bitmap(srcImage); } //set the bitmap source
 
                     memoryStream.Close();
 
