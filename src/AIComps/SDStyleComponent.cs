@@ -131,9 +131,9 @@ namespace GalneTix.AIComps
                             isHeader = false;
                             continue;
                         }
-                        // A limit of 3 parts means any commas after the second one stay inside the
-                        // third field, so they end up in the negative prompt.
-                        var values = line.Split(new[] { ','}, 3); 
+                        // A limit of 3 parts means any unquoted commas after the second separator
+                        // stay inside the third field, so they end up in the negative prompt.
+                        var values = SplitCsvLine(line, 3); 
                         if (values.Length >= 1)
                         {
                             _styleEntries.Add(new StyleEntry
@@ -152,6 +152,40 @@ namespace GalneTix.AIComps
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Error reading styles.csv: " + ex.Message);
                 _styleEntries = new List<StyleEntry> { new StyleEntry { Name = "No Style", Prompt = "", NegativePrompt = "" } };
             }
+        }
+
+        private static string[] SplitCsvLine(string line, int maxParts)
+        {
+            var parts = new List<string>();
+            var current = new System.Text.StringBuilder();
+            bool inQuotes = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                char c = line[i];
+                if (c == '"')
+                {
+                    if (inQuotes && i + 1 < line.Length && line[i + 1] == '"')
+                    {
+                        current.Append('"');
+                        i++;
+                    }
+                    else
+                    {
+                        inQuotes = !inQuotes;
+                    }
+                }
+                else if (c == ',' && !inQuotes && parts.Count < maxParts - 1)
+                {
+                    parts.Add(current.ToString());
+                    current.Clear();
+                }
+                else
+                {
+                    current.Append(c);
+                }
+            }
+            parts.Add(current.ToString());
+            return parts.ToArray();
         }
 
         protected override void BeforeSolveInstance()
