@@ -158,14 +158,19 @@ namespace GalneTix.AIComps
             //extract and pass seed value without text
             var seedRem = Convert.ToDecimal(values[8].Remove(0, 4));
             // F0 rounds to a whole number before the int conversion, so 12.6 gives "13". Seeds
-            // above int.MaxValue throw in ToInt32.
+            // outside the int range leave the Seed output empty; the slider still gets them.
             String newSeed = String.Format("{0:F0}", seedRem);
-            seedINT = Convert.ToInt32(newSeed);
+            bool seedFitsInt = int.TryParse(newSeed, out seedINT);
+            if (!seedFitsInt)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
+                "The seed value is outside the integer range of the Seed output; only the slider can receive it.");
+            }
 
             // Outputs are set before the slider lookup, so they still reach downstream components
             // when no slider is found.
             DA.SetData(0, info);
-            DA.SetData(1, seedINT);
+            if (seedFitsInt) DA.SetData(1, seedINT);
 
             //find the 'number slider' aka seed
             var seedName = "SAI-Seed";
