@@ -113,7 +113,7 @@ namespace GalneTix.AIComps
             if (!DA.GetData(2, ref reinstate)) { return; }
 
             string INinfo = "";
-            int seedINT = 0;
+            long seedINT = 0;
 
             // This list and sdnames2 are parallel, index for index.
             List<string> sdnames = new List<string>() { "SDv10", "SDv15", "SD512v20", "SD768v20", "SD512v21", "SD768v21", "SInPv10", "SInPv20" };
@@ -210,10 +210,10 @@ namespace GalneTix.AIComps
 
                 INinfo = INinfoSS;
                 // The seed is parsed as a decimal so the slider can get the full value. It is then
-                // rounded with F0 for the integer output. A seed above int.MaxValue makes
-                // Convert.ToInt32 throw.
+                // rounded with F0, as a 64-bit value so large seeds no longer throw; a seed above
+                // int.MaxValue reaches only the slider.
                 X = Convert.ToDecimal(INparams[9].Remove(0, 4));
-                seedINT = Convert.ToInt32(string.Format("{0:F0}", X));
+                seedINT = Convert.ToInt64(string.Format("{0:F0}", X));
 
             }
             else if (INparams[0].Substring(0, 3) == "St1")
@@ -294,7 +294,7 @@ namespace GalneTix.AIComps
 
                 INinfo = INinfoSS;
                 X = Convert.ToDecimal(INparams[10].Remove(0, 4));
-                seedINT = Convert.ToInt32(string.Format("{0:F0}", X));
+                seedINT = Convert.ToInt64(string.Format("{0:F0}", X));
 
             }
             else if (INparams[0].Substring(0, 3) == "St2")
@@ -365,7 +365,7 @@ namespace GalneTix.AIComps
 
                 INinfo = INinfoSS;
                 X = Convert.ToDecimal(INparams[10].Remove(0, 4));
-                seedINT = Convert.ToInt32(string.Format("{0:F0}", X));
+                seedINT = Convert.ToInt64(string.Format("{0:F0}", X));
             }
             else { this.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "The filename format has not been generated from LA_StabilityAI-GH component build-102 or above\nPlease, generate a new image by the component with the correct build\nor pass a different path in DirPath!"); return; }
 
@@ -377,7 +377,8 @@ namespace GalneTix.AIComps
             DA.SetData(0, INinfo);
             // Both outputs are set before the slider is looked up, so a missing slider still lets
             // the parsed info through.
-            DA.SetData(1, seedINT);
+            if (seedINT <= int.MaxValue) DA.SetData(1, (int)seedINT);
+            else AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "The seed value is outside the integer range of the Seed output; only the slider can receive it.");
 
             //RIINSTATE PROCESSES
             string CPname = "SAI-Seed";
