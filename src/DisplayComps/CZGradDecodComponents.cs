@@ -117,9 +117,9 @@ namespace GalneTix.DisplayComps
 
             for (int i = 0; i < Percen_splittati.Count; i++)
             {
-                // Parses with the current culture: "50" gives 0.5, a decimal point may read
-                // differently under a comma-decimal culture, and non-numeric text throws.
-                double Value = Convert.ToDouble(Percen_splittati[i]) / 100;
+                // Parses with the invariant culture: "50" gives 0.5, a decimal point is always
+                // read as '.', and non-numeric text throws.
+                double Value = Convert.ToDouble(Percen_splittati[i], System.Globalization.CultureInfo.InvariantCulture) / 100;
 
                 Grip_value.Add(Value);
                 // Needs at least as many colour pieces as remaining percentages, or the index runs
