@@ -186,7 +186,7 @@ namespace GalneTix.Extra
 
                         using (var ms = new MemoryStream(Convert.FromBase64String(data1)) { Position = 0 })
                         {
-                            imgs = Image.FromStream(ms);
+                            using (var src = Image.FromStream(ms)) imgs = new Bitmap(src);
                         }
 
                         Bitmap bmp1 = (Bitmap)imgs;
