@@ -1212,17 +1212,15 @@ namespace GalneTix.Geom
                             List<Point3d> cylinderPoints = AnalyzeCylinderLikeGeometry(brep);
                             points.AddRange(cylinderPoints);
 
-                            // We already have vertices and key points, exit early for cylinders
-                            if (points.Count >= 8)
+                            // Rounded faces still need sampling, so exit early only once the point budget is full
+                            if (points.Count >= maxPoints)
                                 return points;
                         }
 
                         // For boxes or box-like shapes, we already have all needed points
                         if (IsBoxLike(brep))
                         {
-                            // For a box, all 8 vertices will suffice for calculation
-                            BoundingBox bbox = brep.GetBoundingBox(true);
-                            points.AddRange(bbox.GetCorners());
+                            // For a box, the 8 vertices added above will suffice for calculation
 
                             // Also add edge midpoints
                             foreach (BrepEdge edge in brep.Edges)
@@ -1282,13 +1280,13 @@ namespace GalneTix.Geom
                                         for (int v = 0; v <= vDivisions; v++)
                                         {
                                             // Skips the (1,1) grid cell because the face's domain
-                                            // midpoint was already added; u/v run 0..1, which is
-                                            // only the domain ends when the domain is normalized.
+                                            // midpoint was already added; u/v run 0..1 and are
+                                            // mapped onto the surface domain.
                                             if (points.Count < maxPoints && (u != 1 || v != 1))
                                             {
                                                 double uParam = (double)u / uDivisions;
                                                 double vParam = (double)v / vDivisions;
-                                                points.Add(surface.PointAt(uParam, vParam));
+                                                points.Add(surface.PointAt(surface.Domain(0).ParameterAt(uParam), surface.Domain(1).ParameterAt(vParam)));
                                             }
                                         }
                                     }
@@ -1371,17 +1369,19 @@ namespace GalneTix.Geom
                 else if (geometry is Surface surface)
                 {
                     // Extract corner points
-                    points.Add(surface.PointAt(0, 0));
-                    points.Add(surface.PointAt(1, 0));
-                    points.Add(surface.PointAt(0, 1));
-                    points.Add(surface.PointAt(1, 1));
+                    Interval uDom = surface.Domain(0);
+                    Interval vDom = surface.Domain(1);
+                    points.Add(surface.PointAt(uDom.T0, vDom.T0));
+                    points.Add(surface.PointAt(uDom.T1, vDom.T0));
+                    points.Add(surface.PointAt(uDom.T0, vDom.T1));
+                    points.Add(surface.PointAt(uDom.T1, vDom.T1));
 
                     // Add edge midpoints
-                    points.Add(surface.PointAt(0.5, 0));
-                    points.Add(surface.PointAt(0, 0.5));
-                    points.Add(surface.PointAt(1, 0.5));
-                    points.Add(surface.PointAt(0.5, 1));
-                    points.Add(surface.PointAt(0.5, 0.5)); // Center
+                    points.Add(surface.PointAt(uDom.Mid, vDom.T0));
+                    points.Add(surface.PointAt(uDom.T0, vDom.Mid));
+                    points.Add(surface.PointAt(uDom.T1, vDom.Mid));
+                    points.Add(surface.PointAt(uDom.Mid, vDom.T1));
+                    points.Add(surface.PointAt(uDom.Mid, vDom.Mid)); // Center
 
                     // For non-planar surfaces, sample more points
                     if (!surface.IsPlanar(absTol) && points.Count < maxPoints)
@@ -1397,7 +1397,7 @@ namespace GalneTix.Geom
                                 {
                                     double u_param = (double)u / samples;
                                     double v_param = (double)v / samples;
-                                    points.Add(surface.PointAt(u_param, v_param));
+                                    points.Add(surface.PointAt(uDom.ParameterAt(u_param), vDom.ParameterAt(v_param)));
                                 }
                             }
                         }
@@ -2340,6 +2340,11 @@ namespace GalneTix.Geom
 
                             double dist = center.DistanceTo(pt);
                             distances.Add(dist);
+                        }
+
+                        foreach (BrepVertex v in brep.Vertices)
+                        {
+                            distances.Add(center.DistanceTo(v.Location));
                         }
 
                         // Check if all distances are roughly equal (a sphere)
