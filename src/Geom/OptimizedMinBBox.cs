@@ -102,6 +102,12 @@ namespace GalneTix.Geom
             Guid geometryId = GetGeometryId(inputGeometry);
             if (geometryId != Guid.Empty)
             {
+                // A key held by a different geometry object drops the results stored under it.
+                if (_originalGeometryMap.TryGetValue(geometryId, out GeometryBase previousInput) && !ReferenceEquals(previousInput, originalInput))
+                {
+                    _cachedResults.Remove(geometryId);
+                    _bestResultCache.Remove(geometryId);
+                }
                 _originalGeometryMap[geometryId] = originalInput;
             }
 
@@ -227,8 +233,8 @@ namespace GalneTix.Geom
             DA.SetData(1, minBBoxOutput);
             // Volume is null for 2D input and area is null for 3D input. On a cache hit,
             // outputBBResult is null, so the volume comes from the cached box itself.
-            DA.SetData(2, Is2DObject(inputGeometry) ? null : (outputBBResult != null ? (object)outputBBResult.Volume : (object)outputBox.Volume));
-            DA.SetData(3, Is2DObject(inputGeometry) ? (object)area : null);
+            DA.SetData(2, Is2DObject(originalInput) ? null : (outputBBResult != null ? (object)outputBBResult.Volume : (object)outputBox.Volume));
+            DA.SetData(3, Is2DObject(originalInput) ? (object)area : null);
             DA.SetData(4, outputBox.Center);
             DA.SetData(5, principalDirection);
             DA.SetData(6, planeY);
@@ -240,7 +246,8 @@ namespace GalneTix.Geom
         /// <summary>
         /// Returns a cache key, or Guid.Empty when none can be built. For geometry with a Brep
         /// form, the key is derived only from the world bounding box corners. Two different objects
-        /// with the same world box therefore share a key and the cached result.
+        /// with the same world box therefore share a key; the caller drops the cached results
+        /// when the key comes from a different geometry object.
         /// </summary>
         private Guid GetGeometryId(GeometryBase geometry)
         {
@@ -351,11 +358,11 @@ namespace GalneTix.Geom
                     if (isOriginalPlanarCurve)
                     {
                         // Shrinks the section slightly to remove the pipe thickness. The factor is
-                        // clamped to 0.95–0.99. Example: a 10-unit domain gives 1 − 0.005/10 =
-                        // 0.9995, which clamps to 0.99. The domain lengths are parameter spans and
+                        // clamped to 0.95–1.0. Example: a 10-unit domain gives 1 − 0.005/10 =
+                        // 0.9995, which is used as is. The domain lengths are parameter spans and
                         // are used here as sizes.
                         double scaleFactor = 1.0 - PLANAR_PIPE_RADIUS / Math.Max(intersectionSurface.Domain(0).Length, intersectionSurface.Domain(1).Length);
-                        scaleFactor = Math.Max(0.95, Math.Min(0.99, scaleFactor));
+                        scaleFactor = Math.Max(0.95, Math.Min(1.0, scaleFactor));
 
                         intersectionSurface = ScaleSurfaceFromCentroid(intersectionSurface, scaleFactor);
                         algorithmInfo += " + Surface Scaling";

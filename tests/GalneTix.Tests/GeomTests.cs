@@ -103,14 +103,14 @@ namespace GalneTix.Tests
             Assert.IsAssignableFrom<Brep>(Vals(comp, 1)[0]);
             Assert.Null(Vals(comp, 2)[0]);
             double area = (double)Vals(comp, 3)[0];
-            Assert.InRange(area, 0.97 * 18.75, 1.01 * 18.75);
+            Assert.InRange(area, 18.75, 1.03 * 18.75);
 
             Host.SetInput(comp, "Geometry", "line:0,0,0;10,5,0");
             host.Solve();
             var thin = ((Brep)Vals(comp, 1)[0]).GetBoundingBox(true);
             Assert.True(Math.Abs(thin.Diagonal.Z) < 1e-9);
-            Assert.InRange((double)Vals(comp, 2)[0], 0, 0.01 * 0.01 * 125 * Math.Sqrt(125) * 1.05);
-            Assert.Null(Vals(comp, 3)[0]);
+            Assert.Null(Vals(comp, 2)[0]);
+            Assert.InRange((double)Vals(comp, 3)[0], 0, 0.15 * Math.Sqrt(125));
         }
 
         private class Near : System.Collections.Generic.IEqualityComparer<double>
