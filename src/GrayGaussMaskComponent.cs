@@ -295,7 +295,7 @@ public class GrayGaussMaskComponent : GH_Component
 
         using (Graphics g = Graphics.FromImage(grayImage))
         {
-            g.DrawImage(source, 0, 0);
+            g.DrawImage(source, 0, 0, source.Width, source.Height);
         }
 
         Rectangle rect = new Rectangle(0, 0, grayImage.Width, grayImage.Height);
