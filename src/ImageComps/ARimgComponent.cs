@@ -121,6 +121,7 @@ namespace GalneTix.ImageComps
                 string selectedPostType = arManager.FrameTypes[fromFrame];
                 // Store the selected post type in global settings
                 AspectRatioManager.GlobalARSettings.SelectedPostType = selectedPostType;
+                AspectRatioManager.GlobalARSettings.IsViewportAR = false;
 
                 // Calculate aspect ratio based on selected type
                 double aspectRatio;
@@ -168,13 +169,13 @@ namespace GalneTix.ImageComps
                         {
                             // A viewport only replaces MaxPx when none is wired. A wired MaxPx
                             // rescales the viewport ratio to that size.
-                            maxPixels = Math.Max(size.Width, size.Height);
+                            maxPixels = useMaxDimension ? Math.Max(size.Width, size.Height) : Math.Min(size.Width, size.Height);
                         }
                         // Store viewport AR flag in global settings
                         AspectRatioManager.GlobalARSettings.SelectedPostType = "Viewport (active)";
                         AspectRatioManager.GlobalARSettings.SelectedAspectRatio = aspectRatio;
-                        // Only this branch sets the viewport flag, and nothing here clears it
-                        // again.
+                        // Only this branch sets the viewport flag; it is cleared before the
+                        // switch.
                         AspectRatioManager.GlobalARSettings.IsViewportAR = true;
 
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
