@@ -261,9 +261,15 @@ namespace GalneTix.ImageComps
                             ImageFormat format1 = imgFormat == 0 ? ImageFormat.Png : ImageFormat.Jpeg;
                             // The file index is counter + 1, and counter was set from the files
                             // already in the folder, so with five images the next file ends in _6.
-                            // A name that already exists is overwritten.
+                            // When that name already exists, the index is raised until it is free.
                             string filename = Path.Combine(Data.folderpath,
                                 $"{customName}_x{scaleF}_{Data.counter + 1}.{extension}");
+                            while (File.Exists(filename))
+                            {
+                                Data.counter++;
+                                filename = Path.Combine(Data.folderpath,
+                                    $"{customName}_x{scaleF}_{Data.counter + 1}.{extension}");
+                            }
 
                             bitmap.Save(filename, format1);
 
