@@ -346,11 +346,16 @@ namespace GalneTix.ImageComps
                             ImageFormat format = imgFormat == 0 ? ImageFormat.Png : ImageFormat.Jpeg;
 
                             // The name includes the scale and the next counter value, e.g.
-                            // "view_x2_4.png". Because the counter comes from the file count,
-                            // deleting files can make a later name collide with an existing one,
-                            // and that file is then overwritten.
+                            // "view_x2_4.png". The counter starts from the file count and is
+                            // advanced past any name that already exists in the folder.
                             string fullFilePath = Path.Combine(Data.folderpath,
                                 $"{filename}_x{scaleFactor}_{Data.counter + 1}.{extension}");
+                            while (File.Exists(fullFilePath))
+                            {
+                                Data.counter++;
+                                fullFilePath = Path.Combine(Data.folderpath,
+                                    $"{filename}_x{scaleFactor}_{Data.counter + 1}.{extension}");
+                            }
 
                             finalBitmap.Save(fullFilePath, format);
                             imgPath = fullFilePath;
