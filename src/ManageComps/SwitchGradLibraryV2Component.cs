@@ -115,6 +115,7 @@ namespace GalneTix.ManageComps
             if (!DA.GetData(0, ref DirPath)) { return; }
             bool BoolControl = false;
             if (!DA.GetData(1, ref BoolControl)) { return; }
+            if (BoolControl == false) { oldstate = false; }
 
             string LibName = "Connect the GHgradLib (Value List)";
 
@@ -205,10 +206,12 @@ namespace GalneTix.ManageComps
                         {
                             // Run rebuilds the value list on a scheduled solution, since objects
                             // can't be added to the document during SolveInstance.
+                            if (oldstate == false)
+                            {
+                                valueList.ListItems.Clear();
+                                OnPingDocument().ScheduleSolution(5, SolutionCallback);
+                            }
                             oldstate = true;
-
-                            valueList.ListItems.Clear();
-                            OnPingDocument().ScheduleSolution(5, SolutionCallback);
 
                             // The storage file is written only when it doesn't exist yet, so a
                             // later Run never overwrites the recorded active state.
@@ -256,22 +259,25 @@ namespace GalneTix.ManageComps
                                 //get index of LibName
                                 for (int i = 0; i < LibListSelPath.Count; i++)
                                 {
-                                    // This is a substring match, and the last matching line wins.
-                                    // A LibName contained in a header line or in another entry can
-                                    // pick the wrong index.
-                                    if (LibListSelPath[i].Contains(LibName))
+                                    // Only entries after the header are compared, by their
+                                    // extension field.
+                                    if (i >= 6 && LibListSelPath[i].Split(new char[] { '_' })[0] == LibName)
                                     {
                                         XMLIndex = i;
                                     }
                                 }
 
+                                if (XMLIndex < 6)
+                                {
+                                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "\"" + LibName + "\" is not in the storage file.");
+                                }
                                 for (int i = 0; i < LibListSelPath.Count; i++)
                                 {
                                     // Entry layout is "Ext_Checksum" with an optional
                                     // "_[XML-Active]". The split on '_' keeps the first two fields
                                     // and drops the tag. Extensions or checksums that contain '_'
                                     // would shift these fields.
-                                    if (LibListSelPath[i].Contains(checkIsActive) == true) //si trova su un file attivo
+                                    if (XMLIndex >= 6 && LibListSelPath[i].Contains(checkIsActive) == true) //si trova su un file attivo
                                     {
                                         //SORGENTE
                                         XMLLoaded = true;
@@ -304,7 +310,7 @@ namespace GalneTix.ManageComps
                                 // No entry is tagged yet, as on a first activation. The selected
                                 // file only needs to become .xml; nothing has to be renamed back
                                 // first.
-                                if (XMLLoaded == false) //non ci sono file attivi in lista
+                                if (XMLLoaded == false && XMLIndex >= 6) //non ci sono file attivi in lista
                                 {
                                     FinalName = LibListSelPath[XMLIndex].Split(new char[] { '_' })[0];
                                     XML = LibListSelPath[XMLIndex] + checkIsActive;
@@ -533,8 +539,8 @@ namespace GalneTix.ManageComps
                             SelectedGradientLibrary = finalName;
 
                             // If nothing is active and LibName is unwired, the list falls back to
-                            // the folder scan. IndexOf returns -1 for an unknown LibName, and the
-                            // indexer then throws.
+                            // the folder scan. IndexOf returns -1 for an unknown LibName, and then
+                            // nothing is selected.
                             if (XMLActive == false && Params.Input[2].SourceCount <= 0) //Connect GradLib (Default)
                             {
                                 LibListSelPath.Clear();
@@ -542,7 +548,7 @@ namespace GalneTix.ManageComps
                                 // same object that is cleared on the next solve.
                                 LibListSelPath = GradLib.FilesExtList;
                                 aumResult = LibListSelPath.IndexOf(LibName);
-                                SelectedGradientLibrary = LibListSelPath[aumResult];
+                                SelectedGradientLibrary = aumResult >= 0 ? LibListSelPath[aumResult] : string.Empty;
                             }
                         }
                         else if (File.Exists(path) && Params.Input[2].SourceCount <= 0) //Connect GradLib (Default)
