@@ -70,17 +70,16 @@ namespace GalneTix.ManageComps
                         if (source is GH_ValueList)
                         {
                             GH_ValueList valueList = source as GH_ValueList;
-                            // Throws if the value list has nothing selected. The old key is kept
+                            // The old key, if any is selected, is kept
                             // so the same key can be reselected after the refill.
-                            string previousValue = valueList.SelectedItems[0].Name;
+                            string previousValue = valueList.SelectedItems.Count > 0 ? valueList.SelectedItems[0].Name : null;
                             valueList.ListItems.Clear();
                             int indexList = 0;
                             if (isInputActive)
                             {
                                 string itemsString;
-                                // The loop runs over the Items count while indexing keys, so it
-                                // throws if there are fewer keys than items.
-                                for (int i = 0; i < items.Count; i++)
+                                // The loop runs over the shorter of the Keys and Items counts.
+                                for (int i = 0; i < Math.Min(items.Count, keys.Count); i++)
                                 {
                                     itemsString = "\"" + items[i] + "\"";
                                     valueList.ListItems.Add(new GH_ValueListItem(keys[i], itemsString));
@@ -92,7 +91,7 @@ namespace GalneTix.ManageComps
                             else
                             {
                                 string itemsString;
-                                for (int i = 0; i < items.Count; i++)
+                                for (int i = 0; i < Math.Min(items.Count, keys.Count); i++)
                                 {
                                     itemsString = items[i];
                                     valueList.ListItems.Add(new GH_ValueListItem(keys[i], itemsString));
