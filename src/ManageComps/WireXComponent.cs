@@ -282,16 +282,8 @@ namespace GalneTix.ManageComps
                     MessageBox.Show(string.Format("Some Params index not exist at {0}[{1}] !\nPlease. check \"Param\" value", ParamInOut, p1), "GalneTix | WireX", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     // Document edits are deferred through ScheduleSolution so they happen after
                     // the current solution ends, not while it is running. The callback removes
-                    // every dummy of this direction, including ones from earlier runs, not only
-                    // the one just created.
-                    if (bInOut)
-                    {
-                        thisDoc.ScheduleSolution(5, RemoveObjINCallback);
-                    }
-                    else
-                    {
-                        thisDoc.ScheduleSolution(5, RemoveObjOUTCallback);
-                    }
+                    // only the dummy created in this run, together with its wires.
+                    thisDoc.ScheduleSolution(5, d => { dataComp.IsolateObject(); d.RemoveObject(dataComp, false); });
                 }
                 
 
