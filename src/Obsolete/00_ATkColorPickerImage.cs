@@ -203,11 +203,11 @@ namespace GalneTix.Obsolete
             DA.SetData(0, currentPath);
             UpdateMessage();
 
-            // This re-solves only when the stored path changed, so solving again with the same
-            // file does not expire it again.
+            // This refreshes the layout only when the stored path changed, so solving again with
+            // the same file does not refresh it again.
             if (prevPath != currentPath)
             {
-                ExpireSolution(true); // trigger attribute update
+                Attributes?.ExpireLayout(); // trigger attribute update
             }
         }
 
