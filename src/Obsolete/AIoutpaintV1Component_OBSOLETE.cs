@@ -20,7 +20,7 @@ namespace GalneTix.Obsolete
     public class AIoutpaintV1Component_OBSOLETE : GH_Component
     {
         List<string> keysTypeGen = new List<string>() { "T2I", "I2I" };
-        List<string> keysCN1mode = new List<string>() { "inpaint_only", "inpaint_only+lama", "inpaint_global_harmonious" };
+        List<string> keysCN1mode = new List<string>() { "inpaint_global_harmonious", "inpaint_only", "inpaint_only+lama" };
         List<string> keysSampler = new List<string>() { "DPM++2M", "DPM++SDE", "DPM++2M SDE", "DPM++2M SDE Heun", "DPM++2S a", "DPM++3M SDE", "Euler a", "Euler", "LMS", "Heun", "DPM2", "DPM2 a", "DPM fast", "DPM adaptive", "Restart", "DDIM", "PLMS", "UniPC", "LCM" };
         List<string> keysResize = new List<string>() { "Balanced", "My prompt is more important", "ControlNet is more important" };
 
@@ -364,6 +364,7 @@ namespace GalneTix.Obsolete
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Default Mode set up on 'Inpaint only'");
                 DA.GetData(1, ref mPretrained);
+                if (mPretrained == 0) { mPretrained = 6; }
             }
             else {DA.GetData(1, ref mPretrained);}
 
@@ -464,8 +465,8 @@ namespace GalneTix.Obsolete
             "control_v11p_sd15_seg [e1f51eb9]" , "control_v11p_sd15_seg [e1f51eb9]" , "control_v11e_sd15_shuffle [526bfdae]" , "control_v11p_sd15_softedge [a8575a2a]" , "control_v11p_sd15_softedge [a8575a2a]" , "control_v11p_sd15_softedge [a8575a2a]" ,
             "control_v11p_sd15_softedge [a8575a2a]" , "control_v11f1e_sd15_tile [a371b31b]" , "control_v11f1e_sd15_tile [a371b31b]" , "control_v11f1e_sd15_tile [a371b31b]" };
 
-            // Index 5 is inpaint_global_harmonious, so the order here differs from keysCN1mode,
-            // whose first entry, inpaint_only, is given key 5.
+            // Index 5 is inpaint_global_harmonious, matching the first entry of keysCN1mode,
+            // which is given key 5.
             listMenu2 = new List<string>() { "none", "canny", "depth_leres", "depth_midas", "depth_zoe", "inpaint_global_harmonious", "inpaint_only","inpaint_only+lama","lineart_anime", "lineart_coarse", "lineart_realistic",
             "lineart_standard (from white bg & black line)", "mlsd" ,"normal_bae", "normal_midas", "openpose", "openpose_face", "openpose_faceonly", "openpose_full", "openpose_hand", "scribble_hed", "scribble_pidinet", "scribble_xdog","seg_ofade20k", "seg_ofcoco",
             "seg_ufade20k", "shuffle", "softedge_hed", "softedge_hedsafe", "softedge_pidinet", "softedge_pidisafe", "tile_colorfix", "tile_colorfix+sharp", "tile_resamplen" };
@@ -755,9 +756,9 @@ namespace GalneTix.Obsolete
             }
             else
             {
-                // When Start is false the folder is only listed; Directory.GetFiles throws if it
-                // does not exist yet, because it is created only on the run path.
-                var fileArray = Directory.GetFiles(dirPath, "*.png");
+                // When Start is false the folder is only listed; if it does not exist yet, because
+                // it is created only on the run path, the list is empty.
+                var fileArray = Directory.Exists(dirPath) ? Directory.GetFiles(dirPath, "*.png") : new string[0];
                 stringOutput_listImgs = fileArray.ToList();
             }
 
