@@ -767,7 +767,7 @@ namespace GalneTix.Obsolete
                               { "model", models[Mode] },
                               { "weight", weight },
                               { "resize_mode", resizeMode[2] },
-                              { "low_vram", true },
+                              { "low_vram", _lowVramEnabled },
                               { "processor_res", 512 },
                               { "pulid_mode", "Fidelity" },
                               { "threshold_a", 0.5 },
@@ -776,7 +776,7 @@ namespace GalneTix.Obsolete
                               { "guidance_end", gEnd },
                               { "input_mode", "simple" },
                               { "control_mode", controlMode[ctrlMode] },
-                              { "pixel_perfect", true }
+                              { "pixel_perfect", _pixelPerfectEnabled }
                         }
                     };
                     controlnet.Add("args", args);
