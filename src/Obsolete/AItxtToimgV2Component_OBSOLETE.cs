@@ -119,6 +119,7 @@ namespace GalneTix.Obsolete
                 // The CN version comes from the data of the first source on input 0, and if
                 // several values are present the last one wins. This runs only when input 1 is
                 // rewired, so changing the version later does not rebuild the mode list.
+                if (Params.Input[0].SourceCount > 0)
                 foreach (IGH_Goo goo in Params.Input[0].Sources[0].VolatileData.AllData(false))
                 {
                     int myInt;
@@ -164,6 +165,7 @@ namespace GalneTix.Obsolete
             foreach (IGH_Param source in eCN1mode.Parameter.Sources)
             {
                 int CNver = 0;
+                if (Params.Input[0].SourceCount > 0)
                 foreach (IGH_Goo goo in Params.Input[0].Sources[0].VolatileData.AllData(false))
                 {
                     int myInt;
@@ -1040,9 +1042,9 @@ namespace GalneTix.Obsolete
                     payload = JsonConvert.SerializeObject(all);
                 }
 
-                // The JSON body is encoded as ASCII bytes, and ContentLength is set from that same
+                // The JSON body is encoded as UTF-8 bytes, and ContentLength is set from that same
                 // byte array.
-                var data2 = Encoding.ASCII.GetBytes(Convert.ToString(payload));
+                var data2 = Encoding.UTF8.GetBytes(Convert.ToString(payload));
 
                 var request2 = (HttpWebRequest)WebRequest.Create(metodo2);
                 // HttpWebRequest.Timeout is in milliseconds, which is why timeoutM was built by
