@@ -279,12 +279,19 @@ namespace GalneTix.Obsolete
 
                             // File name is name, scale and next index, e.g. "hall", 1.5 and
                             // counter 3 give "hall_x1.5_4.png".
-                            string fullPath = Path.Combine(Data.folderpath,
-                                string.Format("{0}_x{1}_{2}.{3}",
-                                    imgName,
-                                    scaleFactor,
-                                    Data.counter + 1,
-                                    format));
+                            string fullPath;
+                            int index = Data.counter;
+                            do
+                            {
+                                index++;
+                                fullPath = Path.Combine(Data.folderpath,
+                                    string.Format("{0}_x{1}_{2}.{3}",
+                                        imgName,
+                                        scaleFactor,
+                                        index,
+                                        format));
+                            } while (File.Exists(fullPath));
+                            Data.counter = index - 1;
 
                             cropImage.Save(fullPath, imgFormatType);
                             imgPath = fullPath;
