@@ -234,13 +234,16 @@ namespace GalneTix.Utils
                 return defaultValue;
 
             // Prova diversi formati di input
-            if (double.TryParse(input, out double value))
+            if (double.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ||
+                double.TryParse(input, out value))
                 return value;
 
             var parts = input.Split(':');
             if (parts.Length == 2 &&
-                double.TryParse(parts[0], out double w) &&
-                double.TryParse(parts[1], out double h) &&
+                (double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double w) ||
+                 double.TryParse(parts[0], out w)) &&
+                (double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double h) ||
+                 double.TryParse(parts[1], out h)) &&
                 h > 0)
             {
                 return w / h;
