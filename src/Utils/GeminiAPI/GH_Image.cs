@@ -105,7 +105,8 @@ namespace GalneTix.Utils.GeminiAPI
                         // Any failure, whether bad base64 text or bytes that are not an image, is
                         // swallowed and the method returns false. Any other source type also
                         // returns false.
-                        Value = new Bitmap(ms);
+                        using (var decoded = new Bitmap(ms))
+                            Value = new Bitmap(decoded);
                         return true;
                     }
                 }
