@@ -542,8 +542,9 @@ namespace GalneTix.Utils.GeminiAPI
                                                     Console.WriteLine($"Saved debug image to {debugPath}");
 
                                                     using (var ms = new MemoryStream(imageBytes))
+                                                    using (var loaded = new Bitmap(ms))
                                                     {
-                                                        var bitmap = new Bitmap(ms);
+                                                        var bitmap = new Bitmap(loaded);
 
                                                         Console.WriteLine($"Created Bitmap: {bitmap.Width}x{bitmap.Height}");
 
