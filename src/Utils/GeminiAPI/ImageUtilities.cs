@@ -137,10 +137,9 @@ namespace GalneTix.Utils.GeminiAPI
             try
             {
                 byte[] imageBytes = Convert.FromBase64String(base64String);
-                using (MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length))
-                {
-                    return new Bitmap(ms);
-                }
+                // The stream stays open for the life of the bitmap, as GDI+ requires.
+                MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
+                return new Bitmap(ms);
             }
             catch
             {
