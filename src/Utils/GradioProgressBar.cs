@@ -46,6 +46,7 @@ namespace GalneTix.Utils {
         private Button interruptButton;
         private readonly CancellationTokenSource cancellationTokenSource;
         private bool isGenerating = false;
+        private bool jobSeen = false;
 
         public SDProgressMonitor(string baseUrl) {
             this.baseUrl = baseUrl;
@@ -420,10 +421,12 @@ namespace GalneTix.Utils {
                 int jobCount = state?["job_count"]?.Value<int>() ?? 0;
                 double progress = progressData["progress"]?.Value<double>() ?? 0;
 
-                // The job counts as complete only when no jobs remain and progress has reached
-                // 1.0. A read error also counts as complete, so the loop stops instead of polling
-                // on.
-                return jobCount == 0 && progress >= 1.0;
+                if (jobCount > 0 || progress > 0) jobSeen = true;
+
+                // The job counts as complete once a job has been seen, no jobs remain and progress
+                // has reached 1.0 or been reset to zero. A read error also counts as complete, so
+                // the loop stops instead of polling on.
+                return jobSeen && jobCount == 0 && (progress >= 1.0 || progress <= 0);
             } catch (Exception ex) {
                 LogDebug($"Job complete check error: {ex.Message}");
                 return true;
