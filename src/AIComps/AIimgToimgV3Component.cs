@@ -1672,10 +1672,10 @@ namespace GalneTix.AIComps
                         }
                     }
 
-                    // The request body is encoded as ASCII, so non-ASCII characters in prompts
-                    // reach the server as '?'. ContentLength is taken from this byte array, so it
+                    // The request body is encoded as UTF-8, so non-ASCII characters in prompts
+                    // reach the server intact. ContentLength is taken from this byte array, so it
                     // must be set after encoding.
-                    data = System.Text.Encoding.ASCII.GetBytes(receivedAnswer);
+                    data = System.Text.Encoding.UTF8.GetBytes(receivedAnswer);
 
                     req = (HttpWebRequest)WebRequest.Create(url);
                     req.Timeout = timeoutMills;

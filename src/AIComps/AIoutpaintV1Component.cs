@@ -530,7 +530,7 @@ namespace GalneTix.AIComps
                 JsonConvert.ToString(epPOST);
 
                 //convert JSON to byte array
-                var data_post = Encoding.ASCII.GetBytes(Convert.ToString(epPOST));
+                var data_post = Encoding.UTF8.GetBytes(Convert.ToString(epPOST));
 
                 //Creating a HTTP object
                 HttpWebRequest reqFromPY = (HttpWebRequest)WebRequest.Create(urlIMG);

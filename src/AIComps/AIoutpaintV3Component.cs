@@ -712,10 +712,9 @@ namespace GalneTix.AIComps
                         genStr = JsonConvert.SerializeObject(cnStrNoFile);
                     }
                     var sendMsg = JsonConvert.ToString(genStr);
-                    // ASCII encoding turns every non-ASCII character in the prompt into '?'.
-                    // ContentLength is taken from this byte array, so the two stay consistent with
-                    // each other.
-                    var payLoad = System.Text.Encoding.ASCII.GetBytes(Convert.ToString(genStr));
+                    // UTF-8 encoding keeps every character of the prompt. ContentLength is taken
+                    // from this byte array, so the two stay consistent with each other.
+                    var payLoad = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(genStr));
                     var wRq = (HttpWebRequest)WebRequest.Create(endp);
                     // HttpWebRequest.Timeout is in milliseconds. For example, 10 minutes gives 10
                     // * 60 * 1000 = 600000. A large minute value overflows int and yields a

@@ -869,7 +869,7 @@ namespace GalneTix.AIComps
                     string payloadJSON = JsonConvert.ToString(json);
 
                     // Send the payload as API request
-                    byte[] jbuffer = Encoding.ASCII.GetBytes(Convert.ToString(json));
+                    byte[] jbuffer = Encoding.UTF8.GetBytes(Convert.ToString(json));
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(apiUrl);
                     request.Timeout = timeR;
                     request.KeepAlive = true;

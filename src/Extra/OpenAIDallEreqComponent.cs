@@ -124,7 +124,7 @@ namespace GalneTix.Extra
                     byte[] bytes;
 
                     //specifying  request Encoding
-                    bytes = System.Text.Encoding.ASCII.GetBytes(jsonString);
+                    bytes = System.Text.Encoding.UTF8.GetBytes(jsonString);
 
                     //put the webMethodClass URI.
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
@@ -132,9 +132,8 @@ namespace GalneTix.Extra
                     //try to send ‘POST’ request.
                     request.Method = "POST";
                     request.ContentType = "application/json";
-                    // This length is counted in chars. It only matches the byte count written
-                    // below because the JSON body is pure ASCII.
-                    request.ContentLength = jsonString.Length;
+                    // This length is the byte count written below.
+                    request.ContentLength = bytes.Length;
 
                     //check API key work
                     if (API_key == null)

@@ -602,9 +602,9 @@ namespace GalneTix.Obsolete
                 // Convert data to JSON and encode to bytes
                 string json = JsonConvert.SerializeObject(_dataPayload);
 
-                // ASCII encoding also replaces non-ASCII prompt characters with '?'. ContentLength
-                // must equal the byte count, not the string length.
-                byte[] data = Encoding.ASCII.GetBytes(Convert.ToString(json));
+                // UTF-8 encoding keeps non-ASCII prompt characters. ContentLength must equal the
+                // byte count, not the string length.
+                byte[] data = Encoding.UTF8.GetBytes(Convert.ToString(json));
 
                 // Create webRequest
                 var http = (HttpWebRequest)WebRequest.Create(new Uri(address));
