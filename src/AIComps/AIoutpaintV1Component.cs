@@ -659,7 +659,7 @@ namespace GalneTix.AIComps
             }
             else
             {
-                data = Directory.GetFiles(p1_directoryPath, "*.png").ToList();
+                data = Directory.Exists(p1_directoryPath) ? Directory.GetFiles(p1_directoryPath, "*.png").ToList() : new List<string>();
             }
 
             DA.SetDataList(0, data);
