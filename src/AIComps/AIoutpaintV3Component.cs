@@ -640,8 +640,7 @@ namespace GalneTix.AIComps
                     {
                         // The ControlNet unit is sent only on the T2I branch; the I2I payload
                         // carries no alwayson_scripts. The low_vram and pixel_perfect values sent
-                        // here are fixed to true, while the Info text reports the menu toggles, so
-                        // the two can disagree.
+                        // here are the menu toggles that the Info text reports.
                         cargsDict.Add("args", new List<Dictionary<string, object>>
             {
                 new Dictionary<string, object>
@@ -652,7 +651,7 @@ namespace GalneTix.AIComps
                     { "model", cnModel[modeCN_OID] },
                     { "weight", weight },
                     { "resize_mode", resizeMode[2] },
-                    { "low_vram", true },
+                    { "low_vram", _lowVramEnabled },
                     { "processor_res", 512 },
                     { "pulid_mode", "Fidelity" },
                     { "threshold_a", 0.5 },
@@ -661,7 +660,7 @@ namespace GalneTix.AIComps
                     { "guidance_end", Gend },
                     { "input_mode", "simple" },
                     { "control_mode", controlMode[ctrlModeIndex] },
-                    { "pixel_perfect", true }
+                    { "pixel_perfect", _pixelPerfectEnabled }
                 }
             });
                         dict.Add("ControlNet", cargsDict);
