@@ -119,7 +119,9 @@ namespace GalneTix.AIComps
                 foreach (IGH_Param param in eCN0mode.Parameter.Sources) {
                     int modeCNvers = 0;
                     // The version is read from the data currently held by the first source of
-                    // input 0. If several values are there, the last one cast wins.
+                    // input 0, and stays 0 when it has none. If several values are there, the last
+                    // one cast wins.
+                    if (Params.Input[0].SourceCount > 0)
                     foreach (Grasshopper.Kernel.Types.IGH_Goo goo in Params.Input[0].Sources[0].VolatileData.AllData(false)) {
                         goo.CastTo(out modeCNvers);
                     }
@@ -149,6 +151,7 @@ namespace GalneTix.AIComps
             if ((eCN1mode.ParameterSide == GH_ParameterSide.Input) && (eCN1mode.ParameterIndex == 1)) {
                 foreach (IGH_Param param in eCN1mode.Parameter.Sources) {
                     int modeCNvers = 0;
+                    if (Params.Input[0].SourceCount > 0)
                     foreach (Grasshopper.Kernel.Types.IGH_Goo goo in Params.Input[0].Sources[0].VolatileData.AllData(false)) {
                         goo.CastTo(out modeCNvers);
                     }
