@@ -63,7 +63,7 @@ namespace GalneTix.Tests
         }
 
         /// <summary>An St1 image in OUT/IMGs with its 20-line settings file in OUT/TXTs.</summary>
-        private static string St1Image()
+        private static string St1Image(string name = St1Name)
         {
             string dir = TestHost.TempDir();
             Directory.CreateDirectory(Path.Combine(dir, "IMGs"));
@@ -71,8 +71,8 @@ namespace GalneTix.Tests
             var lines = Enumerable.Range(1, 20).Select(i => "line " + i).ToArray();
             lines[4] = "Base img: base.png";
             lines[6] = "Mask img: mask.png";
-            File.WriteAllLines(Path.Combine(dir, "TXTs", St1Name + ".txt"), lines);
-            string image = Path.Combine(dir, "IMGs", St1Name + ".png");
+            File.WriteAllLines(Path.Combine(dir, "TXTs", name + ".txt"), lines);
+            string image = Path.Combine(dir, "IMGs", name + ".png");
             File.WriteAllText(image, "");
             return image;
         }
@@ -185,7 +185,7 @@ namespace GalneTix.Tests
             host.Solve();
 
             string info = TestHost.Out(comp, 0)[0];
-            Assert.Contains("Prompt: cinematic still of {prompt} with shallow depth of field and film grain", info);
+            Assert.Contains("Prompt: cinematic still of {prompt}, shallow depth of field, film grain", info);
             Assert.Contains("Negative Prompt: overexposed, noisy", info);
             Assert.Equal("2\n5", comp.Message);
             var manager = StyleManager(comp);
@@ -211,6 +211,13 @@ namespace GalneTix.Tests
             Assert.Contains("Engine: stable-diffusion-v1-5\nSampler: K_EULER\nSeed: 123456\nClip Guidance: NONE", info);
             Assert.Equal(new[] { "123456" }, TestHost.Out(comp, 1));
             Assert.Equal(123456m, slider.Slider.Value);
+
+            // A seed above the 32-bit range, as the web UI draws them, reaches the slider only.
+            Host.SetInput(comp, "output", St1Image(St1Name.Replace("Seed123456", "Seed3000000000")));
+            host.Solve();
+            Assert.Contains("Seed: 3000000000", TestHost.Out(comp, 0).Single());
+            Assert.Empty(TestHost.Out(comp, 1));
+            Assert.Equal(3000000000m, slider.Slider.Value);
         }
 
         [Fact]

@@ -120,9 +120,17 @@ namespace GalneTix.Tests
             Host.SetInput(comp, "ImgName", "clear");
             Host.SetInput(comp, "SaveNView", "false");
             Host.SetInput(comp, "TranspBG", "true");
+            // One earlier capture left in the folder holds the name its file count gives next.
+            string views = Directory.CreateDirectory(Path.Combine(dir, "ViewsCaptured")).FullName;
+            string kept = Path.Combine(views, "clear_x1_2.png");
+            File.Move(SamplePng(dir), kept);
+            Host.SetInput(comp, "Run", "false");
+            host.Solve();
             Host.SetInput(comp, "Run", "true");
             host.Solve();
 
+            Assert.Equal(Path.Combine(views, "clear_x1_3.png"), TestHost.Out(comp, 0)[0]);
+            using (var earlier = new Bitmap(kept)) Assert.Equal(new Size(120, 80), earlier.Size);
             using (var img = new Bitmap(TestHost.Out(comp, 0)[0]))
             {
                 Assert.Equal(new Size(1000, 700), img.Size);
