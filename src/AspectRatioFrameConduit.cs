@@ -262,18 +262,18 @@ public class AspectRatioFrameConduit : DisplayConduit
     private void GetAspectRatioFraction(double ratio, out int numerator, out int denominator)
     {
         double tolerance = 0.001;
-        double fractionalPart = Math.Abs(ratio);
+        double absRatio = Math.Abs(ratio);
 
         int n = 1;
         int d = 1;
-        double error = Math.Abs((double)n / d - fractionalPart);
+        double error = Math.Abs((double)n / d - absRatio);
 
         for (int i = 1; i <= 100; i++)
         {
             for (int j = 1; j <= 100; j++)
             {
                 // Smaller numerators are tried first, so 2:1 is found before 4:2.
-                double newError = Math.Abs((double)i / j - fractionalPart);
+                double newError = Math.Abs((double)i / j - absRatio);
                 if (newError < error)
                 {
                     error = newError;

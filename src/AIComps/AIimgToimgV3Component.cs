@@ -1428,7 +1428,7 @@ namespace GalneTix.AIComps
                     //Start monitoring on a separate task
                     Task.Run(async () => await progressMonitor.StartMonitoring());
 
-                    string receivedAnswer = "";
+                    string requestJson = "";
 
 
 
@@ -1559,7 +1559,7 @@ namespace GalneTix.AIComps
                                 alwayson_scripts =
                                 CNdictionary,
                             };
-                            receivedAnswer = JsonConvert.SerializeObject(body);
+                            requestJson = JsonConvert.SerializeObject(body);
                         }
                         else
                         {
@@ -1592,7 +1592,7 @@ namespace GalneTix.AIComps
                                 alwayson_scripts =
                                 CNdictionary,
                             };
-                            receivedAnswer = JsonConvert.SerializeObject(body);
+                            requestJson = JsonConvert.SerializeObject(body);
                         }
                     }
                     else
@@ -1639,7 +1639,7 @@ namespace GalneTix.AIComps
 
                                 denoising_strength = dnz,
                             };
-                            receivedAnswer = JsonConvert.SerializeObject(body);
+                            requestJson = JsonConvert.SerializeObject(body);
                         }
                         else
                         {
@@ -1668,14 +1668,14 @@ namespace GalneTix.AIComps
 
                                 denoising_strength = dnz,
                             };
-                            receivedAnswer = JsonConvert.SerializeObject(body);
+                            requestJson = JsonConvert.SerializeObject(body);
                         }
                     }
 
                     // The request body is encoded as UTF-8, so non-ASCII characters in prompts
                     // reach the server intact. ContentLength is taken from this byte array, so it
                     // must be set after encoding.
-                    data = System.Text.Encoding.UTF8.GetBytes(receivedAnswer);
+                    data = System.Text.Encoding.UTF8.GetBytes(requestJson);
 
                     req = (HttpWebRequest)WebRequest.Create(url);
                     req.Timeout = timeoutMills;

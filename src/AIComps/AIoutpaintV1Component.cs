@@ -326,14 +326,14 @@ namespace GalneTix.AIComps
 
             int p3_TimeOutWR = 0;
             if (!DA.GetData(2, ref p3_TimeOutWR)) return;
-            int p3_TimeOutWR_toMins = 0;
+            int p3_TimeOutWR_ms = 0;
             if (Params.Input[2].SourceCount == 0)
             {
-                p3_TimeOutWR_toMins = 600000;
+                p3_TimeOutWR_ms = 600000;
             }
             else
             {
-                p3_TimeOutWR_toMins = p3_TimeOutWR * 60 * 1000;
+                p3_TimeOutWR_ms = p3_TimeOutWR * 60 * 1000;
             }
                             
             string p1_directoryPath = "";
@@ -424,14 +424,14 @@ namespace GalneTix.AIComps
                 "tilCF", "tilCFS", "tilR" };
             
 
-            string request = "";
+            string filePrefix = "";
             if (p0_TypeGen == 0)
             {
-                request = "outPNTt2i";
+                filePrefix = "outPNTt2i";
             }
             else
             {
-                request = "outPNTi2i";
+                filePrefix = "outPNTi2i";
             }
             List<string> resize_mode = new List<string>() { "Just Resize", "Crop and Resize", "Resize and Fill" };
             List<string> control_mode = new List<string>() { "Balanced", "My prompt is more important", "ControlNet is more important" };
@@ -534,7 +534,7 @@ namespace GalneTix.AIComps
 
                 //Creating a HTTP object
                 HttpWebRequest reqFromPY = (HttpWebRequest)WebRequest.Create(urlIMG);
-                reqFromPY.Timeout = p3_TimeOutWR_toMins;
+                reqFromPY.Timeout = p3_TimeOutWR_ms;
                 reqFromPY.KeepAlive = true;
                 reqFromPY.Method = "POST";
                 reqFromPY.ContentType = "application/json";
@@ -647,7 +647,7 @@ namespace GalneTix.AIComps
                     propItem.Len = parameterBytes.Length;
                     p0WB.SetPropertyItem(propItem);
                     //Saving the final image to the directory path
-                    string filename = string.Format("{0}-{1}_img_{2}_{3}.png", request, keysCN1modulesEsh[p2_Mode], ets, i + 1);
+                    string filename = string.Format("{0}-{1}_img_{2}_{3}.png", filePrefix, keysCN1modulesEsh[p2_Mode], ets, i + 1);
                     string path = Path.Combine(p1_directoryPath, filename);
                     p0WB.Save(path);
                 }

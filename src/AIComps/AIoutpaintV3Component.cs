@@ -339,17 +339,17 @@ namespace GalneTix.AIComps
 
             Menu_AppendItem(menu, "Sampling Type", null);
             menu.Items[menu.Items.Count - 1].Enabled = false;
-            ToolStripMenuItem timeoutMenu = new ToolStripMenuItem("Automatic", null, new EventHandler(AutomaticClicked))
+            ToolStripMenuItem automaticMenu = new ToolStripMenuItem("Automatic", null, new EventHandler(AutomaticClicked))
             {
                 Checked = _automaticEnabled
             };
-            menu.Items.Add(timeoutMenu);
-            ToolStripMenuItem roundMenu = new ToolStripMenuItem("Uniform", null, new EventHandler(UniformClicked))
+            menu.Items.Add(automaticMenu);
+            ToolStripMenuItem uniformMenu = new ToolStripMenuItem("Uniform", null, new EventHandler(UniformClicked))
             { Checked = _uniformEnabled };
-            menu.Items.Add(roundMenu);
-            ToolStripMenuItem blurMenu = new ToolStripMenuItem("Karras", null, new EventHandler(KarrasClicked))
+            menu.Items.Add(uniformMenu);
+            ToolStripMenuItem karrasMenu = new ToolStripMenuItem("Karras", null, new EventHandler(KarrasClicked))
             { Checked = _karrasEnabled };
-            menu.Items.Add(blurMenu);
+            menu.Items.Add(karrasMenu);
 
             menu.Items.Add(new ToolStripSeparator());
             // The base menu items are appended a second time here, after the separator.
@@ -621,7 +621,7 @@ namespace GalneTix.AIComps
                     progressMonitor = new SDProgressMonitor(progressUrl);
                     // Start monitoring in a separate task
                     _ = Task.Run(async () => await progressMonitor.StartMonitoring());
-                    var outputImg = "";
+                    var infoText = "";
                     // BaseIMG must point to a readable image file. The Bitmap and the MemoryStream
                     // are never disposed, so the file may stay locked.
                     var BASE_IMG = new Bitmap(BaseIMG);
@@ -855,12 +855,12 @@ namespace GalneTix.AIComps
         });
 
                         // Join all lines with newline character
-                        outputImg = string.Join("\n", infoLines);
+                        infoText = string.Join("\n", infoLines);
                     }
                     catch (Exception ex)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Error extracting info: " + ex.Message);
-                        outputImg = $"Generated with Stable Diffusion\nPrompt: {prompt}\nTimestamp: {DateTime.Now}";
+                        infoText = $"Generated with Stable Diffusion\nPrompt: {prompt}\nTimestamp: {DateTime.Now}";
                     }
                     // The timestamp is in whole seconds and is shared by every image in this run.
                     // The i + 1 suffix keeps the names apart within the run. Two runs in the same
@@ -884,7 +884,7 @@ namespace GalneTix.AIComps
                         propItem.Type = 2;      // ASCII string
 
                         // Convert metadata to bytes with null terminator
-                        string metadataText = outputImg;
+                        string metadataText = infoText;
                         // EXIF ASCII (type 2) values must end with a NUL, and Len must match the
                         // byte count. Non-ASCII characters become '?'.
                         byte[] data = System.Text.Encoding.ASCII.GetBytes(metadataText + "\0");
@@ -904,7 +904,7 @@ namespace GalneTix.AIComps
                     // Close and Abort are reached only on success. If an exception is thrown, the
                     // response is not closed here.
                     wRq.Abort();
-                    genStr = outputImg;  // Assign the final output string to genStr
+                    genStr = infoText;  // Assign the final output string to genStr
                 }
                 catch (Exception ex)
                 {

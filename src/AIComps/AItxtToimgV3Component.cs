@@ -89,12 +89,12 @@ namespace GalneTix.AIComps
                         string selectedItemName = valueList.SelectedItems[0].Name;
                         valueList.ListItems.Clear();
                         int k = 0;
-                        string boolItemValue = string.Empty;
+                        string itemValue = string.Empty;
                         for (int i = 0; i < keysCNvers.Count; i++) {
-                            boolItemValue = Convert.ToString(i);
+                            itemValue = Convert.ToString(i);
                             // Each item's value is its index as text, so the integer input
                             // receives the position in the keys list, not the label.
-                            valueList.ListItems.Add(new GH_ValueListItem(keysCNvers[i], boolItemValue));
+                            valueList.ListItems.Add(new GH_ValueListItem(keysCNvers[i], itemValue));
                             if (selectedItemName == keysCNvers[i]) {
                                 k = i;
                             }
@@ -130,10 +130,10 @@ namespace GalneTix.AIComps
                         string selectedItemName = valueList.SelectedItems[0].Name;
                         valueList.ListItems.Clear();
                         int k = 0;
-                        string boolItemValue = string.Empty;
+                        string itemValue = string.Empty;
                         for (int i = 0; i < keysCN0mode.Count; i++) {
-                            boolItemValue = Convert.ToString(i);
-                            valueList.ListItems.Add(new GH_ValueListItem(keysCN0mode[i], boolItemValue));
+                            itemValue = Convert.ToString(i);
+                            valueList.ListItems.Add(new GH_ValueListItem(keysCN0mode[i], itemValue));
                             if (selectedItemName == keysCN0mode[i]) {
                                 k = i;
                             }
@@ -160,10 +160,10 @@ namespace GalneTix.AIComps
                         string selectedItemName = valueList.SelectedItems[0].Name;
                         valueList.ListItems.Clear();
                         int k = 0;
-                        string boolItemValue = string.Empty;
+                        string itemValue = string.Empty;
                         for (int i = 0; i < keysCN1mode.Count; i++) {
-                            boolItemValue = Convert.ToString(i);
-                            valueList.ListItems.Add(new GH_ValueListItem(keysCN1mode[i], boolItemValue));
+                            itemValue = Convert.ToString(i);
+                            valueList.ListItems.Add(new GH_ValueListItem(keysCN1mode[i], itemValue));
                             if (selectedItemName == keysCN1mode[i]) {
                                 k = i;
                             }
@@ -185,10 +185,10 @@ namespace GalneTix.AIComps
                         string selectedItemName = valueList.SelectedItems[0].Name;
                         valueList.ListItems.Clear();
                         int k = 0;
-                        string boolItemValue = string.Empty;
+                        string itemValue = string.Empty;
                         for (int i = 0; i < keysSampler.Count; i++) {
-                            boolItemValue = Convert.ToString(i);
-                            valueList.ListItems.Add(new GH_ValueListItem(keysSampler[i], boolItemValue));
+                            itemValue = Convert.ToString(i);
+                            valueList.ListItems.Add(new GH_ValueListItem(keysSampler[i], itemValue));
                             if (selectedItemName == keysSampler[i])
                                 k = i;
                         }
@@ -209,10 +209,10 @@ namespace GalneTix.AIComps
                         string selectedItemName = valueList.SelectedItems[0].Name;
                         valueList.ListItems.Clear();
                         int k = 0;
-                        string boolItemValue = string.Empty;
+                        string itemValue = string.Empty;
                         for (int i = 0; i < keysCtrlMode.Count; i++) {
-                            boolItemValue = Convert.ToString(i);
-                            valueList.ListItems.Add(new GH_ValueListItem(keysCtrlMode[i], boolItemValue));
+                            itemValue = Convert.ToString(i);
+                            valueList.ListItems.Add(new GH_ValueListItem(keysCtrlMode[i], itemValue));
                             if (selectedItemName == keysCtrlMode[i])
                                 k = i;
                         }
@@ -233,10 +233,10 @@ namespace GalneTix.AIComps
                         string selectedItemName = valueList.SelectedItems[0].Name;
                         valueList.ListItems.Clear();
                         int k = 0;
-                        string boolItemValue = string.Empty;
+                        string itemValue = string.Empty;
                         for (int i = 0; i < keysResize.Count; i++) {
-                            boolItemValue = Convert.ToString(i);
-                            valueList.ListItems.Add(new GH_ValueListItem(keysResize[i], boolItemValue));
+                            itemValue = Convert.ToString(i);
+                            valueList.ListItems.Add(new GH_ValueListItem(keysResize[i], itemValue));
                             if (selectedItemName == keysResize[i])
                                 k = i;
                         }
@@ -702,11 +702,11 @@ namespace GalneTix.AIComps
             }
 
             // Creates a prefix filename
-            string typeZips = "";
+            string filePrefix = "";
             if (modeCN == 0) {
-                typeZips = "T2I";
+                filePrefix = "T2I";
             } else {
-                typeZips = "T2I_CN";
+                filePrefix = "T2I_CN";
             }
 
             // Indexed by the same number as keysResize, but these labels are what the server
@@ -1074,7 +1074,7 @@ namespace GalneTix.AIComps
                         imageOutput.SetPropertyItem(propertyItem);
 
                         // Create filename con timestamp fisso e indice
-                        string fileName1 = $"{typeZips}-{cnMO[modeCN]}_img_{timestamp}_{i + 1}.png";
+                        string fileName1 = $"{filePrefix}-{cnMO[modeCN]}_img_{timestamp}_{i + 1}.png";
                         string filePath = Path.Combine(directory, fileName1);
                         imageOutput.Save(filePath);
 

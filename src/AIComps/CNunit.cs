@@ -27,7 +27,7 @@ namespace GalneTix.AIComps
 
         /// <summary>
         /// Mode labels. A mode's position here is the integer the Mode input receives, and it
-        /// indexes annotators, localPretrainedCheckpoints and controlModes inside SolveInstance.
+        /// indexes annotators, localPretrainedCheckpoints and modeCodes inside SolveInstance.
         /// All four lists hold 55 entries in the same order, so an entry added, removed or moved
         /// here must change at the same position in the other three. A mode outside 0 to 54 throws
         /// when those lists are indexed.
@@ -684,7 +684,7 @@ namespace GalneTix.AIComps
 
             // ---------------- Lists & dictionaries ----------------
             List<string> localPretrainedCheckpoints = new List<string>();
-            List<string> controlModes = new List<string>();
+            List<string> modeCodes = new List<string>();
             List<string> annotators = new List<string>();
 
             // Shows the ControlNet version on the component, or the reason it could not be read.
@@ -812,7 +812,7 @@ namespace GalneTix.AIComps
 
             // Short code for each mode, in the same order as keysCN1mode. Some codes repeat, so
             // this list cannot be used to look a mode up in reverse.
-            controlModes = new List<string> {
+            modeCodes = new List<string> {
                     "cny",
                     "cnyWB",
                     "mlsd",

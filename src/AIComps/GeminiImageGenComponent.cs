@@ -140,10 +140,9 @@ namespace GalneTix.AIComps
             {
                 _backgroundWorker.ReportProgress(0, "Initializing...");
                 
-                // The name says "Dir", but this is a log file path in the temp folder. Every run
-                // appends to it.
-                string logDir = Path.Combine(Path.GetTempPath(), "gemini_params.log");
-                File.AppendAllText(logDir, $"{DateTime.Now}: Generation parameters:\n" +
+                // A log file in the temp folder. Every run appends to it.
+                string paramsLogPath = Path.Combine(Path.GetTempPath(), "gemini_params.log");
+                File.AppendAllText(paramsLogPath, $"{DateTime.Now}: Generation parameters:\n" +
                     $"MaxWidth: {parameters.MaxWidth}, MaxHeight: {parameters.MaxHeight}\n" +
                     $"NumImages: {parameters.NumImages}, Model: {parameters.Model}\n" +
                     $"Temperature: {parameters.GenerationParams["temperature"]}, TopK: {parameters.GenerationParams["topK"]}\n" +
@@ -203,7 +202,7 @@ namespace GalneTix.AIComps
                         }
                         images.AddRange(parameters.AssetImagePaths);
                         
-                        File.AppendAllText(logDir, $"{DateTime.Now}: Using batch generation for {parameters.NumImages} images\n");
+                        File.AppendAllText(paramsLogPath, $"{DateTime.Now}: Using batch generation for {parameters.NumImages} images\n");
                         
                         // This catch only sees exceptions thrown synchronously while the task is
                         // being created. Failures inside the running task surface later through
@@ -348,7 +347,7 @@ namespace GalneTix.AIComps
                         if (result.Images != null && result.Images.Count > 1)
                         {
                             _backgroundWorker.ReportProgress(95, "Processing multiple images...");
-                            File.AppendAllText(logDir, $"{DateTime.Now}: Processing {result.Images.Count} images\n");
+                            File.AppendAllText(paramsLogPath, $"{DateTime.Now}: Processing {result.Images.Count} images\n");
                             
                             var processedImages = new List<Bitmap>();
                             foreach (var img in result.Images)
@@ -1514,8 +1513,8 @@ namespace GalneTix.AIComps
                         generationParams.Add("seed", seed);
                     }
                     
-                    string logDir = Path.Combine(Path.GetTempPath(), "gemini_component_params.log");
-                    File.AppendAllText(logDir, $"{DateTime.Now}: Generated with parameters:\n" +
+                    string paramsLogPath = Path.Combine(Path.GetTempPath(), "gemini_component_params.log");
+                    File.AppendAllText(paramsLogPath, $"{DateTime.Now}: Generated with parameters:\n" +
                         $"  Model: {_currentModel}\n" +
                         $"  Temperature: {temperature}\n" +
                         $"  TopK: {topK}\n" +

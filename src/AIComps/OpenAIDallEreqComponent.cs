@@ -168,10 +168,10 @@ namespace GalneTix.AIComps
             if (ex == true)
             {
                 string k = N.ToString();
-                string sKey = Convert.ToString(Size); ;
+                string sizeText = Convert.ToString(Size); ;
                 // JsonConvert.ToString quotes and escapes the prompt, so quotes or line breaks in
                 // it keep the body valid JSON. Size fills both halves, e.g. 512 gives "512x512".
-                string body = string.Format("{{\"prompt\": {0},\"n\": {1},\"size\": \"{2}x{2}\",\"response_format\":\"b64_json\"}}", JsonConvert.ToString(Prompt), k, sKey);
+                string body = string.Format("{{\"prompt\": {0},\"n\": {1},\"size\": \"{2}x{2}\",\"response_format\":\"b64_json\"}}", JsonConvert.ToString(Prompt), k, sizeText);
                 if (url == null) { return; }
                 // Encode the string message as UTF-8 bytes
                 byte[] bodyarray = Encoding.UTF8.GetBytes(body);
@@ -218,14 +218,14 @@ namespace GalneTix.AIComps
                 {
                     string dataToDecode = d.data[i].b64_json; // convert the base64 part of API response into a string
                     string base64 = dataToDecode; //Your base64 encoded string.
-                    System.Drawing.Bitmap ilnosrc = null;
+                    System.Drawing.Bitmap decodedBitmap = null;
                     //make the bitmap and set its source with the base 64 string information
                     byte[] buffer = Convert.FromBase64String(base64);
                     MemoryStream memoryStream = new MemoryStream(buffer);
                     memoryStream.Position = 0;
                     // GDI+ can require the source stream for the bitmap's lifetime, so the image is
                     // copied into a new bitmap before the stream is closed.
-                    using (Image srcImage = Image.FromStream(memoryStream)) { ilnosrc = new Bitmap(srcImage); } //set the bitmap source
+                    using (Image srcImage = Image.FromStream(memoryStream)) { decodedBitmap = new Bitmap(srcImage); } //set the bitmap source
 
                     memoryStream.Close();
 
@@ -233,7 +233,7 @@ namespace GalneTix.AIComps
                     buffer = null;
 
                     /* Save the image */
-                    System.Drawing.Bitmap resultImageData = ilnosrc;  // Get the result image as a System.Drawing.Bitmap
+                    System.Drawing.Bitmap resultImageData = decodedBitmap;  // Get the result image as a System.Drawing.Bitmap
                     // The stamp has one-second resolution; the n suffix keeps images from one
                     // reply apart, e.g. img_1700000000_n1_s256 and img_1700000000_n2_s256. Two
                     // runs in the same second with the same Size reuse names and overwrite earlier

@@ -171,15 +171,15 @@ namespace GalneTix.Geom
             private static Sphere Sphere2Points(Point3d a, Point3d b)
             {
                 Sphere result = Sphere.Unset;
-                // Despite its name this holds the radius, half the distance between the points.
+                // The radius is half the distance between the points.
                 // Example: (0,0,0) and (4,0,0) give center (2,0,0) and radius 2.
-                double squaredRadius = a.DistanceTo(b) / 2.0;
+                double radius = a.DistanceTo(b) / 2.0;
 
                 // Coincident or nearly coincident points yield Sphere.Unset instead of a
                 // zero-radius sphere.
-                if (squaredRadius > 1.0E-30)
+                if (radius > 1.0E-30)
                 {
-                    result = new Sphere((a + b) / 2.0, squaredRadius);
+                    result = new Sphere((a + b) / 2.0, radius);
                 }
 
                 return result;
@@ -370,10 +370,9 @@ namespace GalneTix.Geom
                                              (Vector3d.CrossProduct(c_a, crossABAC) * b_a.SquareLength)) /
                                             (2.0 * crossABAC.SquareLength);
 
-                    // Despite its name this is the radius, the distance from a to the
-                    // circumcenter.
-                    double squaredRadius = crossOutABAC.Length;
-                    result = new Sphere(a + crossOutABAC, squaredRadius);
+                    // The radius is the distance from a to the circumcenter.
+                    double radius = crossOutABAC.Length;
+                    result = new Sphere(a + crossOutABAC, radius);
                 }
                 else
                 {
@@ -790,7 +789,7 @@ namespace GalneTix.Geom
                 if (geometry is Curve curve)
                 {
                     double length = curve.GetLength();
-                    int subdivisions = curve.Domain.T0.GetHashCode() ^ curve.Domain.T1.GetHashCode();
+                    int domainHash = curve.Domain.T0.GetHashCode() ^ curve.Domain.T1.GetHashCode();
 
                     // Count control points for NURBS curves
                     int ncp = 0;
@@ -802,7 +801,7 @@ namespace GalneTix.Geom
 
                     // Length is rounded to 3 decimals, so curves whose lengths differ below 0.001
                     // match on that part and must differ elsewhere in the key.
-                    return $"{geomType}_L{length:F3}_D{subdivisions}_CP{ncp}_BBox{bboxHash}";
+                    return $"{geomType}_L{length:F3}_D{domainHash}_CP{ncp}_BBox{bboxHash}";
                 }
                 // For polysurfaces and breps, include face/edge/vertex count 
                 else if (geometry is Brep brep)
@@ -1982,10 +1981,10 @@ namespace GalneTix.Geom
                     // Standard Ritter step: the far side stays fixed and the sphere grows to just
                     // touch the point. Example: radius 5 and distance 7 give a step of 1, so the
                     // radius becomes 6.
-                    double newRadius = (dist - initRadius) * 0.5;
+                    double radiusGrowth = (dist - initRadius) * 0.5;
 
-                    initCenter = initCenter + dir * newRadius;
-                    initRadius = initRadius + newRadius;
+                    initCenter = initCenter + dir * radiusGrowth;
+                    initRadius = initRadius + radiusGrowth;
                 }
             }
 

@@ -1013,28 +1013,27 @@ namespace GalneTix.Geom
             inertia[2, 0] = inertia[0, 2];
             inertia[2, 1] = inertia[1, 2];
 
-            // Despite the variable names, the comparison keeps the largest diagonal value. Ties
-            // keep the lower index.
-            int minAxisIndex = 0;
-            double minInertia = inertia[0, 0];
+            // The comparison keeps the largest diagonal value. Ties keep the lower index.
+            int maxAxisIndex = 0;
+            double maxInertia = inertia[0, 0];
             for (int i = 1; i < 3; i++)
             {
-                if (inertia[i, i] > minInertia)
+                if (inertia[i, i] > maxInertia)
                 {
-                    minAxisIndex = i;
-                    minInertia = inertia[i, i];
+                    maxAxisIndex = i;
+                    maxInertia = inertia[i, i];
                 }
             }
 
             Vector3d xAxis = Vector3d.XAxis, yAxis = Vector3d.YAxis, zAxis = Vector3d.ZAxis;
 
-            if (minAxisIndex == 0)
+            if (maxAxisIndex == 0)
             {
                 zAxis = Vector3d.XAxis;
                 xAxis = Vector3d.YAxis;
                 yAxis = Vector3d.ZAxis;
             }
-            else if (minAxisIndex == 1)
+            else if (maxAxisIndex == 1)
             {
                 zAxis = Vector3d.YAxis;
                 xAxis = Vector3d.ZAxis;
@@ -1582,14 +1581,14 @@ namespace GalneTix.Geom
                 else
                 {
                     Vector3d xTest = referencePlane.ZAxis;
-                    double xzAngle = Math.Abs(Vector3d.Multiply(xTest, zAxis));
+                    double xzDot = Math.Abs(Vector3d.Multiply(xTest, zAxis));
 
-                    if (xzAngle > 0.9)
+                    if (xzDot > 0.9)
                     {
                         xTest = referencePlane.XAxis;
-                        double xxAngle = Math.Abs(Vector3d.Multiply(xTest, zAxis));
+                        double xxDot = Math.Abs(Vector3d.Multiply(xTest, zAxis));
 
-                        if (xxAngle > 0.9)
+                        if (xxDot > 0.9)
                         {
                             if (Math.Abs(zAxis.Z) > 0.9)
                                 xTest = Vector3d.YAxis;

@@ -295,8 +295,8 @@ namespace GalneTix.ImageComps
 
             // This enforces a minimum height equal to the height at the 50 px width. With ar 0.5
             // that is 25 px.
-            int maxHeight = (int)(ABSOLUTE_MIN_WIDTH * ar);
-            height = Math.Max(maxHeight, height);
+            int minHeight = (int)(ABSOLUTE_MIN_WIDTH * ar);
+            height = Math.Max(minHeight, height);
 
             Rectangle baseRect = GH_Convert.ToRectangle(Bounds);
             baseRect.Width = width;

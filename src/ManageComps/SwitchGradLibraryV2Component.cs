@@ -237,14 +237,14 @@ namespace GalneTix.ManageComps
                         }
 
                         //STORAGE INPUT:
-                        int editStorageFile = Params.Input[2].SourceCount; //get the current number of connections of LibName Input
+                        int libNameSourceCount = Params.Input[2].SourceCount; //get the current number of connections of LibName Input
 
 
                         // Both branches together reduce to MakeActivation alone; the number of
                         // LibName sources has no effect here.
                         if (
-                            (MakeActivation == true && editStorageFile > 0)
-                            || (MakeActivation == true && editStorageFile <= 0)
+                            (MakeActivation == true && libNameSourceCount > 0)
+                            || (MakeActivation == true && libNameSourceCount <= 0)
                             )
                         {
                             if (File.Exists(path))

@@ -163,24 +163,24 @@ namespace GalneTix.ManageComps
             items.Clear();
 
             //Input
-            bool isInputOk = false;
+            bool hasMissingInput = false;
             string valueList = string.Empty;
             if (!DA.GetData(0, ref valueList))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Input parameter Value List failed to collect data.");
-                // Despite its name, this flag turns true when any input fails, and then the
-                // component skips output.
-                isInputOk = true;
+                // This flag turns true when any input fails, and then the component skips
+                // output.
+                hasMissingInput = true;
             }
             if (!DA.GetDataList(1, keys))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Input parameter Keys failed to collect data.");
-                isInputOk = true;
+                hasMissingInput = true;
             }
             if (!DA.GetDataList(2, items))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Input parameter Items failed to collect data.");
-                isInputOk = true;
+                hasMissingInput = true;
             }
             bool isInputActive = false;
             // Quotes is read here, but only the source-change handler uses it to format items.
@@ -193,7 +193,7 @@ namespace GalneTix.ManageComps
                 DA.GetData(3, ref isInputActive); //else collect it
             }
 
-            if (isInputOk) { return; } //if keys or items list are empty then exit
+            if (hasMissingInput) { return; } //if keys or items list are empty then exit
             else
             {
                 // Output

@@ -371,19 +371,19 @@ namespace GalneTix.Obsolete
             Menu_AppendItem(menu, "ControlNET general settings", null, Resources.controlnet_logo2_24).Enabled = false;
 
 
-            var lowVramFalse = new ToolStripMenuItem("Low VRAM", null, LowVramClicked)
+            var lowVramItem = new ToolStripMenuItem("Low VRAM", null, LowVramClicked)
             {
                 CheckOnClick = true,
                 Checked = _lowVramEnabled
             };
-            menu.Items.Add(lowVramFalse);
+            menu.Items.Add(lowVramItem);
 
-            var pixelPerfectFalse = new ToolStripMenuItem("Pixel Perfect", null, PixelPerfectClicked)
+            var pixelPerfectItem = new ToolStripMenuItem("Pixel Perfect", null, PixelPerfectClicked)
             {
                 CheckOnClick = true,
                 Checked = _pixelPerfectEnabled
             };
-            menu.Items.Add(pixelPerfectFalse);
+            menu.Items.Add(pixelPerfectItem);
 
 
             menu.Items.Add(new ToolStripSeparator());

@@ -903,14 +903,14 @@ namespace GalneTix.Obsolete
             string[] file_Paths;
             // The host and port come from shared state set elsewhere, and the base URL is built
             // from them on every solution.
-            var timeout_SD_local_ipIn = Utils.ListenIPport.IPaddress;
-            var timeout_SD_local_portIn = Utils.ListenIPport.CustPort;
-            string SDwebUI_DIR = string.Format("http://{0}:{1}", timeout_SD_local_ipIn, timeout_SD_local_portIn);
+            var sdIp = Utils.ListenIPport.IPaddress;
+            var sdPort = Utils.ListenIPport.CustPort;
+            string sdBaseUrl = string.Format("http://{0}:{1}", sdIp, sdPort);
 
             string metodo2 = "";
             // Both branches build the same endpoint. The mode only changes the payload.
-            if (controlnetMode != 0) { metodo2 = string.Format("{0}/sdapi/v1/txt2img", SDwebUI_DIR); }
-            else if (controlnetMode == 0) { metodo2 = string.Format("{0}/sdapi/v1/txt2img", SDwebUI_DIR); }
+            if (controlnetMode != 0) { metodo2 = string.Format("{0}/sdapi/v1/txt2img", sdBaseUrl); }
+            else if (controlnetMode == 0) { metodo2 = string.Format("{0}/sdapi/v1/txt2img", sdBaseUrl); }
 
             // Actually do the work
             if (start == true)
@@ -1106,7 +1106,7 @@ namespace GalneTix.Obsolete
                     var infoParams = new List<string>
                     {
                       $"Datetime: {now:dd/MM/yyyy HH:mm:ss}",
-                      "IP address: " + timeout_SD_local_ipIn + ":" + timeout_SD_local_portIn,
+                      "IP address: " + sdIp + ":" + sdPort,
                       "",
                       "Prompt: " + prompt,
                       "",
