@@ -111,12 +111,10 @@ namespace GalneTix.ExtraComps
             // Date total plus name total, both unreduced. For example, 27 + 45 gives 72.
             int ci7 = ci3 + ci6;
 
-            int ciApplist;
+            int ciApp;
             List<string> civAppSumAss = new List<string>();
-            // The pyramid over the date digits gives the value that later becomes ciApp.
-            CustomFX.PyramidalCalc(cabLetNum, ci2daylist, pyramidBase, out ciApplist, out civAppSumAss);
-
-            int ciApp = ciApplist;
+            // The pyramid over the date digits gives ciApp.
+            CustomFX.PyramidalCalc(cabLetNum, ci2daylist, pyramidBase, out ciApp, out civAppSumAss);
 
             int ciSqr;
             List<string> civSqrSumAss = new List<string>();
@@ -191,10 +189,8 @@ namespace GalneTix.ExtraComps
             List<int> esn8calclist = new List<int>();
             CustomFX.EssenceCalcfromNumList(esn7calclist, out esn8, out esn8calclist);
 
-            int esn8str = esn8;
-
             // The name essence goes first and the birthday essence second in the joined string.
-            string esn9 = Convert.ToString(esn8str) + Convert.ToString(esncalcbday);
+            string esn9 = Convert.ToString(esn8) + Convert.ToString(esncalcbday);
 
             int esn10 = 0;
             List<int> esn10calclist = new List<int>();
@@ -205,41 +201,39 @@ namespace GalneTix.ExtraComps
             List<int> esn11calclist = new List<int>();
 
             CustomFX.EssenceCalcfromNumList(esn10calclist, out esn11, out esn11calclist);
-
-            int esn11str = esn11;
             #endregion
             #region ARRAY
 
             // Nine headline values in fixed order. The order of the outputs and of recFinmas
             // depends on it.
-            List<int> BigList = new List<int>() { ci3, ci6, ci7, ciApp, ciproc, ciComp, esncalcbday, esn8str, esn11str };
+            List<int> BigList = new List<int>() { ci3, ci6, ci7, ciApp, ciproc, ciComp, esncalcbday, esn8, esn11 };
 
             int intRed;
             List<string> recFinmas = new List<string>();
 
             // Each value is reduced by range. Above 99 it uses the single-number pyramid. From 91
             // to 99 it adds its digits through BdayAdditionCalc. Up to 90 it is kept as it is.
-            for (int debCicle = 0; debCicle < BigList.Count(); debCicle++)
+            for (int index = 0; index < BigList.Count(); index++)
             {
                 // Three-digit and larger values cannot go through the digit-pair path, so they
                 // take the pyramid instead.
-                if (BigList[debCicle] > 99)
+                if (BigList[index] > 99)
                 {
-                    CustomFX.PyramidalCalcSingle(cabLetNum, BigList[debCicle], out intRed);
+                    CustomFX.PyramidalCalcSingle(cabLetNum, BigList[index], out intRed);
                     recFinmas.Add(Convert.ToString(intRed));
                 }
-                else if (BigList[debCicle] > 90 && BigList[debCicle] > 99 == false)
+                else if (BigList[index] > 90 && BigList[index] > 99 == false)
                 {
                     // The number is turned back into text so its digits can be read. For example,
                     // 95 becomes "95" before the digits are combined.
-                    string hh = Convert.ToString(BigList[debCicle]);
-                    int itgHH = 0;
-                    List<int> itgHHintnewlist = new List<int>();
-                    CustomFX.BdayAdditionCalc(hh, out itgHH, out itgHHintnewlist);
+                    string digitsText = Convert.ToString(BigList[index]);
+                    int digitSum = 0;
+                    List<int> digitList = new List<int>();
+                    CustomFX.BdayAdditionCalc(digitsText, out digitSum, out digitList);
 
-                    recFinmas.Add(Convert.ToString(itgHH));
+                    recFinmas.Add(Convert.ToString(digitSum));
                 }
-                else { recFinmas.Add(Convert.ToString(BigList[debCicle])); }
+                else { recFinmas.Add(Convert.ToString(BigList[index])); }
             }
 
             List<int> RecFinist = new List<int>();
@@ -963,7 +957,7 @@ namespace GalneTix.ExtraComps
             List<string> civStrLine = new List<string>() { ciCivString, ciAppString, gerString, presMaskString, wizNumString, procString };
 
             // ciApp drives three tables and ciproc drives two. Only one reduced value from each
-            // goes into cotinum.
+            // goes into reducedNumbers.
             int esnDay = GalneTix.Functions.CustomFX.InterpRes(ciApp);
             string esnDayString = GalneTix.Functions.CustomFX.InterpCheck(ciApp, testolinea7, lang, 6, true);
             int essenceMonthResults = GalneTix.Functions.CustomFX.InterpRes(ciApp);
@@ -984,21 +978,21 @@ namespace GalneTix.ExtraComps
             // to InterpRes and InterpCheck.
             int totAls = GalneTix.Functions.CustomFX.InterpRes(esncalcbday);
             string totAlsCheck = GalneTix.Functions.CustomFX.InterpCheck(esncalcbday, testolineaquattordici, lang, 13, true);
-            int totCel = GalneTix.Functions.CustomFX.InterpRes(esn8str);
-            string totCelCheck = GalneTix.Functions.CustomFX.InterpCheck(esn8str, testolineaquindici, lang, 14, true);
-            int totMen = GalneTix.Functions.CustomFX.InterpRes(esn11str);
-            string totMenCheck = GalneTix.Functions.CustomFX.InterpCheck(esn11str, testolinea16, lang, 15, true);
+            int totCel = GalneTix.Functions.CustomFX.InterpRes(esn8);
+            string totCelCheck = GalneTix.Functions.CustomFX.InterpCheck(esn8, testolineaquindici, lang, 14, true);
+            int totMen = GalneTix.Functions.CustomFX.InterpRes(esn11);
+            string totMenCheck = GalneTix.Functions.CustomFX.InterpCheck(esn11, testolinea16, lang, 15, true);
             // Adds unreduced values before reducing. For example, 72 + 14 + 7 gives 93, and
             // InterpRes then reduces 93.
-            int totSmm = ci7 + ciComp + esn11str;
+            int totSmm = ci7 + ciComp + esn11;
             int smm = GalneTix.Functions.CustomFX.InterpRes(totSmm);
             string smmCheck = GalneTix.Functions.CustomFX.InterpCheck(totSmm, testolinea17, lang, 16, true);
             List<string> totStrLine = new List<string>() { totAlsCheck, totCelCheck, totMenCheck, smmCheck };
 
             // Ten reduced numbers, one per distinct source value. The repeats from shared sources
             // above are left out, so each source is counted once.
-            List<int> cotinum = new List<int>() { ciCiv, ciAppRes, ger, esnDay, euronymDayResults, monthHealth, totAls, totCel, totMen, smm };
-            Dictionary<int, int> StoicList = new Dictionary<int, int>();
+            List<int> reducedNumbers = new List<int>() { ciCiv, ciAppRes, ger, esnDay, euronymDayResults, monthHealth, totAls, totCel, totMen, smm };
+            Dictionary<int, int> occurrenceCounts = new Dictionary<int, int>();
             List<int> TotList = new List<int>();
             List<int> AmmList = new List<int>();
             string manco = "";
@@ -1007,36 +1001,36 @@ namespace GalneTix.ExtraComps
 
             //ORDERING RESULT //
 
-            foreach (int i in cotinum)
+            foreach (int i in reducedNumbers)
             {
                 // Counts how often each number appears. A number seen three times ends with the
                 // value 3.
-                if (!StoicList.ContainsKey(i))
+                if (!occurrenceCounts.ContainsKey(i))
                 {
-                    StoicList.Add(i, 1);
+                    occurrenceCounts.Add(i, 1);
                 }
                 else
                 {
-                    StoicList[i]++;
+                    occurrenceCounts[i]++;
                 }
             }
 
             // LINQ ordering is stable. Numbers with equal counts therefore keep the order in which
-            // they first appeared in cotinum.
-            var numSorted = StoicList.OrderByDescending(x => x.Value);
+            // they first appeared in reducedNumbers.
+            var numSorted = occurrenceCounts.OrderByDescending(x => x.Value);
 
             int counternumSorted = 0;
             List<int> recNumList = new List<int>();
 
             // TotList and AmmList stay index-aligned. Entry k is a number and its count, listed
             // from most to least frequent.
-            foreach (var debSammke in numSorted)
+            foreach (var entry in numSorted)
             {
-                int ciupkey = debSammke.Key;
-                recNumList.Add(ciupkey);
-                int ciupvalue = debSammke.Value;
-                TotList.Add(ciupkey);
-                AmmList.Add(ciupvalue);
+                int number = entry.Key;
+                recNumList.Add(number);
+                int count = entry.Value;
+                TotList.Add(number);
+                AmmList.Add(count);
                 counternumSorted++;
             }
 
@@ -1044,7 +1038,7 @@ namespace GalneTix.ExtraComps
 
             manco = CustomFX.InterpCheck(TotList[0], testolinea18, lang, 17, true);
 
-            // AmmList[1] exists only when cotinum holds at least two distinct numbers. A gap below
+            // AmmList[1] exists only when reducedNumbers holds at least two distinct numbers. A gap below
             // 2 reports the top two together. For example, counts 3 and 2 give a gap of 1, so both
             // are reported. Counts 4 and 2 give a gap of 2, so only the top number is reported.
             if (AmmList[0] - AmmList[1] < 2)
@@ -1120,18 +1114,18 @@ namespace GalneTix.ExtraComps
 
             // End //
 
-            int ademooff = 0;
-            string debonthtres = "";
-            List<string> wit = new List<string>();
+            int virtueFlawKey = 0;
+            string virtueFlawText = "";
+            List<string> virtueFlawTexts = new List<string>();
 
 
             // Adds three raw values and then reduces the sum to one digit. This result is the key
             // into the last table.
-            ademooff = CustomFX.ReduceOneDigit(ciApp + ciproc + ciComp);
-            debonthtres = CustomFX.InterpCheck(ademooff, testolinea20, lang, 19, true);
+            virtueFlawKey = CustomFX.ReduceOneDigit(ciApp + ciproc + ciComp);
+            virtueFlawText = CustomFX.InterpCheck(virtueFlawKey, testolinea20, lang, 19, true);
 
 
-            wit.Add(debonthtres);
+            virtueFlawTexts.Add(virtueFlawText);
             #endregion
 
             #region out
@@ -1145,13 +1139,13 @@ namespace GalneTix.ExtraComps
             DA.SetData(5, ciproc);
             DA.SetData(6, ciComp);
             DA.SetData(7, esncalcbday);
-            DA.SetData(8, esn8str);
-            DA.SetData(9, esn11str);
+            DA.SetData(8, esn8);
+            DA.SetData(9, esn11);
             DA.SetDataList(10, civStrLine);
             DA.SetDataList(11, esnStrLine);
             DA.SetDataList(12, totStrLine);
             DA.SetDataList(13, recNum);
-            DA.SetDataList(14, wit);
+            DA.SetDataList(14, virtueFlawTexts);
             #endregion
         }
     }
