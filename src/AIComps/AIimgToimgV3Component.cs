@@ -629,11 +629,11 @@ namespace GalneTix.AIComps
             // Separator
             menu.Items.Add(new ToolStripSeparator());
 
-            GH_DocumentObject.Menu_AppendItem((ToolStrip)menu, "ZalleniaDEV Log", Menu_info_DoClick, Resources.Zallenia_DEV_logo_24);
-            GH_DocumentObject.Menu_AppendItem((ToolStrip)menu, "Project Info", Menu_A_DoClick, Resources.resprj_logo1_24);
-            GH_DocumentObject.Menu_AppendItem((ToolStrip)menu, "About SD locally", Menu_B_DoClick, Resources.comps_logo1_24);
-            GH_DocumentObject.Menu_AppendItem((ToolStrip)menu, "Requirements", Menu_C_DoClick, Resources.requirem_logo1_24);
-            GH_DocumentObject.Menu_AppendItem((ToolStrip)menu, "About this component", Menu_D_DoClick, Resources.AboutComp_icon1_24);
+            GH_DocumentObject.Menu_AppendItem(menu, "ZalleniaDEV Log", Menu_info_DoClick, Resources.Zallenia_DEV_logo_24);
+            GH_DocumentObject.Menu_AppendItem(menu, "Project Info", Menu_A_DoClick, Resources.resprj_logo1_24);
+            GH_DocumentObject.Menu_AppendItem(menu, "About SD locally", Menu_B_DoClick, Resources.comps_logo1_24);
+            GH_DocumentObject.Menu_AppendItem(menu, "Requirements", Menu_C_DoClick, Resources.requirem_logo1_24);
+            GH_DocumentObject.Menu_AppendItem(menu, "About this component", Menu_D_DoClick, Resources.AboutComp_icon1_24);
         }
 
 

@@ -244,7 +244,7 @@ namespace GalneTix.AIComps
 
         private void Menu_info_DoClick(object sender, EventArgs e)
         {
-            if ((bool)(myMenu_info = !myMenu_info))
+            if (myMenu_info = !myMenu_info)
             {
                 System.Diagnostics.Process.Start("https://toolkit-docs.example/blog/toolkit/");
             }
@@ -252,7 +252,7 @@ namespace GalneTix.AIComps
 
         private void Menu_A_DoClick(object sender, EventArgs e)
         {
-            if ((bool)(myMenu_A = !myMenu_A))
+            if (myMenu_A = !myMenu_A)
             {
                 System.Diagnostics.Process.Start("https://toolkit-docs.example/blog/atoolkit-research-project/");
             }
@@ -260,7 +260,7 @@ namespace GalneTix.AIComps
 
         private void Menu_B_DoClick(object sender, EventArgs e)
         {
-            if ((bool)(myMenu_B = !myMenu_B))
+            if (myMenu_B = !myMenu_B)
             {
                 System.Diagnostics.Process.Start("https://toolkit-docs.example/blog/ai-as-rendering-eng-sd-controlnet-locally");
             }
@@ -268,7 +268,7 @@ namespace GalneTix.AIComps
 
         private void Menu_C_DoClick(object sender, EventArgs e)
         {
-            if ((bool)(myMenu_C = !myMenu_C))
+            if (myMenu_C = !myMenu_C)
             {
                 System.Diagnostics.Process.Start("https://toolkit-docs.example/blog/ai-as-rendering-eng-sd-controlnet-locally#part1");
             }
@@ -276,7 +276,7 @@ namespace GalneTix.AIComps
 
         private void Menu_D_DoClick(object sender, EventArgs e)
         {
-            if ((bool)(myMenu_D = !myMenu_D))
+            if (myMenu_D = !myMenu_D)
             {
                 System.Diagnostics.Process.Start("https://toolkit-docs.example/blog/ai-outpainting-locally-via-grasshopper/");
             }
@@ -527,10 +527,8 @@ namespace GalneTix.AIComps
                         batch_size = 1
                     });
                 }
-                JsonConvert.ToString(epPOST);
-
                 //convert JSON to byte array
-                var data_post = Encoding.UTF8.GetBytes(Convert.ToString(epPOST));
+                var data_post = Encoding.UTF8.GetBytes(epPOST);
 
                 //Creating a HTTP object
                 HttpWebRequest reqFromPY = (HttpWebRequest)WebRequest.Create(urlIMG);

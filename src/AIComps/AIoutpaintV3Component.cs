@@ -710,10 +710,9 @@ namespace GalneTix.AIComps
                         };
                         genStr = JsonConvert.SerializeObject(cnStrNoFile);
                     }
-                    var sendMsg = JsonConvert.ToString(genStr);
                     // UTF-8 encoding keeps every character of the prompt. ContentLength is taken
                     // from this byte array, so the two stay consistent with each other.
-                    var payLoad = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(genStr));
+                    var payLoad = System.Text.Encoding.UTF8.GetBytes(genStr);
                     var wRq = (HttpWebRequest)WebRequest.Create(endp);
                     // HttpWebRequest.Timeout is in milliseconds. For example, 10 minutes gives 10
                     // * 60 * 1000 = 600000. A large minute value overflows int and yields a

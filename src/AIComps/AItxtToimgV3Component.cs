@@ -869,10 +869,8 @@ namespace GalneTix.AIComps
                         json = JsonConvert.SerializeObject(payloadBasic);
                     }
 
-                    string payloadJSON = JsonConvert.ToString(json);
-
                     // Send the payload as API request
-                    byte[] jbuffer = Encoding.UTF8.GetBytes(Convert.ToString(json));
+                    byte[] jbuffer = Encoding.UTF8.GetBytes(json);
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(apiUrl);
                     request.Timeout = timeR;
                     request.KeepAlive = true;

@@ -584,8 +584,8 @@ namespace GalneTix.ManageComps
             valueList.Description = "Select one of your " + GradLib.FilesExtList.Count.ToString() + " Grasshopper Gradient Library files.";
             //ghInOut01
             valueList.Attributes.Pivot = new System.Drawing.PointF(
-                 (float)Attributes.DocObject.Attributes.Bounds.Left - valueList.Attributes.Bounds.Width + 30,
-            (float)Params.Input[1].Attributes.Bounds.Y + Params.Input[1].SourceCount * 19);
+                 Attributes.DocObject.Attributes.Bounds.Left - valueList.Attributes.Bounds.Width + 30,
+            Params.Input[1].Attributes.Bounds.Y + Params.Input[1].SourceCount * 19);
             valueList.ListItems.Clear();
             for (int i = 0; i < GradLib.FilesExtList.Count; i++)
             {

@@ -98,9 +98,9 @@ namespace GalneTix.Obsolete
         protected override void AppendAdditionalComponentMenuItems(ToolStripDropDown menu)
         {
             base.AppendAdditionalComponentMenuItems(menu);
-            GH_DocumentObject.Menu_AppendItem((ToolStrip)menu, "ZalleniaDEV Log", new EventHandler(this.Menu_info_DoClick), (System.Drawing.Image)Properties.Resources.Zallenia_DEV_logo_24);
-            GH_DocumentObject.Menu_AppendItem((ToolStrip)menu, "Project Info", new EventHandler(this.Menu_A_DoClick), (System.Drawing.Image)Properties.Resources.resprj_logo1_24);
-            GH_DocumentObject.Menu_AppendItem((ToolStrip)menu, "About this component", new EventHandler(this.Menu_B_DoClick), (System.Drawing.Image)Properties.Resources.AboutComp_icon1_24);
+            GH_DocumentObject.Menu_AppendItem(menu, "ZalleniaDEV Log", new EventHandler(this.Menu_info_DoClick), Properties.Resources.Zallenia_DEV_logo_24);
+            GH_DocumentObject.Menu_AppendItem(menu, "Project Info", new EventHandler(this.Menu_A_DoClick), Properties.Resources.resprj_logo1_24);
+            GH_DocumentObject.Menu_AppendItem(menu, "About this component", new EventHandler(this.Menu_B_DoClick), Properties.Resources.AboutComp_icon1_24);
         }
 
         private void Menu_info_DoClick(object sender, EventArgs e)
@@ -318,10 +318,10 @@ namespace GalneTix.Obsolete
             Rectangle buttonRect = newBounds;
             // The preview area is the bottom strip of the new bounds, exactly height tall and the
             // full width.
-            buttonRect.Y = (int)(buttonRect.Bottom - height);
-            buttonRect.Height = (int)(height);
-            buttonRect.Width = (int)(width);
-            buttonRect.X = (int)newBounds.X;
+            buttonRect.Y = buttonRect.Bottom - height;
+            buttonRect.Height = height;
+            buttonRect.Width = width;
+            buttonRect.X = newBounds.X;
 
             // apply the bounds in a single operation
             Bounds = new RectangleF(newBounds.X, newBounds.Y, newBounds.Width, newBounds.Height);
@@ -334,7 +334,7 @@ namespace GalneTix.Obsolete
                 RectangleF innerBounds = m_innerBounds;
                 // subtract half the image width to center it
                 var xbound = Bounds.X + (Bounds.Width - img.Width) / 2;
-                innerBounds.X = (float)xbound + 0;
+                innerBounds.X = xbound;
                 innerBounds.Y = Bounds.Y + 5;
                 m_innerBounds = innerBounds; // assign the modified RectangleF to m_innerBounds
             }
@@ -346,16 +346,16 @@ namespace GalneTix.Obsolete
                 if (input == Owner.Params.Input[0])
                 {
                     RectangleF inputBounds = input.Attributes.Bounds;
-                    inputBounds.X = (float)(Bounds.X - PARAM_SPACE);
-                    inputBounds.Y = (float)(Bounds.Y + 5);
+                    inputBounds.X = Bounds.X - PARAM_SPACE;
+                    inputBounds.Y = Bounds.Y + 5;
                     input.Attributes.Bounds = inputBounds;
                 }
 
                 else
                 {
                     RectangleF inputBounds = input.Attributes.Bounds;
-                    inputBounds.X = (float)(Bounds.X - PARAM_SPACE);
-                    inputBounds.Y = (float)(Bounds.Y + 25);
+                    inputBounds.X = Bounds.X - PARAM_SPACE;
+                    inputBounds.Y = Bounds.Y + 25;
                     input.Attributes.Bounds = inputBounds;
                 }
             }
@@ -364,7 +364,7 @@ namespace GalneTix.Obsolete
                 RectangleF outputBounds = output.Attributes.Bounds;
                 // Outputs sit 10 units inside the right edge of the preview area.
                 outputBounds.X = (float)(ButtonBounds.Right - 10);
-                outputBounds.Y = (float)(Bounds.Y + 5);
+                outputBounds.Y = Bounds.Y + 5;
                 output.Attributes.Bounds = outputBounds;
             }
 

@@ -590,7 +590,7 @@ namespace GalneTix.Obsolete
                 }
 
                 //##HTTP REQUEST PROCESS PART 2 (FOR bITMAP)
-                var data = Encoding.UTF8.GetBytes(Convert.ToString(json));
+                var data = Encoding.UTF8.GetBytes(json);
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(generationUrl);
                 request.Timeout = timingMS;

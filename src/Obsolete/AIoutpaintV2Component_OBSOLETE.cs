@@ -834,10 +834,9 @@ namespace GalneTix.Obsolete
                 }
 
                 // Prepare HTTP request
-                string args_txt = JsonConvert.ToString(strJson);
                 // The JSON is encoded as UTF-8, so every character of the prompt is sent.
                 // ContentLength must equal this byte count.
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(strJson));
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(strJson);
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(webUI_url);
                 request.Timeout = timeout_webrequest;

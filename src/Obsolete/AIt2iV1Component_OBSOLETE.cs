@@ -157,8 +157,8 @@ namespace GalneTix.Obsolete
         {
             pManager.AddTextParameter("Output", "Output", "Output list of the generated images", GH_ParamAccess.list);
             pManager.AddTextParameter("Info settings", "Info", "Info parameters embedded to the image generated", GH_ParamAccess.item);
-            ((IGH_ActiveObject)pManager[0]).MutableNickName = false;
-            ((IGH_ActiveObject)pManager[1]).MutableNickName = false;
+            pManager[0].MutableNickName = false;
+            pManager[1].MutableNickName = false;
         }
 
         protected override void BeforeSolveInstance()
@@ -399,16 +399,16 @@ namespace GalneTix.Obsolete
                     ["prompt"] = prompt,
                     ["negative_prompt"] = nPrompt,
                     ["seed"] = seed,
-                    ["subseed"] = (int)-1,
-                    ["subseed_strength"] = (int)0,
-                    ["batch_size"] = (int)1,
+                    ["subseed"] = -1,
+                    ["subseed_strength"] = 0,
+                    ["batch_size"] = 1,
                     ["n_iter"] = nImgs,
                     ["steps"] = steps,
                     ["cfg_scale"] = cfg,
                     ["width"] = width,
                     ["height"] = height,
                     ["restore_faces"] = true,
-                    ["eta"] = (int)0, // ADDED From API
+                    ["eta"] = 0, // ADDED From API
                     ["sampler_index"] = keysSampler[sampler],
                     ["scheduler"] = "Automatic",
 
@@ -604,7 +604,7 @@ namespace GalneTix.Obsolete
 
                 // UTF-8 encoding keeps non-ASCII prompt characters. ContentLength must equal the
                 // byte count, not the string length.
-                byte[] data = Encoding.UTF8.GetBytes(Convert.ToString(json));
+                byte[] data = Encoding.UTF8.GetBytes(json);
 
                 // Create webRequest
                 var http = (HttpWebRequest)WebRequest.Create(new Uri(address));

@@ -1044,7 +1044,7 @@ namespace GalneTix.Obsolete
 
                 // The JSON body is encoded as UTF-8 bytes, and ContentLength is set from that same
                 // byte array.
-                var data2 = Encoding.UTF8.GetBytes(Convert.ToString(payload));
+                var data2 = Encoding.UTF8.GetBytes(payload);
 
                 var request2 = (HttpWebRequest)WebRequest.Create(metodo2);
                 // HttpWebRequest.Timeout is in milliseconds, which is why timeoutM was built by

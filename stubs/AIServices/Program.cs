@@ -80,14 +80,14 @@ namespace AIServices
                 if (!handled)
                 {
                     Http.Send(ctx, 404, sd
-                        ? (JToken)new JObject { ["detail"] = "Not Found" }
+                        ? new JObject { ["detail"] = "Not Found" }
                         : Cloud.GoogleError(404, $"The requested URL {path} was not found on this server.", "NOT_FOUND"));
                 }
             }
             catch (JsonException ex)
             {
                 Http.Send(ctx, sd ? 422 : 400, sd
-                    ? (JToken)new JObject { ["detail"] = new JArray { new JObject { ["type"] = "json_invalid", ["msg"] = ex.Message } } }
+                    ? new JObject { ["detail"] = new JArray { new JObject { ["type"] = "json_invalid", ["msg"] = ex.Message } } }
                     : Cloud.GoogleError(400, "Invalid JSON payload received. " + ex.Message, "INVALID_ARGUMENT"));
             }
             catch (Exception ex)

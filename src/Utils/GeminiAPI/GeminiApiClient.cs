@@ -755,7 +755,7 @@ namespace GalneTix.Utils.GeminiAPI
                 if (!singleImageParams.ContainsKey("seed") && i > 0)
                 {
                     // Genera un seed casuale per ogni immagine successiva
-                    Random rnd = new Random((int)DateTime.Now.Millisecond + i * 1000);
+                    Random rnd = new Random(DateTime.Now.Millisecond + i * 1000);
                     // The seed is drawn from 1 to 9999, which keeps it above the zero threshold
                     // that the single-image path checks before adding a seed to generationConfig.
                     singleImageParams["seed"] = rnd.Next(1, 10000);

@@ -163,7 +163,7 @@ namespace Rhino.Geometry
 
         /// <summary>Degree-1 NURBS through the polyline, else through the curve's samples.</summary>
         public virtual NurbsCurve ToNurbsCurve() =>
-            NurbsCurve.FromPoints(1, TryGetPolyline(out Polyline pl) ? (IList<Point3d>)pl : DefiningPoints().ToList());
+            NurbsCurve.FromPoints(1, TryGetPolyline(out Polyline pl) ? pl : DefiningPoints().ToList());
 
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, 2.1 * RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
 

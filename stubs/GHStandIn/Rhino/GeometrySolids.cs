@@ -40,7 +40,7 @@ namespace Rhino.Geometry
             var brep = new Brep();
             Interval u = Domain(0), v = Domain(1);
             var corners = new[] { PointAt(u.T0, v.T0), PointAt(u.T1, v.T0), PointAt(u.T1, v.T1), PointAt(u.T0, v.T1) };
-            brep.AddFace(this, corners, Enumerable.Range(0, 4).Select(i => (Curve)new LineCurve(corners[i], corners[(i + 1) % 4])));
+            brep.AddFace(this, corners, Enumerable.Range(0, 4).Select(i => new LineCurve(corners[i], corners[(i + 1) % 4])));
             return brep;
         }
     }
