@@ -217,10 +217,9 @@ namespace GalneTix.AIComps
                 for (int i = 0; i < d.data.Count; i++)
                 {
                     string dataToDecode = d.data[i].b64_json; // convert the base64 part of API response into a string
-                    string base64 = dataToDecode; //Your base64 encoded string.
                     System.Drawing.Bitmap decodedBitmap = null;
                     //make the bitmap and set its source with the base 64 string information
-                    byte[] buffer = Convert.FromBase64String(base64);
+                    byte[] buffer = Convert.FromBase64String(dataToDecode);
                     MemoryStream memoryStream = new MemoryStream(buffer);
                     memoryStream.Position = 0;
                     // GDI+ can require the source stream for the bitmap's lifetime, so the image is
@@ -233,7 +232,6 @@ namespace GalneTix.AIComps
                     buffer = null;
 
                     /* Save the image */
-                    System.Drawing.Bitmap resultImageData = decodedBitmap;  // Get the result image as a System.Drawing.Bitmap
                     // The stamp has one-second resolution; the n suffix keeps images from one
                     // reply apart, e.g. img_1700000000_n1_s256 and img_1700000000_n2_s256. Two
                     // runs in the same second with the same Size reuse names and overwrite earlier
@@ -244,7 +242,7 @@ namespace GalneTix.AIComps
                     //--------Printing result to PNG file----------
                     string fileNamePNG = filename + ".png";
                     outputPathI = Path.Combine(Dirpath, fileNamePNG);
-                    resultImageData.Save(outputPathI);
+                    decodedBitmap.Save(outputPathI);
 
                 }
 

@@ -90,14 +90,13 @@ namespace GalneTix.DisplayComps
 
             for (int i = 0; i < words.Length; i++)
             {
-                double X = i;
-                if (i != 0 && i != words.Length - 1 && (X) % 2 == 0)
+                if (i != 0 && i != words.Length - 1 && i % 2 == 0)
                 {
                     Colors.Add(words[i]);
                 }
 
 
-                if (i != 0 && i != words.Length - 1 && (X) % 2 != 0)
+                if (i != 0 && i != words.Length - 1 && i % 2 != 0)
                 {
                     Percentuale_percorso.Add(words[i]);
                 }

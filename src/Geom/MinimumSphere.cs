@@ -1759,10 +1759,8 @@ namespace GalneTix.Geom
                 if (algorithmType == 3 || (algorithmType == 0 && extractedPoints.Count > 300))
                 {
                     // Incremental algorithm - good for large point sets or when explicitly requested
-                    List<Point3d> boundary;
                     result = MinimumBoundingSphereIncrement.GetMinimumBoundingSphere(
-                        extractedPoints, out boundary, extractedPoints.Count, true);
-                    boundaryPts = boundary;
+                        extractedPoints, out boundaryPts, extractedPoints.Count, true);
 
                     if (algorithmType == 0)
                         methodUsed = $"Incremental (Auto: {extractedPoints.Count} points)";

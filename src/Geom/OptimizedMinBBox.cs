@@ -1278,8 +1278,7 @@ namespace GalneTix.Geom
                     corners[3] = baseX + box.Plane.YAxis * box.Y.Min + box.Plane.ZAxis * box.Z.Max;
                 }
 
-                var surface = NurbsSurface.CreateFromCorners(corners[0], corners[1], corners[2], corners[3]);
-                return surface;
+                return NurbsSurface.CreateFromCorners(corners[0], corners[1], corners[2], corners[3]);
             }
             catch
             {

@@ -320,8 +320,7 @@ namespace GalneTix.ImageComps
             {
                 RectangleF iconBounds = m_innerBounds;
                 // The icon is centred horizontally on the new, possibly narrower, width.
-                float x = Bounds.X + (Bounds.Width - icon.Width) / 2;
-                iconBounds.X = x + 0;
+                iconBounds.X = Bounds.X + (Bounds.Width - icon.Width) / 2;
                 iconBounds.Y = Bounds.Y + 5;
                 m_innerBounds = iconBounds;
             }

@@ -397,7 +397,6 @@ namespace GalneTix.ManageComps
                                                 //Creting string Lists to compare extensions
                                                 List<string> strings1 = new List<string>();
                                                 List<string> strings2 = new List<string>();
-                                                List<string> strings3 = new List<string>();
                                                 for (int j = 0; j < GradLib.FilesPathList.Count(); j++)
                                                 {
                                                     strings1.Add(GradLib.FilesExtList[j]);
@@ -406,8 +405,7 @@ namespace GalneTix.ManageComps
                                                 {
                                                     strings2.Add(ResultGradLibFiles[j].Split(new char[] { '_' })[0]);
                                                 }
-                                                strings3 = strings2;
-                                                ExceptionList = strings3.Except(strings1).ToList();
+                                                ExceptionList = strings2.Except(strings1).ToList();
                                                 // Throws when every recorded extension is still
                                                 // present in the folder.
                                                 previousName = ExceptionList[0].ToLower();

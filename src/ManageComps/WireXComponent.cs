@@ -302,8 +302,7 @@ namespace GalneTix.ManageComps
 
         public string InOutMessage(bool LeftRight)
         {
-            string useortake = LeftRight ? "Input" : "Output";
-            return useortake;
+            return LeftRight ? "Input" : "Output";
         }
 
         /// <summary>
@@ -398,7 +397,6 @@ namespace GalneTix.ManageComps
         /// </summary>
         private Boolean RemoveObjALLCallback(GH_Document doc)
         {
-            Boolean AllClean=false;
             List<IGH_DocumentObject> RemoveData = new List<IGH_DocumentObject>();
             foreach (IGH_DocumentObject objRemoveGUID in doc.Objects)
             {
@@ -414,9 +412,7 @@ namespace GalneTix.ManageComps
                 
             }
 
-            AllClean = (RemoveData.Count > 0) ? true : false;
-
-            return AllClean;
+            return RemoveData.Count > 0;
         }
 
         private void RemoveConnectionsCallback(GH_Document doc)

@@ -354,8 +354,7 @@ namespace GHHost
             {
                 case Color c: return GH_Convert.Format(c);
                 case GeometryBase g:
-                    var bb = g.GetBoundingBox(true);
-                    return $"{goo.TypeName} [{v.GetType().Name}] box {bb}";
+                    return $"{goo.TypeName} [{v.GetType().Name}] box {g.GetBoundingBox(true)}";
                 default: return goo.ToString();
             }
         }

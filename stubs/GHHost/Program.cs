@@ -197,9 +197,8 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
                         break;
                     case "--place":
                         {
-                            var other = host.Place(arg);
-                            other.Attributes.Selected = true;
-                            placed = other;
+                            placed = host.Place(arg);
+                            placed.Attributes.Selected = true;
                             i++;
                             break;
                         }

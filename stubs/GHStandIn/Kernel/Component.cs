@@ -340,8 +340,7 @@ namespace Grasshopper.Kernel
         public bool SetData(int paramIndex, object data)
         {
             if (paramIndex < 0 || paramIndex >= m_owner.Params.Output.Count) return false;
-            var param = m_owner.Params.Output[paramIndex];
-            param.AddVolatileData(new GH_Path(0), Iteration, data);
+            m_owner.Params.Output[paramIndex].AddVolatileData(new GH_Path(0), Iteration, data);
             return true;
         }
         public bool SetData(string paramName, object data) => SetData(OutputIndex(paramName), data);

@@ -350,8 +350,7 @@ namespace Rhino.Geometry
         public static AreaMassProperties Compute(Curve closedPlanarCurve)
         {
             if (closedPlanarCurve == null || !closedPlanarCurve.IsClosed || !closedPlanarCurve.TryGetPlane(out Plane plane, 1e-6)) return null;
-            var pts = closedPlanarCurve.DefiningPoints().ToList();
-            return Polygon(plane, pts);
+            return Polygon(plane, closedPlanarCurve.DefiningPoints().ToList());
         }
 
         public static AreaMassProperties Compute(Surface surface)
