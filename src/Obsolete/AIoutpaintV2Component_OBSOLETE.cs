@@ -96,7 +96,6 @@ namespace GalneTix.Obsolete
             ExpireSolution(true);
         }
 
-        // 3)
         private void TypeGenParamSourcesChanged(object sender, GH_ParamServerEventArgs eTypeG)
         {
             // Check if the event is for the Input side and the corresponding parameter (TypeGen is at index 0)
@@ -137,7 +136,6 @@ namespace GalneTix.Obsolete
             }
         }
 
-        // 3bis) 
         private void ModeCN1ParamSourcesChanged(object sender, GH_ParamServerEventArgs eCN1mode)
         {
             // Check if the event is for the Input side and the corresponding parameter (ModeCN1 is at index 1)
@@ -173,7 +171,6 @@ namespace GalneTix.Obsolete
             }
         }
 
-        // 3bis)
         private void SamplerParamSourcesChanged(object sender, GH_ParamServerEventArgs eSamp)
         {
             // Check if the event is for the Input side and the corresponding parameter (Sampler is at index 17)
@@ -209,7 +206,6 @@ namespace GalneTix.Obsolete
             }
         }
 
-        // 3bis[]
         private void CtrlModeParamSourcesChanged(object sender, GH_ParamServerEventArgs eCtrl)
         {
             // Check if the event is for the Input side and the corresponding parameter (CtrlMode is at index 15)

@@ -47,8 +47,8 @@ GHHost [--plugin FILE.gha] run NAME [steps...]
         {
             var list = args.ToList();
             string plugin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalneTix.gha");
-            int pi = list.IndexOf("--plugin");
-            if (pi >= 0) { plugin = list[pi + 1]; list.RemoveRange(pi, 2); }
+            int pluginArg = list.IndexOf("--plugin");
+            if (pluginArg >= 0) { plugin = list[pluginArg + 1]; list.RemoveRange(pluginArg, 2); }
             if (list.Count == 0) { Console.WriteLine(Usage); return 2; }
 
             var host = new Host();

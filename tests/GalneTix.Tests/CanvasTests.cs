@@ -12,7 +12,7 @@ using Xunit;
 
 namespace GalneTix.Tests
 {
-    /// <summary>The canvas and document jobs: canvas buttons, dialogs, wiring and value lists.</summary>
+    /// <summary>The canvas and document components: canvas buttons, dialogs, wiring and value lists.</summary>
     public class CanvasTests
     {
         /// <summary>Runs the action with every window it opens closed after a short while; returns their titles.</summary>
@@ -194,7 +194,7 @@ namespace GalneTix.Tests
             Assert.StartsWith("Default Image (200x200)", comp.Message);
         }
 
-        #region Rules and error paths the jobs rest on
+        #region Rules and error paths the components rest on
 
         [Fact]
         public void ValueListWiredWithoutKeysAndItemsSourcesIsUnwired()

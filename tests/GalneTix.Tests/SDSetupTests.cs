@@ -18,7 +18,7 @@ namespace GalneTix.Tests
     /// </summary>
     public class SDSetupTests
     {
-        private const string Options = "http://127.0.0.1:7860/sdapi/v1/options";
+        private const string OptionsUrl = "http://127.0.0.1:7860/sdapi/v1/options";
         private const string St1Name = "St1_house_1700000000_H512xW768_Str0.35_Cfg7.0_Stp30_N1_EngSDv15_Smplrk-euler_Seed123456_ClipGNONE";
 
         private static string WebUiFolder()
@@ -33,7 +33,7 @@ namespace GalneTix.Tests
 
         private static string Option(string key)
         {
-            using (var wc = new WebClient()) return Regex.Match(wc.DownloadString(Options), "\"" + key + "\":\"([^\"]*)\"").Groups[1].Value;
+            using (var wc = new WebClient()) return Regex.Match(wc.DownloadString(OptionsUrl), "\"" + key + "\":\"([^\"]*)\"").Groups[1].Value;
         }
 
         private static void SetOption(string key, string value)
@@ -41,7 +41,7 @@ namespace GalneTix.Tests
             using (var wc = new WebClient())
             {
                 wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-                wc.UploadString(Options, "{\"" + key + "\":\"" + value + "\"}");
+                wc.UploadString(OptionsUrl, "{\"" + key + "\":\"" + value + "\"}");
             }
         }
 

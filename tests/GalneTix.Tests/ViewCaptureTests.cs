@@ -11,7 +11,7 @@ using Xunit;
 
 namespace GalneTix.Tests
 {
-    /// <summary>Viewport capture and image jobs: ARimg, ViewCapture v2/v3, ViewCapture_Ztrigger, GrayGaussMask.</summary>
+    /// <summary>Viewport capture and image components: ARimg, ViewCapture v2/v3, ViewCapture_Ztrigger, GrayGaussMask.</summary>
     public class ViewCaptureTests
     {
         private static readonly Color FrameColor = Color.FromArgb(255, 230, 0, 91);

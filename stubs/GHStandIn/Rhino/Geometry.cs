@@ -7,12 +7,12 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    internal static class RhMath
+    internal static class RhinoMath
     {
         public const double UnsetValue = -1.23432101234321E+308;
         public const double ZeroTolerance = 2.3283064365386963e-10;
         public static bool IsValidDouble(double v) => !double.IsNaN(v) && !double.IsInfinity(v) && Math.Abs(v) < 1e308;
-        public static string F(double v) => v.ToString("0.######", CultureInfo.InvariantCulture);
+        public static string Format(double v) => v.ToString("0.######", CultureInfo.InvariantCulture);
     }
 
     public partial struct Point3d
@@ -21,8 +21,8 @@ namespace Rhino.Geometry
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Vector3d v) { X = v.X; Y = v.Y; Z = v.Z; }
         public static Point3d Origin => new Point3d(0, 0, 0);
-        public static Point3d Unset => new Point3d(RhMath.UnsetValue, RhMath.UnsetValue, RhMath.UnsetValue);
-        public bool IsValid => RhMath.IsValidDouble(X) && RhMath.IsValidDouble(Y) && RhMath.IsValidDouble(Z);
+        public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
+        public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public double DistanceTo(Point3d other) => (this - other).Length;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
@@ -76,10 +76,10 @@ namespace Rhino.Geometry
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public static Vector3d Zero => new Vector3d(0, 0, 0);
-        public static Vector3d Unset => new Vector3d(RhMath.UnsetValue, RhMath.UnsetValue, RhMath.UnsetValue);
+        public static Vector3d Unset => new Vector3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double SquareLength => X * X + Y * Y + Z * Z;
-        public bool IsValid => RhMath.IsValidDouble(X) && RhMath.IsValidDouble(Y) && RhMath.IsValidDouble(Z);
+        public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
         public bool Unitize()
         {
@@ -127,12 +127,12 @@ namespace Rhino.Geometry
     {
         public double T0, T1;
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
-        public static Interval Unset => new Interval(RhMath.UnsetValue, RhMath.UnsetValue);
+        public static Interval Unset => new Interval(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
         public double Length => T1 - T0;
         public double Mid => (T0 + T1) / 2;
-        public bool IsValid => RhMath.IsValidDouble(T0) && RhMath.IsValidDouble(T1);
+        public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0} To {1}", T0, T1);
     }
@@ -275,13 +275,13 @@ namespace Rhino.Geometry
         public Circle(double radius) : this(Plane.WorldXY, radius) { }
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
         public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.ZAxis), radius) { }
-        public static Circle Unset => new Circle(Plane.Unset, RhMath.UnsetValue);
+        public static Circle Unset => new Circle(Plane.Unset, RhinoMath.UnsetValue);
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.ZAxis;
-        public bool IsValid => RhMath.IsValidDouble(Radius) && Radius > 0 && Plane.IsValid;
+        public bool IsValid => RhinoMath.IsValidDouble(Radius) && Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
-        public override string ToString() => $"Circle C({Center}) R={RhMath.F(Radius)}";
+        public override string ToString() => $"Circle C({Center}) R={RhinoMath.Format(Radius)}";
     }
 
     public partial struct Arc
@@ -295,7 +295,7 @@ namespace Rhino.Geometry
         public double Angle => AngleDomain.Length;
         public Point3d Center => Plane.Origin;
         public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) < 1e-12;
-        public bool IsValid => RhMath.IsValidDouble(Radius) && Radius > 0 && Plane.IsValid && Angle != 0 && Math.Abs(Angle) <= 2 * Math.PI + 1e-12;
+        public bool IsValid => RhinoMath.IsValidDouble(Radius) && Radius > 0 && Plane.IsValid && Angle != 0 && Math.Abs(Angle) <= 2 * Math.PI + 1e-12;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public Point3d StartPoint => PointAt(AngleDomain.T0);
         public Point3d EndPoint => PointAt(AngleDomain.T1);
@@ -315,11 +315,11 @@ namespace Rhino.Geometry
         public double Radius;
         public Sphere(Point3d center, double radius) { EquatorialPlane = new Plane(center, Vector3d.XAxis, Vector3d.YAxis); Radius = radius; }
         public Sphere(Plane equatorialPlane, double radius) { EquatorialPlane = equatorialPlane; Radius = radius; }
-        public static Sphere Unset => new Sphere(Plane.Unset, RhMath.UnsetValue);
+        public static Sphere Unset => new Sphere(Plane.Unset, RhinoMath.UnsetValue);
         public Point3d Center => EquatorialPlane.Origin;
-        public bool IsValid => RhMath.IsValidDouble(Radius) && Radius > 0 && EquatorialPlane.IsValid;
+        public bool IsValid => RhinoMath.IsValidDouble(Radius) && Radius > 0 && EquatorialPlane.IsValid;
         public BoundingBox BoundingBox => new BoundingBox(Center - new Vector3d(Radius, Radius, Radius), Center + new Vector3d(Radius, Radius, Radius));
-        public override string ToString() => $"Sphere C({Center}) R={RhMath.F(Radius)}";
+        public override string ToString() => $"Sphere C({Center}) R={RhinoMath.Format(Radius)}";
     }
 
     public partial struct Box
@@ -343,7 +343,7 @@ namespace Rhino.Geometry
         };
         public BoundingBox BoundingBox => new BoundingBox(GetCorners());
         public Brep ToBrep() => Brep.CreateFromBox(this);
-        public override string ToString() => $"Box {RhMath.F(X.Length)} x {RhMath.F(Y.Length)} x {RhMath.F(Z.Length)} C({Center}) X({Plane.XAxis}) Y({Plane.YAxis})";
+        public override string ToString() => $"Box {RhinoMath.Format(X.Length)} x {RhinoMath.Format(Y.Length)} x {RhinoMath.Format(Z.Length)} C({Center}) X({Plane.XAxis}) Y({Plane.YAxis})";
     }
 
     /// <summary>A 4x4 matrix, row-major, acting on column vectors.</summary>

@@ -60,7 +60,7 @@ namespace Rhino.Geometry
             if (pts.Count == 0) return false;
             Point3d o = pts[0];
             Vector3d x = Vector3d.Zero;
-            foreach (var p in pts) if ((p - o).Length > RhMath.ZeroTolerance) { x = p - o; break; }
+            foreach (var p in pts) if ((p - o).Length > RhinoMath.ZeroTolerance) { x = p - o; break; }
             if (!x.Unitize()) return false;
             Vector3d off = Vector3d.Zero;
             foreach (var p in pts)
@@ -69,7 +69,7 @@ namespace Rhino.Geometry
                 var perp = d - x * (d * x);
                 if (perp.Length > off.Length) off = perp;
             }
-            if (off.Length <= RhMath.ZeroTolerance)
+            if (off.Length <= RhinoMath.ZeroTolerance)
             {
                 var seed = Math.Abs(x.Z) < 0.9 ? Vector3d.ZAxis : Vector3d.XAxis;
                 off = Vector3d.CrossProduct(seed, x);
@@ -93,7 +93,7 @@ namespace Rhino.Geometry
         public virtual Interval Domain => new Interval(0, 1);
         public Point3d PointAtStart => PointAt(Domain.T0);
         public Point3d PointAtEnd => PointAt(Domain.T1);
-        public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) < RhMath.ZeroTolerance;
+        public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) < RhinoMath.ZeroTolerance;
 
         /// <summary>Parameters dense enough that the chords between them follow the curve.</summary>
         internal virtual IEnumerable<double> SampleParameters()
@@ -134,7 +134,7 @@ namespace Rhino.Geometry
             return result.ToArray();
         }
 
-        public bool IsLinear() => IsLinear(RhMath.ZeroTolerance);
+        public bool IsLinear() => IsLinear(RhinoMath.ZeroTolerance);
         public virtual bool IsLinear(double tolerance)
         {
             var a = PointAtStart;
@@ -148,16 +148,16 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool IsPlanar() => IsPlanar(RhMath.ZeroTolerance);
+        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
-        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhMath.ZeroTolerance);
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
         public virtual bool TryGetPlane(out Plane plane, double tolerance) => FitPlane(DefiningPoints().ToList(), tolerance, out plane);
 
-        public bool TryGetCircle(out Circle circle) => TryGetCircle(out circle, RhMath.ZeroTolerance);
+        public bool TryGetCircle(out Circle circle) => TryGetCircle(out circle, RhinoMath.ZeroTolerance);
         public virtual bool TryGetCircle(out Circle circle, double tolerance) { circle = Circle.Unset; return false; }
-        public bool TryGetArc(out Arc arc) => TryGetArc(out arc, RhMath.ZeroTolerance);
+        public bool TryGetArc(out Arc arc) => TryGetArc(out arc, RhinoMath.ZeroTolerance);
         public virtual bool TryGetArc(out Arc arc, double tolerance) { arc = default(Arc); return false; }
-        public bool TryGetEllipse(out Ellipse ellipse) => TryGetEllipse(out ellipse, RhMath.ZeroTolerance);
+        public bool TryGetEllipse(out Ellipse ellipse) => TryGetEllipse(out ellipse, RhinoMath.ZeroTolerance);
         public virtual bool TryGetEllipse(out Ellipse ellipse, double tolerance) { ellipse = default(Ellipse); return false; }
         public virtual bool TryGetPolyline(out Polyline polyline) { polyline = null; return false; }
 
@@ -241,7 +241,7 @@ namespace Rhino.Geometry
         internal override IEnumerable<double> SampleParameters() => Enumerable.Range(0, _points.Count).Select(i => (double)i);
         public override IEnumerable<Point3d> DefiningPoints() => _points;
         public override double GetLength() => _points.Length;
-        public override bool IsClosed => _points.Count > 2 && _points[0].DistanceTo(_points[_points.Count - 1]) < RhMath.ZeroTolerance;
+        public override bool IsClosed => _points.Count > 2 && _points[0].DistanceTo(_points[_points.Count - 1]) < RhinoMath.ZeroTolerance;
         public override bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline(_points); return true; }
     }
 

@@ -29,9 +29,9 @@ namespace Rhino.Geometry
                     yield return PointAt(Domain(0).ParameterAt((double)i / n), Domain(1).ParameterAt((double)j / n));
         }
         public override bool HasBrepForm => true;
-        public bool IsPlanar() => IsPlanar(RhMath.ZeroTolerance);
+        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
-        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhMath.ZeroTolerance);
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
         public virtual bool TryGetPlane(out Plane plane, double tolerance) => FitPlane(DefiningPoints().ToList(), tolerance, out plane);
 
         /// <summary>A one-face Brep whose edges are the four sides of the surface.</summary>
