@@ -269,7 +269,7 @@ namespace GalneTix.ImageComps
         private const int ABSOLUTE_MIN_WIDTH = 50;
         private const int PARAM_SPACE = 0;
         private const int CORNER_RADIUS = 5;
-        private Rectangle ButtonBounds { get; set; }
+        private Rectangle PreviewBounds { get; set; }
 
         public ATkImagePreviewAttributes(IGH_Component component) : base(component)
         {
@@ -304,16 +304,16 @@ namespace GalneTix.ImageComps
             // replaced by the preview width.
             baseRect.Height += height;
 
-            Rectangle buttonRect = baseRect;
+            Rectangle previewRect = baseRect;
             // The preview occupies the bottom strip of the bounds, exactly as tall as the image
             // height.
-            buttonRect.Y = buttonRect.Bottom - height;
-            buttonRect.Height = height;
-            buttonRect.Width = width;
-            buttonRect.X = baseRect.X;
+            previewRect.Y = previewRect.Bottom - height;
+            previewRect.Height = height;
+            previewRect.Width = width;
+            previewRect.X = baseRect.X;
 
             Bounds = new RectangleF(baseRect.X, baseRect.Y, baseRect.Width, baseRect.Height);
-            ButtonBounds = buttonRect;
+            PreviewBounds = previewRect;
 
             Bitmap icon = Owner.Icon_24x24;
             if (icon != null)
@@ -350,7 +350,7 @@ namespace GalneTix.ImageComps
                 RectangleF bounds = output.Attributes.Bounds;
                 // The output grip is pinned to the right edge of the preview, because the body
                 // width follows the image.
-                bounds.X = ButtonBounds.Right - 10;
+                bounds.X = PreviewBounds.Right - 10;
                 bounds.Y = Bounds.Y + 5;       
                 output.Attributes.Bounds = bounds;
             }
@@ -367,9 +367,9 @@ namespace GalneTix.ImageComps
                 var component = Owner as ATkImagePreviewComponent;
                 if (component?.PreviewImage == null) return;
 
-                using (var path = CreateRoundedRectangle(ButtonBounds, CORNER_RADIUS))
+                using (var path = CreateRoundedRectangle(PreviewBounds, CORNER_RADIUS))
                 {
-                    using (GH_Capsule capsule = GH_Capsule.CreateCapsule(ButtonBounds, GH_Palette.Normal, 0, 0))
+                    using (GH_Capsule capsule = GH_Capsule.CreateCapsule(PreviewBounds, GH_Palette.Normal, 0, 0))
                     {
                         // The capsule is clipped to the rounded outline so its fill matches the
                         // image shape.
@@ -384,17 +384,17 @@ namespace GalneTix.ImageComps
 
                     // A zero-size rectangle is skipped, because drawing into it would leave
                     // nothing visible.
-                    if (ButtonBounds.Width > 0 && ButtonBounds.Height > 0)
+                    if (PreviewBounds.Width > 0 && PreviewBounds.Height > 0)
                     {
                         graphics.SetClip(path);
                         // The image is inset by 2 px on each side so the capsule edge shows around
                         // it.
                         graphics.DrawImage(
                             component.PreviewImage,
-                            ButtonBounds.X + 2,
-                            ButtonBounds.Y + 2,
-                            ButtonBounds.Width - 4,
-                            ButtonBounds.Height - 4
+                            PreviewBounds.X + 2,
+                            PreviewBounds.Y + 2,
+                            PreviewBounds.Width - 4,
+                            PreviewBounds.Height - 4
                         );
                         graphics.ResetClip();
                     }
@@ -422,7 +422,7 @@ namespace GalneTix.ImageComps
                 }
                 foreach (var output in Owner.Params.Output)
                 {   
-                    float right = ButtonBounds.Right - 4;
+                    float right = PreviewBounds.Right - 4;
                     float y2 = Bounds.Y + 25;
                     output.Attributes.Pivot = new PointF(right, y2);
                     output.Attributes.Bounds = new RectangleF(right - 5, y2 - 5, 10, 10);

@@ -282,7 +282,7 @@ namespace GalneTix.Obsolete
 
         private const int CORNER_RADIUS = 5; // radius for rounded borders
 
-        private System.Drawing.Rectangle ButtonBounds { get; set; }
+        private System.Drawing.Rectangle PreviewBounds { get; set; }
 
         public ATkImagePreviewAttributes(IGH_Component component) : base(component) { }
 
@@ -314,18 +314,18 @@ namespace GalneTix.Obsolete
             // under the name area.
             newBounds.Height += height;
 
-            // configure the button bounds
-            Rectangle buttonRect = newBounds;
+            // configure the preview bounds
+            Rectangle previewRect = newBounds;
             // The preview area is the bottom strip of the new bounds, exactly height tall and the
             // full width.
-            buttonRect.Y = buttonRect.Bottom - height;
-            buttonRect.Height = height;
-            buttonRect.Width = width;
-            buttonRect.X = newBounds.X;
+            previewRect.Y = previewRect.Bottom - height;
+            previewRect.Height = height;
+            previewRect.Width = width;
+            previewRect.X = newBounds.X;
 
             // apply the bounds in a single operation
             Bounds = new RectangleF(newBounds.X, newBounds.Y, newBounds.Width, newBounds.Height);
-            ButtonBounds = buttonRect;
+            PreviewBounds = previewRect;
 
             // center the icon
             Bitmap img = Owner.Icon_24x24;
@@ -363,7 +363,7 @@ namespace GalneTix.Obsolete
             {
                 RectangleF outputBounds = output.Attributes.Bounds;
                 // Outputs sit 10 units inside the right edge of the preview area.
-                outputBounds.X = (float)(ButtonBounds.Right - 10);
+                outputBounds.X = (float)(PreviewBounds.Right - 10);
                 outputBounds.Y = Bounds.Y + 5;
                 output.Attributes.Bounds = outputBounds;
             }
@@ -384,10 +384,10 @@ namespace GalneTix.Obsolete
                 if (comp?.PreviewImage == null) return;
 
                 // crea il percorso arrotondato
-                using (var path = CreateRoundedRectangle(ButtonBounds, CORNER_RADIUS))
+                using (var path = CreateRoundedRectangle(PreviewBounds, CORNER_RADIUS))
                 {
                     // renderizza il bordo arrotondato con il tema standard
-                    using (GH_Capsule capsule = GH_Capsule.CreateCapsule(ButtonBounds, GH_Palette.Normal, 0, 0))
+                    using (GH_Capsule capsule = GH_Capsule.CreateCapsule(PreviewBounds, GH_Palette.Normal, 0, 0))
                     {
                         // applica la clip prima di renderizzare qualsiasi cosa
                         graphics.SetClip(path);
@@ -402,16 +402,16 @@ namespace GalneTix.Obsolete
                     graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
 
                     // disegna l'immagine all'interno del percorso arrotondato
-                    if (ButtonBounds.Width > 0 && ButtonBounds.Height > 0)
+                    if (PreviewBounds.Width > 0 && PreviewBounds.Height > 0)
                     {
                         // The image is inset by 2 on each side, so a thin band of the capsule
                         // stays visible around it.
                         graphics.SetClip(path);
                         graphics.DrawImage(comp.PreviewImage,
-                                         ButtonBounds.X + 2,
-                                         ButtonBounds.Y + 2,
-                                         ButtonBounds.Width - 4,
-                                         ButtonBounds.Height - 4);
+                                         PreviewBounds.X + 2,
+                                         PreviewBounds.Y + 2,
+                                         PreviewBounds.Width - 4,
+                                         PreviewBounds.Height - 4);
                         graphics.ResetClip();
                     }
                 }
@@ -442,7 +442,7 @@ namespace GalneTix.Obsolete
 
                 foreach (var output in Owner.Params.Output)
                 {
-                    float xPosition = ButtonBounds.Right - 4;
+                    float xPosition = PreviewBounds.Right - 4;
                     float yPosition = Bounds.Y + 25;
                     output.Attributes.Pivot = new PointF(xPosition, yPosition);
                     output.Attributes.Bounds = new RectangleF(xPosition - 5, yPosition - 5, 10, 10);
