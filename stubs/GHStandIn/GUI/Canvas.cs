@@ -13,13 +13,12 @@ namespace Grasshopper.GUI.Canvas
 
     public partial class GH_CanvasMouseEvent
     {
-        public GH_CanvasMouseEvent(PointF canvasLocation, MouseButtons button, int clicks)
+        public GH_CanvasMouseEvent(PointF canvasLocation, MouseButtons button)
         {
-            CanvasLocation = canvasLocation; Button = button; Clicks = clicks;
+            CanvasLocation = canvasLocation; Button = button;
         }
         public PointF CanvasLocation { get; }
         public MouseButtons Button { get; }
-        public int Clicks { get; }
     }
 
     /// <summary>A WinForms control that lays out and draws the document's objects channel by channel.</summary>
@@ -70,17 +69,17 @@ namespace Grasshopper.GUI.Canvas
         public GH_ObjectResponse SendMouseDown(PointF p, MouseButtons button = MouseButtons.Left)
         {
             var a = Hit(p);
-            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseDown(this, new GH_CanvasMouseEvent(p, button, 1));
+            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseDown(this, new GH_CanvasMouseEvent(p, button));
         }
         public GH_ObjectResponse SendMouseUp(PointF p, MouseButtons button = MouseButtons.Left)
         {
             var a = Hit(p);
-            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseUp(this, new GH_CanvasMouseEvent(p, button, 1));
+            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseUp(this, new GH_CanvasMouseEvent(p, button));
         }
         public GH_ObjectResponse SendMouseDoubleClick(PointF p, MouseButtons button = MouseButtons.Left)
         {
             var a = Hit(p);
-            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseDoubleClick(this, new GH_CanvasMouseEvent(p, button, 2));
+            return a == null ? GH_ObjectResponse.Ignore : a.RespondToMouseDoubleClick(this, new GH_CanvasMouseEvent(p, button));
         }
     }
 }

@@ -249,22 +249,10 @@ namespace Grasshopper.Kernel
         bool GetData<T>(int index, ref T destination);
         bool GetData<T>(string name, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
-        bool GetDataList<T>(string name, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
-        bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int paramIndex, object data);
-        bool SetData(string paramName, object data);
         bool SetDataList(int paramIndex, IEnumerable data);
-        bool SetDataList(string paramName, IEnumerable data);
         bool SetDataTree(int paramIndex, IGH_Structure tree);
-        bool SetDataTree(int paramIndex, IGH_DataTree tree);
-    }
-
-    /// <summary>A tree of plain values that SetDataTree can take (Grasshopper.DataTree implements it).</summary>
-    public interface IGH_DataTree
-    {
-        IList<GH_Path> Paths { get; }
-        IList Branch(GH_Path path);
     }
 
     internal class GH_DataAccess : IGH_DataAccess
@@ -279,11 +267,6 @@ namespace Grasshopper.Kernel
         {
             int i = m_owner.Params.Input.FindIndex(p => p.Name == name);
             return i >= 0 ? i : m_owner.Params.Input.FindIndex(p => p.NickName == name);
-        }
-        private int OutputIndex(string name)
-        {
-            int i = m_owner.Params.Output.FindIndex(p => p.Name == name);
-            return i >= 0 ? i : m_owner.Params.Output.FindIndex(p => p.NickName == name);
         }
 
         private static bool Cast<T>(object goo, out T value)
@@ -321,7 +304,6 @@ namespace Grasshopper.Kernel
                 if (Cast(goo, out T value)) list.Add(value);
             return true;
         }
-        public bool GetDataList<T>(string name, List<T> list) => GetDataList(InputIndex(name), list);
 
         public bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo
         {
@@ -335,7 +317,6 @@ namespace Grasshopper.Kernel
             }
             return true;
         }
-        public bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo => GetDataTree(InputIndex(name), out tree);
 
         public bool SetData(int paramIndex, object data)
         {
@@ -343,7 +324,6 @@ namespace Grasshopper.Kernel
             m_owner.Params.Output[paramIndex].AddVolatileData(new GH_Path(0), Iteration, data);
             return true;
         }
-        public bool SetData(string paramName, object data) => SetData(OutputIndex(paramName), data);
 
         public bool SetDataList(int paramIndex, IEnumerable data)
         {
@@ -352,20 +332,12 @@ namespace Grasshopper.Kernel
             m_owner.Params.Output[paramIndex].AddVolatileDataList(path, data ?? new object[0]);
             return true;
         }
-        public bool SetDataList(string paramName, IEnumerable data) => SetDataList(OutputIndex(paramName), data);
 
         public bool SetDataTree(int paramIndex, IGH_Structure tree)
         {
             if (paramIndex < 0 || paramIndex >= m_owner.Params.Output.Count) return false;
             foreach (var path in tree.Paths)
                 m_owner.Params.Output[paramIndex].AddVolatileDataList(path, tree.get_Branch(path));
-            return true;
-        }
-        public bool SetDataTree(int paramIndex, IGH_DataTree tree)
-        {
-            if (paramIndex < 0 || paramIndex >= m_owner.Params.Output.Count) return false;
-            foreach (var path in tree.Paths)
-                m_owner.Params.Output[paramIndex].AddVolatileDataList(path, tree.Branch(path));
             return true;
         }
 

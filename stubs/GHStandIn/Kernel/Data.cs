@@ -1,4 +1,4 @@
-// Stand-in for Grasshopper.Kernel.Data and Grasshopper.DataTree (Grasshopper SDK): paths and data trees.
+// Stand-in for Grasshopper.Kernel.Data (Grasshopper SDK): paths and data trees.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +12,6 @@ namespace Grasshopper.Kernel.Data
         public int[] Indices { get; }
         public GH_Path() { Indices = new[] { 0 }; }
         public GH_Path(params int[] indices) { Indices = indices.ToArray(); }
-        public GH_Path(GH_Path other) { Indices = other.Indices.ToArray(); }
         public int Length => Indices.Length;
         public int this[int index] => Indices[index];
         public override string ToString() => "{" + string.Join(";", Indices) + "}";
@@ -45,7 +44,6 @@ namespace Grasshopper.Kernel.Data
         public IList<List<T>> Branches => _branches.Values.ToList();
         public int PathCount => _branches.Count;
         public int DataCount => _branches.Values.Sum(b => b.Count);
-        public bool IsEmpty => DataCount == 0;
         public List<T> this[GH_Path path] => _branches.TryGetValue(path, out var b) ? b : null;
         public IList get_Branch(GH_Path path) => this[path];
         public List<T> get_Branch(int index) => Branches[index];
@@ -62,30 +60,5 @@ namespace Grasshopper.Kernel.Data
         public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
         public void Clear() => _branches.Clear();
         public override string ToString() => $"Tree (PathCount={PathCount} DataCount={DataCount})";
-    }
-}
-
-namespace Grasshopper
-{
-    using Grasshopper.Kernel.Data;
-
-    public partial class DataTree<T> : Grasshopper.Kernel.IGH_DataTree
-    {
-        System.Collections.IList Grasshopper.Kernel.IGH_DataTree.Branch(GH_Path path) => Branch(path);
-        private readonly SortedDictionary<GH_Path, List<T>> _branches = new SortedDictionary<GH_Path, List<T>>();
-        public IList<GH_Path> Paths => _branches.Keys.ToList();
-        public int BranchCount => _branches.Count;
-        public int DataCount => _branches.Values.Sum(b => b.Count);
-        public List<List<T>> Branches => _branches.Values.ToList();
-        public List<T> Branch(GH_Path path) => _branches.TryGetValue(path, out var b) ? b : null;
-        public List<T> Branch(params int[] path) => Branch(new GH_Path(path));
-        public List<T> EnsurePath(GH_Path path)
-        {
-            if (!_branches.TryGetValue(path, out var b)) { b = new List<T>(); _branches[path] = b; }
-            return b;
-        }
-        public void Add(T data, GH_Path path) => EnsurePath(path).Add(data);
-        public void AddRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
-        public IEnumerable<T> AllData() => _branches.Values.SelectMany(b => b);
     }
 }

@@ -71,7 +71,6 @@ namespace Grasshopper.Kernel
 
         public List<IGH_DocumentObject> SelectedObjects() => m_objects.Where(o => o.Attributes.Selected).ToList();
 
-        public void ScheduleSolution(int delay) => ScheduleSolution(delay, null);
         public void ScheduleSolution(int delay, GH_ScheduleDelegate callback)
         {
             lock (m_schedule) m_schedule.Add(new KeyValuePair<DateTime, GH_ScheduleDelegate>(DateTime.Now.AddMilliseconds(delay), callback));

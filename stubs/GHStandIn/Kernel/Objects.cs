@@ -121,7 +121,7 @@ namespace Grasshopper.Kernel
         }
 
         public event EventHandler<GH_ObjectChangedEventArgs> ObjectChanged;
-        protected void OnObjectChanged(string what) => ObjectChanged?.Invoke(this, new GH_ObjectChangedEventArgs(this, what));
+        protected void OnObjectChanged() => ObjectChanged?.Invoke(this, new GH_ObjectChangedEventArgs());
 
         #region Menus
         /// <summary>Fills the object's right-click menu: the base items, then the object's own.</summary>
@@ -132,8 +132,6 @@ namespace Grasshopper.Kernel
             AppendAdditionalMenuItems(menu);
             return true;
         }
-
-        public virtual bool AppendMenuItems(ToolStripDropDown menu, bool includeDefaults) => AppendMenuItems(menu);
 
         public virtual void AppendAdditionalMenuItems(ToolStripDropDown menu) { }
 
@@ -184,9 +182,6 @@ namespace Grasshopper.Kernel
 
     public partial class GH_ObjectChangedEventArgs : EventArgs
     {
-        public GH_ObjectChangedEventArgs(IGH_DocumentObject sender, string what) { Sender = sender; What = what; }
-        public IGH_DocumentObject Sender { get; }
-        public string What { get; }
     }
 
     public abstract partial class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject

@@ -1,7 +1,6 @@
 // Stand-in for Grasshopper.Kernel parameters (Grasshopper SDK): wiring between objects and data collection.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 
@@ -21,7 +20,6 @@ namespace Grasshopper.Kernel
         void AddSource(IGH_Param source);
         void AddSource(IGH_Param source, int index);
         void RemoveSource(IGH_Param source);
-        void RemoveSource(Guid source_id);
         void RemoveAllSources();
         void CollectData();
         void AddVolatileData(GH_Path path, int index, object data);
@@ -70,11 +68,6 @@ namespace Grasshopper.Kernel
             (source as IGH_ParamRecipients)?.RecipientList.Remove(this);
             SourcesChanged();
         }
-        public void RemoveSource(Guid source_id)
-        {
-            var source = m_sources.FirstOrDefault(s => s.InstanceGuid == source_id);
-            if (source != null) RemoveSource(source);
-        }
         public void RemoveAllSources()
         {
             if (m_sources.Count == 0) return;
@@ -86,7 +79,7 @@ namespace Grasshopper.Kernel
         {
             Owner?.Params.OnParameterSourcesChanged(this);
             ExpireSolution(false);
-            OnObjectChanged("Sources");
+            OnObjectChanged();
         }
         #endregion
 
@@ -226,12 +219,6 @@ namespace Grasshopper.Kernel.Parameters
     {
         public Param_String() : base("Text", "Txt", "Contains a collection of text fragments", "Params", "Primitive") { }
         public override Guid ComponentGuid => new Guid("3ede854e-c753-40eb-84cb-b48008f14fd4");
-    }
-
-    public partial class Param_FilePath : GH_PersistentParam<GH_String>
-    {
-        public Param_FilePath() : base("File Path", "File", "Contains a collection of file paths", "Params", "Primitive") { }
-        public override Guid ComponentGuid => new Guid("06953bda-1d37-4d58-9b38-4b3c74e54c8f");
     }
 
     public partial class Param_Number : GH_PersistentParam<GH_Number>

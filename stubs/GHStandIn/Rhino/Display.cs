@@ -22,7 +22,6 @@ namespace Rhino.Display
         public RhinoViewport(Size size) { Size = size; }
 
         public Guid Id { get; } = Guid.NewGuid();
-        public string Name { get; set; } = "Top";
         public Size Size { get; set; }
 
         public Point3d CameraLocation => m_location;

@@ -88,7 +88,6 @@ namespace Rhino.Geometry
             X /= l; Y /= l; Z /= l;
             return true;
         }
-        public void Reverse() { X = -X; Y = -Y; Z = -Z; }
         /// <summary>1 when parallel, -1 when anti-parallel, 0 otherwise (default tolerance one degree).</summary>
         public int IsParallelTo(Vector3d other) => IsParallelTo(other, Math.PI / 180.0);
         public int IsParallelTo(Vector3d other, double angleTolerance)
@@ -113,14 +112,7 @@ namespace Rhino.Geometry
         public static Vector3d operator *(double t, Vector3d a) => a * t;
         public static Vector3d operator /(Vector3d a, double t) => new Vector3d(a.X / t, a.Y / t, a.Z / t);
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-        public static implicit operator Vector3d(Vector3f v) => new Vector3d(v.X, v.Y, v.Z);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
-    }
-
-    public partial struct Vector3f
-    {
-        public float X, Y, Z;
-        public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
     }
 
     public partial struct Interval
@@ -272,7 +264,6 @@ namespace Rhino.Geometry
     {
         public Plane Plane;
         public double Radius;
-        public Circle(double radius) : this(Plane.WorldXY, radius) { }
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
         public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.ZAxis), radius) { }
         public static Circle Unset => new Circle(Plane.Unset, RhinoMath.UnsetValue);
@@ -328,7 +319,6 @@ namespace Rhino.Geometry
         public Interval X, Y, Z;
         public Box(Plane plane, Interval x, Interval y, Interval z) { Plane = plane; X = x; Y = y; Z = z; }
         public Box(BoundingBox b) : this(Plane.WorldXY, new Interval(b.Min.X, b.Max.X), new Interval(b.Min.Y, b.Max.Y), new Interval(b.Min.Z, b.Max.Z)) { }
-        public static Box Empty => new Box(Plane.WorldXY, new Interval(0, 0), new Interval(0, 0), new Interval(0, 0));
         public static Box Unset => new Box(Plane.Unset, Interval.Unset, Interval.Unset, Interval.Unset);
         /// <summary>A box is valid with a valid plane and ordered intervals; a flat box (zero extent) is still valid.</summary>
         public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid && Z.IsValid && X.T0 <= X.T1 && Y.T0 <= Y.T1 && Z.T0 <= Z.T1;

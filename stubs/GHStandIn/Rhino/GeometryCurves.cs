@@ -230,7 +230,6 @@ namespace Rhino.Geometry
     {
         private readonly Polyline _points;
         public PolylineCurve(IEnumerable<Point3d> points) { _points = new Polyline(points); }
-        public Point3d Point(int index) => _points[index];
         public override Interval Domain => new Interval(0, Math.Max(1, _points.Count - 1));
         public override Point3d PointAt(double t)
         {

@@ -11,8 +11,6 @@ namespace Rhino
         private static int s_uiThreadId = Thread.CurrentThread.ManagedThreadId;
 
         public static void WriteLine(string message) => Console.WriteLine(message);
-        public static void WriteLine(string format, params object[] args) => Console.WriteLine(format, args);
-        public static void Write(string message) => Console.Write(message);
 
         /// <summary>The host calls this on its UI thread at start.</summary>
         public static void SetUiThread() { s_uiThreadId = Thread.CurrentThread.ManagedThreadId; }

@@ -6,7 +6,6 @@ using System.Drawing;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
-using Rhino.Geometry;
 
 namespace Rhino
 {
@@ -45,7 +44,7 @@ namespace Rhino.DocObjects.Tables
         {
             var vp = m_doc.Views.ActiveView?.ActiveViewport;
             if (vp == null || vp.Id != viewportId) return -1;
-            m_views.Add(new ViewInfo { Name = name, Viewport = new ViewportInfo(vp) });
+            m_views.Add(new ViewInfo { Name = name });
             return m_views.Count - 1;
         }
 
@@ -59,21 +58,5 @@ namespace Rhino.DocObjects
     public partial class ViewInfo
     {
         public string Name { get; set; }
-        public ViewportInfo Viewport { get; set; }
-    }
-
-    public partial class ViewportInfo
-    {
-        public ViewportInfo(RhinoViewport rhinoViewport)
-        {
-            CameraLocation = rhinoViewport.CameraLocation;
-            CameraDirection = rhinoViewport.CameraDirection;
-            CameraUp = rhinoViewport.CameraUp;
-            TargetPoint = rhinoViewport.CameraTarget;
-        }
-        public Point3d CameraLocation { get; }
-        public Vector3d CameraDirection { get; }
-        public Vector3d CameraUp { get; }
-        public Point3d TargetPoint { get; }
     }
 }
