@@ -262,13 +262,11 @@ namespace GalneTix.ImageComps
                             // The file index is counter + 1, and counter was set from the files
                             // already in the folder, so with five images the next file ends in _6.
                             // When that name already exists, the index is raised until it is free.
-                            string filename = Path.Combine(Data.folderpath,
-                                $"{customName}_x{scaleF}_{Data.counter + 1}.{extension}");
-                            while (File.Exists(filename))
+                            string filename;
+                            while (File.Exists(filename = Path.Combine(Data.folderpath,
+                                $"{customName}_x{scaleF}_{Data.counter + 1}.{extension}")))
                             {
                                 Data.counter++;
-                                filename = Path.Combine(Data.folderpath,
-                                    $"{customName}_x{scaleF}_{Data.counter + 1}.{extension}");
                             }
 
                             bitmap.Save(filename, format1);

@@ -348,13 +348,11 @@ namespace GalneTix.ImageComps
                             // The name includes the scale and the next counter value, e.g.
                             // "view_x2_4.png". The counter starts from the file count and is
                             // advanced past any name that already exists in the folder.
-                            string fullFilePath = Path.Combine(Data.folderpath,
-                                $"{filename}_x{scaleFactor}_{Data.counter + 1}.{extension}");
-                            while (File.Exists(fullFilePath))
+                            string fullFilePath;
+                            while (File.Exists(fullFilePath = Path.Combine(Data.folderpath,
+                                $"{filename}_x{scaleFactor}_{Data.counter + 1}.{extension}")))
                             {
                                 Data.counter++;
-                                fullFilePath = Path.Combine(Data.folderpath,
-                                    $"{filename}_x{scaleFactor}_{Data.counter + 1}.{extension}");
                             }
 
                             finalBitmap.Save(fullFilePath, format);
