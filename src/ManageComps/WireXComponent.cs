@@ -359,38 +359,6 @@ namespace GalneTix.ManageComps
         }
 
 
-        private void RemoveObjINCallback(GH_Document doc)
-        {
-            List<IGH_DocumentObject> RemoveData = new List<IGH_DocumentObject>();
-            // Matches are collected first and removed afterwards, because removing objects while
-            // enumerating doc.Objects would change the collection during the loop.
-            foreach (IGH_DocumentObject objRemoveGUID in doc.Objects)
-                if (objRemoveGUID.NickName == "WireXdataIN")
-                    RemoveData.Add(objRemoveGUID);
-            foreach (IGH_DocumentObject obj in RemoveData)
-            {
-                // Wires are detached from the object before it is removed, so no component keeps a
-                // source that points to a removed object.
-                obj.IsolateObject();
-                doc.RemoveObject(obj, false);
-
-            }
-        }
-        private void RemoveObjOUTCallback(GH_Document doc)
-        {
-            List<IGH_DocumentObject> RemoveData = new List<IGH_DocumentObject>();
-            foreach (IGH_DocumentObject objRemoveGUID in doc.Objects)
-                if (objRemoveGUID.NickName == "WireXdataOUT")
-                    RemoveData.Add(objRemoveGUID);
-            foreach (IGH_DocumentObject obj in RemoveData)
-            {
-                obj.IsolateObject();
-                doc.RemoveObject(obj, false);
-
-            }
-        }
-
-
         /// <summary>
         /// Runs directly from the button click and returns true only when at least one dummy, IN or
         /// OUT, was found and removed.
