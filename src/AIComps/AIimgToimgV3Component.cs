@@ -260,8 +260,8 @@ namespace GalneTix.AIComps
                     {
                         int targetNumber = 0;
                         // With no source on input 0 the version stays 0. CastTo is applied to
-                        // every item, so the last one wins. The result picks whether the v1.0 list or the v1.1
-                        // list fills the Mode value list.
+                        // every item, so the last one wins. The result picks whether the v1.0
+                        // list or the v1.1 list fills the Mode value list.
                         if (Params.Input[0].SourceCount > 0)
                         foreach (IGH_Goo data in Params.Input[0].Sources[0].VolatileData.AllData(false))
                         {

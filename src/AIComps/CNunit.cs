@@ -910,8 +910,9 @@ namespace GalneTix.AIComps
         };
 
             // An empty path, as Mode 0 allows, leaves the image empty. Any other path must name an
-            // image file that System.Drawing can open; otherwise the constructor throws. Re-saving it as PNG means the package always carries PNG bytes,
-            // whatever the source format.
+            // image file that System.Drawing can open; otherwise the constructor throws.
+            // Re-saving it as PNG means the package always carries PNG bytes, whatever the source
+            // format.
             string converted_image = "";
             if (!string.IsNullOrEmpty(image))
             {
