@@ -31,8 +31,7 @@ public class RandomizerComponent : GH_Component
     public enum SortType { None, Ascending, Descending };
     private SortType _sortType = SortType.None;
     /// <summary>
-    /// Starts at int.MinValue so the first call to InitializeRandom with any other seed builds the
-    /// generator.
+    /// The seed of the last solve; int.MinValue until the first one.
     /// </summary>
     private int _cachedSeed = int.MinValue;
 
@@ -165,14 +164,9 @@ public class RandomizerComponent : GH_Component
 
     private void InitializeRandom(int seed)
     {
-        // Reset generator if seed has changed
-        if (_cachedSeed != seed)
-        {
-            // A new generator is built only when the seed changes. Solves with an unchanged seed
-            // continue the existing sequence rather than restarting it.
-            _rand = new Random(seed);
-            _cachedSeed = seed;
-        }
+        // A new generator on every solve, so the same seed always gives the same values.
+        _rand = new Random(seed);
+        _cachedSeed = seed;
     }
     private List<double> ShuffleInputList(List<double> inputList)
     {
@@ -378,7 +372,7 @@ public class RandomizerComponent : GH_Component
                 }
 
                 // Shuffle the list
-                values = ShuffleInputList(inputList).Take(maxCount).ToList();
+                values = ShuffleInputList(uniqueValues).Take(maxCount).ToList();
             }
             else if (_uniqueValues)
             {

@@ -93,12 +93,20 @@ namespace GalneTix.Tests
             Host.SetInput(again, "Seed", "7");
             host.Solve();
             Assert.Equal(first, TestHost.Out(again, 0));
+            // A recompute with the same seed gives the same draw again.
+            comp.ExpireSolution(true);
+            Assert.Equal(first, TestHost.Out(comp, 0));
 
             Assert.True(Host.RunMenu(comp, "Shuffle Values"));
             Host.SetInput(comp, "List", "1", "2", "3", "4");
             host.Solve();
             Assert.Contains("Both List and Domain provided. List will be used.", comp.RuntimeMessages(GH_RuntimeMessageLevel.Remark));
             Assert.Equal(new[] { "1", "2", "3", "4" }, TestHost.Out(comp, 0).OrderBy(v => v).ToArray());
+            // Shuffle deals each distinct value once, as its remark says.
+            Host.SetInput(comp, "List", "1.5", "1.5", "2", "3");
+            host.Solve();
+            Assert.Contains("Count (6) exceeds unique values in list (3). Only 3 values will be returned.", comp.RuntimeMessages(GH_RuntimeMessageLevel.Remark));
+            Assert.Equal(new[] { "1.5", "2", "3" }, TestHost.Out(comp, 0).OrderBy(v => v).ToArray());
         }
 
         [Fact]
