@@ -1959,12 +1959,11 @@ namespace GalneTix.AIComps
         public override Guid ComponentGuid => new Guid("a1b2c3d4-e5f6-7890-a1b2-c3d4e5f67891");
         
         /// <summary>
-        /// Key names must match Read exactly. The API key is written into the definition file as
-        /// plain text.
+        /// Key names must match Read exactly. The API key is not written, so a shared definition
+        /// file never holds it.
         /// </summary>
         public override bool Write(GH_IO.Serialization.GH_IWriter writer)
         {
-            writer.SetString("ApiKey", _apiKey);
             writer.SetBoolean("UseEnvKey", _useApiKeyFromEnv);
             writer.SetString("Model", _currentModel);
             writer.SetDouble("Temperature", _lastTemperature);

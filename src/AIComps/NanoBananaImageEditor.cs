@@ -996,8 +996,7 @@ https://ai.google.dev/gemini-api/docs";
         /// </summary>
         public override bool Write(GH_IO.Serialization.GH_IWriter writer)
         {
-            // Save API key settings
-            writer.SetString("ApiKey", _apiKey);
+            // Save the API key setting; the key itself stays out of the shared document
             writer.SetBoolean("UseEnvKey", _useApiKeyFromEnv);
 
             // Save aspect ratio

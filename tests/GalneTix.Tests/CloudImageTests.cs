@@ -143,6 +143,10 @@ namespace GalneTix.Tests
             host.Solve();
             Assert.Equal("Error: Missing API key. Provide an API key or set the GEMINI_API_KEY environment variable.", Status(comp));
             Assert.Empty(Pngs(dir));
+
+            // A key read from an older definition is not written back when the definition is saved.
+            Host.Load(comp, "string\tApiKey\tkey-from-an-old-file");
+            Assert.DoesNotContain("key-from-an-old-file", Host.Save(comp));
         }
 
         [Fact]
@@ -160,6 +164,7 @@ namespace GalneTix.Tests
             string saved = TestHost.Out(comp, 0).Single();
             Assert.Equal(Pngs(dir), new[] { saved });
             using (var img = Image.FromFile(saved)) Assert.Equal(new Size(1344, 768), img.Size);
+            Assert.DoesNotContain("fake-gemini-key", Host.Save(comp));
 
             Host.SetInput(comp, "Run", "false");
             host.Solve();
