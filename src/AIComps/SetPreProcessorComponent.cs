@@ -356,6 +356,8 @@ namespace GalneTix.AIComps
         private int lastModeIndex = -1;
         private int lastThresholdA = -1;
         private int lastThresholdB = -1;
+        private string lastImagePath = null;
+        private string lastError = null;
         public SetPreProcessorComponent()
           : base("SetPreProcessor", "LA_SetPreProcessor_loc",
               "Set preprocessing parameters for ControlNet processing especially resolution and thresholds A and BRight click on this component for more settings and info.\nby Alex Example",
@@ -972,12 +974,14 @@ namespace GalneTix.AIComps
             }
 
             // Check if parameters have changed
-            bool paramsChanged = modeIndex != lastModeIndex ||
+            bool paramsChanged = imagePath != lastImagePath ||
+                                modeIndex != lastModeIndex ||
                                 maxPixels != lastMaxPixels ||
                                 thresholdA != lastThresholdA ||
                                 thresholdB != lastThresholdB;
 
             // Update last values
+            lastImagePath = imagePath;
             lastModeIndex = modeIndex;
             lastMaxPixels = maxPixels;
             lastThresholdA = thresholdA;
@@ -1008,6 +1012,17 @@ namespace GalneTix.AIComps
                 Message = "Processing...";
                 OnDisplayExpired(true);
                 Instances.ActiveCanvas.Invalidate();
+                return;
+            }
+
+            // The error of the last run, raised after its solve had ended, shows on the solve it
+            // scheduled; the solve after that tries again.
+            if (lastError != null)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, lastError);
+                DA.SetData(0, null);
+                DA.SetData(1, $"Error: {lastError}");
+                lastError = null;
                 return;
             }
 
@@ -1094,12 +1109,17 @@ namespace GalneTix.AIComps
             }
             catch (Exception ex)
             {
-                // Any failure clears the cache, so the next solve with Run still true tries again.
+                // Any failure clears the cache, so a later solve with Run still true tries again.
                 lastOutputPath = null;
                 lastRunState = false;
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message);
                 DA.SetData(0, null);
                 DA.SetData(1, $"Error: {ex.Message}");
+                lastError = ex.Message;
+                this.OnPingDocument().ScheduleSolution(5, doc =>
+                {
+                    ExpireSolution(false);
+                });
             }
             finally
             {

@@ -240,6 +240,20 @@ namespace GalneTix.Tests
             // White background turns black, black lines turn white.
             Assert.Equal(Color.Black.ToArgb(), Pixel(inverted, 20, 20).ToArgb());
             Assert.Equal(Color.White.ToArgb(), Pixel(inverted, 100, 150).ToArgb());
+
+            // Another image with the same settings is processed anew.
+            string dir2 = TestHost.TempDir();
+            Set(comp, "ImgPath=" + Drawing(dir2));
+            host.Solve();
+            Assert.Equal(Path.Combine(dir2, "ATk_TEMP"), Path.GetDirectoryName(Result()));
+
+            // A failure after the request started reaches what is wired to Info.
+            var info = new Grasshopper.Kernel.Parameters.Param_GenericObject();
+            host.Document.AddObject(info, false);
+            info.AddSource(comp.Params.Output[1]);
+            Set(comp, "ImgPath=" + Path.Combine(dir2, "missing.png"));
+            host.Solve();
+            Assert.True(TestHost.PumpUntil(host, () => info.VolatileData.AllData(false).Select(Host.Describe).SingleOrDefault() == "Error: Image processing failed: Image file not found", 10));
         }
 
         [Fact]
