@@ -59,8 +59,10 @@ namespace GalneTix.ImageComps
             {
                 byte[] imageBytes = Convert.FromBase64String(banners.atkImgPrev);
                 using (var ms = new System.IO.MemoryStream(imageBytes))
+                using (var img = Image.FromStream(ms))
                 {
-                    defaultImage = Image.FromStream(ms);
+                    // A copy, because an image read from a stream needs the stream for its life.
+                    defaultImage = new Bitmap(img);
                 }
                 // A separate Bitmap copy is used for the preview, so previewImage and defaultImage
                 // are distinct objects.
@@ -198,11 +200,14 @@ namespace GalneTix.ImageComps
 
             UpdateMessage();
 
-            // The solution is expired only when the path changes, so the layout can resize to the
-            // new image. An unchanged path does not trigger another pass.
+            // A new solution is scheduled only when the path changes, so the layout can resize to
+            // the new image. An unchanged path does not trigger another pass.
             if (previousPath != currentPath)
             {
-                ExpireSolution(true);
+                this.OnPingDocument().ScheduleSolution(5, doc =>
+                {
+                    ExpireSolution(false);
+                });
             }
         }
 

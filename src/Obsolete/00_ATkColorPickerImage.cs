@@ -53,8 +53,10 @@ namespace GalneTix.Obsolete
             {
                 byte[] imageBytes = Convert.FromBase64String(banners.atkImgPrev);
                 using (var ms = new System.IO.MemoryStream(imageBytes))
+                using (var img = System.Drawing.Image.FromStream(ms))
                 {
-                    defaultImage = System.Drawing.Image.FromStream(ms);
+                    // A copy, because an image read from a stream needs the stream for its life.
+                    defaultImage = new Bitmap(img);
                 }
 
                 // previewImage gets its own copy, so replacing previewImage later never touches

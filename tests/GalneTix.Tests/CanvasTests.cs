@@ -182,6 +182,9 @@ namespace GalneTix.Tests
             var comp = host.Place("ATkImagePreview");
             Host.SetInput(comp, "Path", png);
             host.Solve();
+            // The new path's pass is scheduled, not expired inside the running solution.
+            Assert.False(comp.Expired);
+            host.Pump(0.1);
             Assert.Equal(new[] { png }, TestHost.Out(comp, 0));
             using (var canvas = host.Canvas.RenderToBitmap())
             {
