@@ -461,6 +461,7 @@ namespace GalneTix.AIComps
                 MemoryStream imgBMPms = new MemoryStream();
                 imgBMP.Save(imgBMPms, ImageFormat.Png);
                 imgBase64 = Convert.ToBase64String(imgBMPms.ToArray());
+                imgBMP.Dispose();
 
                 //Create and setup ControlNet args
                 if (p0_TypeGen == 0)

@@ -813,6 +813,7 @@ namespace GalneTix.AIComps
                                     }
                             });
                         }
+                        imageInput.Dispose();
 
                         // The script key differs in case between versions: "ControlNet" for v1.1
                         // and "controlnet" for v1.0.

@@ -509,8 +509,8 @@ namespace GalneTix.Obsolete
             {
                 //##IMAGE CONVERSION bITMAP
                 string json = "";
-                // The base image file is read and held open by the Bitmap, which is never
-                // disposed.
+                // The base image file is read and held open by the Bitmap until it is disposed
+                // below, once encoded.
                 Bitmap baseimage = new Bitmap(baseImgPath);
                 string baseimage64;
 
@@ -524,6 +524,7 @@ namespace GalneTix.Obsolete
                     string converting = Convert.ToBase64String(bytesbase);
                     baseimage64 = converting;
                 }
+                baseimage.Dispose();
 
                 // Only the T2I body attaches the ControlNet unit; the I2I body sends the image as
                 // init_images, without Mode, weight, guidance, seed or negative prompt.

@@ -745,6 +745,7 @@ namespace GalneTix.Obsolete
                     string stringedImage = Convert.ToBase64String(bytes);
                     imageData = stringedImage;
                 }
+                img.Dispose();
 
                 if (TypeGen == 0)
                 {

@@ -985,6 +985,7 @@ namespace GalneTix.Obsolete
                             }
                         });
                     }
+                    initImg.Dispose();
 
                     // The script key is "ControlNet" for version 1 and "controlnet" for all other
                     // versions.
