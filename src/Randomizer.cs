@@ -30,10 +30,6 @@ public class RandomizerComponent : GH_Component
     private bool _avoidConsecutive = false;
     public enum SortType { None, Ascending, Descending };
     private SortType _sortType = SortType.None;
-    /// <summary>
-    /// The seed of the last solve; int.MinValue until the first one.
-    /// </summary>
-    private int _cachedSeed = int.MinValue;
 
     public RandomizerComponent()
       : base("Randomizer", "LA_Randomizer",
@@ -166,7 +162,6 @@ public class RandomizerComponent : GH_Component
     {
         // A new generator on every solve, so the same seed always gives the same values.
         _rand = new Random(seed);
-        _cachedSeed = seed;
     }
     private List<double> ShuffleInputList(List<double> inputList)
     {
